@@ -1,0 +1,8 @@
+namespace Genesy.Core.Compiler;
+
+/// <summary>
+/// Adds nothing yet and inherits the empty default content.
+/// </summary>
+public class GenesyCompiledDefine : GenesyCompiledContainer
+{
+}

@@ -1,0 +1,161 @@
+using System;
+using System.Runtime.CompilerServices;
+using Genesy.Nodes;
+using ParserNet;
+
+namespace Genesy.Core.Expression;
+
+/// <summary>
+/// Boolean node comparing two operands; equality works on any values, while ordering needs both
+/// sides to be IComparable.
+/// </summary>
+public sealed class GenesyCompareExpression : GenesyBooleanExpression
+{
+	private GenesyCompareOperator _operator;
+
+	public GenesyCompareOperator Operator => _operator;
+
+	public GenesyCompareExpression()
+	{
+	}
+
+	public GenesyCompareExpression(GenesyExpression left, GenesyCompareOperator op, GenesyExpression right)
+	{
+		Right = right;
+		Left = left;
+		_operator = op;
+	}
+
+	protected override bool EvaluateBool()
+	{
+		// The left runtime type is passed as the required type for the right side, so the right
+		// value is loaded into the same shape before comparing.
+		object value = Left.Evaluate();
+		Type valueType = value?.GetType();
+		object obj = Right.Evaluate(null, valueType, GenesyExpressionEvalFlags.None);
+		bool result;
+		if (_operator == GenesyCompareOperator.Equals || _operator == GenesyCompareOperator.NotEquals)
+		{
+			if (value is INode && obj is INode)
+			{
+				result = ((INode)value).EqualsToNode((INode)obj);
+			}
+			else if (value == null)
+			{
+				// A null left side equals a right side that has no items, so null == empty
+				// collection holds true.
+				result = !GenesyCollectionFunctions.Any(obj);
+			}
+			else if (obj == null)
+			{
+				result = !GenesyCollectionFunctions.Any(value);
+			}
+			else
+			{
+				result = object.Equals(value, obj);
+			}
+			if (_operator == GenesyCompareOperator.NotEquals)
+			{
+				result = !result;
+			}
+			return result;
+		}
+		// If reporting through ExecutionControl returns instead of throwing, a null operand
+		// reaches CompareTo below.
+		IComparable comparable = value as IComparable;
+		IComparable comparable2 = obj as IComparable;
+		if (comparable == null)
+		{
+			GenesyContext.Current.ExecutionControl.Exception(new GenesyRuntimeException("Left operand is null or is not comparable."));
+		}
+		if (comparable2 == null)
+		{
+			GenesyContext.Current.ExecutionControl.Exception(new GenesyRuntimeException("Right operand is null or is not comparable."));
+		}
+		return _operator switch
+		{
+			GenesyCompareOperator.Greater => comparable.CompareTo(comparable2) > 0, 
+			GenesyCompareOperator.Less => comparable.CompareTo(comparable2) < 0, 
+			GenesyCompareOperator.GreaterOrEquals => comparable.CompareTo(comparable2) >= 0, 
+			GenesyCompareOperator.LessOrEquals => comparable.CompareTo(comparable2) <= 0, 
+			_ => throw new NotSupportedException(), 
+		};
+	}
+
+	public override void Load(DeriveNode node, GenesyParser parser)
+	{
+		_parseNode = node;
+		foreach (DeriveNode child in node.Children)
+		{
+			// Symbol 149 is the operator token; every other child is an operand, with the first
+			// filling Left and the rest filling Right.
+			if (child.SymbolId == 149)
+			{
+				switch (child.Text)
+				{
+				case "==":
+					_operator = GenesyCompareOperator.Equals;
+					break;
+				case ">":
+					_operator = GenesyCompareOperator.Greater;
+					break;
+				case "<":
+					_operator = GenesyCompareOperator.Less;
+					break;
+				case ">=":
+					_operator = GenesyCompareOperator.GreaterOrEquals;
+					break;
+				case "<=":
+					_operator = GenesyCompareOperator.LessOrEquals;
+					break;
+				case "!=":
+					_operator = GenesyCompareOperator.NotEquals;
+					break;
+				default:
+					throw new NotSupportedException();
+				}
+			}
+			else if (Left == null)
+			{
+				Left = parser.ParseExpression(_owner, child);
+			}
+			else
+			{
+				Right = parser.ParseExpression(_owner, child);
+			}
+		}
+	}
+
+	public override void ToString(IndentTextWriter builder, string format)
+	{
+		// Output is always wrapped in parentheses so the printed form keeps its grouping when
+		// nested.
+		builder.Write('(');
+		Left.ToString(builder, format);
+		builder.Write(' ');
+		switch (_operator)
+		{
+		case GenesyCompareOperator.Equals:
+			builder.Write("==");
+			break;
+		case GenesyCompareOperator.Greater:
+			builder.Write(">");
+			break;
+		case GenesyCompareOperator.Less:
+			builder.Write("<");
+			break;
+		case GenesyCompareOperator.GreaterOrEquals:
+			builder.Write(">=");
+			break;
+		case GenesyCompareOperator.LessOrEquals:
+			builder.Write("<=");
+			break;
+		case GenesyCompareOperator.NotEquals:
+			builder.Write("!=");
+			break;
+		}
+		builder.Write(' ');
+		Right.ToString(builder, format);
+		builder.Write(')');
+	}
+}

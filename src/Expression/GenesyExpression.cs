@@ -1,0 +1,199 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Genesy.Nodes;
+using ParserNet;
+
+namespace Genesy.Core.Expression;
+
+/// <summary>
+/// Base of every expression node; Evaluate wraps EvaluateWork with status checks, tracing,
+/// dynamic/static handling and value conversion.
+/// </summary>
+public abstract class GenesyExpression : IGenesyParsable, IGenesyOwned, ILanguageElement
+{
+	public GenesyExpressionFlags Flags;
+
+	protected bool _isInit;
+
+	protected GenesyElement _owner;
+
+	protected DeriveNode _parseNode;
+
+	public DeriveNode ParseNode => _parseNode;
+
+	string ILanguageElement.LanguageName => "Genesy";
+
+	public virtual void Initialize(GenesyElementInitFlags step)
+	{
+		_isInit = true;
+	}
+
+	public sealed override string ToString()
+	{
+		using StringWriter stringWriter = new StringWriter();
+		ToString(new IndentTextWriter(stringWriter), "");
+		return stringWriter.ToString();
+	}
+
+	public GenesyElement Owner
+	{
+		get
+		{
+			return _owner;
+		}
+		set
+		{
+			_owner = value;
+		}
+	}
+
+	[DebuggerStepThrough]
+	public object Evaluate()
+	{
+		return Evaluate(null, null, GenesyExpressionEvalFlags.None);
+	}
+
+	public T Evaluate<T>()
+	{
+		object obj = Evaluate(null, typeof(T), GenesyExpressionEvalFlags.None);
+		if (!(obj is T))
+		{
+			GenesyContext.Current.ExecutionControl.Exception(new GenesyRuntimeException($"Expression cannot be evaluated as '{typeof(T).FullName}'."));
+		}
+		return (T)obj;
+	}
+
+	public object Evaluate(GenesyReference requireType)
+	{
+		return Evaluate(requireType, null, GenesyExpressionEvalFlags.None);
+	}
+
+	public object Evaluate(Type requiredSystemType)
+	{
+		return Evaluate(null, requiredSystemType, GenesyExpressionEvalFlags.None);
+	}
+
+	public object Evaluate(GenesyReference requireType, Type requiredSystemType, GenesyExpressionEvalFlags flags)
+	{
+		// Any nonzero execution status stops evaluation, and null is returned without running the
+		// node.
+		if (GenesyContext.Current.ExecutionControl.ExecutionStatus != 0)
+		{
+			return null;
+		}
+		// Asking for GenesyExpression yields the node itself, so callers can take an expression
+		// unevaluated.
+		if (requiredSystemType != null && requiredSystemType == typeof(GenesyExpression))
+		{
+			return this;
+		}
+		// Mode 0 takes the fast path without stats, active-expression tracking or the
+		// Pre/PostEvaluate hooks.
+		if (GenesyContext.Current.ExecutionControl.ExecutionMode == 0)
+		{
+			return EvaluateBody(requireType, requiredSystemType, flags);
+		}
+		GenesyExpression activeExpression = GenesyContext.Current.ActiveExpression;
+		try
+		{
+			GenesyContext.Current.Stats.ExpressionCount++;
+			GenesyContext.Current.ActiveExpression = this;
+			GenesyContext.Current.ExecutionControl.PreEvaluate(this);
+			object obj = EvaluateBody(requireType, requiredSystemType, flags);
+			GenesyContext.Current.ExecutionControl.PostEvaluate(this, obj);
+			return obj;
+		}
+		catch (Exception ex)
+		{
+			GenesyContext.Current.ExecutionControl.Exception(ex);
+			// After the exception is reported, false is returned instead of null.
+			return false;
+		}
+		finally
+		{
+			// Restores the previous active expression so nested evaluations unwind correctly.
+			GenesyContext.Current.ActiveExpression = activeExpression;
+		}
+	}
+
+	private object EvaluateBody(GenesyReference requireType, Type requiredSystemType, GenesyExpressionEvalFlags flags)
+	{
+		object obj;
+		// Dynamic expressions return a deferred value unless NoDynamic is set;
+		// DynamicKeepEnvironment also captures scope and context node for later evaluation.
+		if (IsDynamic && (flags & GenesyExpressionEvalFlags.NoDynamic) == 0)
+		{
+			GenesyDynamicValue genesyDynamicValue = new GenesyDynamicValue
+			{
+				Expression = this,
+				Type = requireType
+			};
+			if ((flags & GenesyExpressionEvalFlags.DynamicKeepEnvironment) != 0)
+			{
+				genesyDynamicValue.Environment = GenesyContext.Current.CreateSnapshot();
+				genesyDynamicValue.ContextNode = GenesyContext.Current.ContextNode;
+			}
+			obj = genesyDynamicValue;
+		}
+		else
+		{
+			// Static expressions are evaluated through the context, unless NoStatic forces direct
+			// evaluation.
+			obj = ((!IsStatic || (flags & GenesyExpressionEvalFlags.NoStatic) != 0) ? EvaluateWork(requiredSystemType, flags) : GenesyContext.Current.EvaluateStaticExpression(this));
+			if (requireType != null || requiredSystemType != null)
+			{
+				obj = GenesyCore.LoadValue(obj, requireType, null, requiredSystemType, GenesyContext.Current.ContextNode);
+			}
+			else
+			{
+				obj = GenesyCore.ExtractValue(obj);
+			}
+		}
+		return obj;
+	}
+
+	public bool IsDynamic => (Flags & GenesyExpressionFlags.Dynamic) != 0;
+
+	public bool IsStatic => (Flags & GenesyExpressionFlags.Static) != 0;
+
+	/// <summary>
+	/// Equality and hashing compare the printed source, so two nodes with identical text count as
+	/// equal.
+	/// </summary>
+	public override bool Equals(object obj)
+	{
+		return ToString().Equals(obj.ToString());
+	}
+
+	public override int GetHashCode()
+	{
+		return ToString().GetHashCode();
+	}
+
+	/// <summary>
+	/// Converts this expression to string.
+	/// </summary>
+	/// <param name="builder">The output variable.</param>
+	/// <param name="format">If not null specifies the format to use.</param>
+	public abstract void ToString(IndentTextWriter builder, string format);
+
+	/// <summary>
+	/// Gets a value which indicates that this expression always evaluates the same, whatever executes.
+	/// </summary>
+	/// <returns>True if the execution of this expression is treated as static.</returns>
+	public abstract bool IsCostant();
+
+	/// <summary>
+	/// Executes the computation of this expression.
+	/// </summary>
+	/// <returns>The result of this expression.</returns>
+	protected abstract object EvaluateWork(Type requiredType, GenesyExpressionEvalFlags flags);
+
+	/// <summary>
+	/// Loads this element from a node.
+	/// </summary>
+	/// <param name="node">The node.</param>
+	/// <param name="parser">The parser to load the expression.</param>
+	public abstract void Load(DeriveNode node, GenesyParser parser);
+}

@@ -1,0 +1,174 @@
+using System;
+using System.Linq;
+using Genesy.Nodes;
+using ParserNet;
+
+namespace Genesy.Core.Expression;
+
+/// <summary>
+/// Pattern map: binds the input as the read-only variable "value", returns the destination of the
+/// first matching entry, otherwise Default or null.
+/// </summary>
+public sealed class GenesyMapExpression : GenesyExpression
+{
+	public GenesyMapElement[] Elements;
+
+	public GenesyExpression Default;
+
+	public GenesyExpression Expression;
+
+	protected override object EvaluateWork(Type requiredType, GenesyExpressionEvalFlags flags)
+	{
+		object value = Expression.Evaluate();
+		// The block scopes "value" to this evaluation, so it disappears once the map returns.
+		using (GenesyContext.Current.BeginBlock(Owner, GenesyContextBlockFlags.None))
+		{
+			GenesyContext.Current.SetParameterValue("value", null, value, GenesyParameterFlags.ReadOnly, GenesyParameterCreation.CreateAlways);
+			GenesyMapElement[] elements = Elements;
+			foreach (GenesyMapElement genesyMapElement in elements)
+			{
+				// Entries are tried in declaration order, so an earlier match hides later ones.
+				if (genesyMapElement.Source.Evaluate<bool>())
+				{
+					return genesyMapElement.Destination.Evaluate();
+				}
+			}
+			if (Default != null)
+			{
+				return Default.Evaluate();
+			}
+		}
+		return null;
+	}
+
+	public override void Load(DeriveNode node, GenesyParser parser)
+	{
+		_parseNode = node;
+		foreach (DeriveNode child in node.Children)
+		{
+			switch ((GenesySymbol)child.SymbolId)
+			{
+			case GenesySymbol.Expression:
+				Expression = parser.ParseExpression(_owner, child);
+				continue;
+			case GenesySymbol.MapTransform:
+			{
+				GenesyMapElement genesyMapElement = null;
+				bool flag = false;
+				foreach (DeriveNode item in child.Children)
+				{
+					if (flag)
+					{
+						Default = parser.ParseExpression(_owner, item);
+						continue;
+					}
+					// Symbol 121 marks the default keyword; whatever follows it is parsed as
+					// Default.
+					if (item.SymbolId == 121)
+					{
+						flag = true;
+						continue;
+					}
+					if (genesyMapElement == null)
+					{
+						genesyMapElement = new GenesyMapElement();
+						genesyMapElement.Source = parser.ParseExpression(_owner, item);
+						// A literal source becomes value == literal, and a type reference becomes
+						// value is Type; other sources stay as boolean conditions.
+						if (genesyMapElement.Source is GenesyLiteralExpression)
+						{
+							genesyMapElement.Source = new GenesyCompareExpression(new GenesyReferenceExpression("value", GenesyNavigationItemType.Variable), GenesyCompareOperator.Equals, genesyMapElement.Source);
+						}
+						else if (genesyMapElement.Source is GenesyReferenceExpression)
+						{
+							genesyMapElement.Source = new GenesyTypeCheckExpression(new GenesyReferenceExpression("value", GenesyNavigationItemType.Variable), GenesyTypeCheckOperator.Is, genesyMapElement.Source);
+						}
+						continue;
+					}
+					// The second expression completes the entry and then appends it;
+					// genesyMapElement is not reset, so later pairs overwrite this same object.
+					genesyMapElement.Destination = parser.ParseExpression(_owner, item);
+					Array.Resize(ref Elements, (Elements != null) ? (Elements.Length + 1) : 1);
+					Elements[^1] = genesyMapElement;
+				}
+				continue;
+			}
+			}
+			// Other children are descended recursively to reach nested expression and transform
+			// nodes.
+			Load(child, parser);
+		}
+	}
+
+	public override void Initialize(GenesyElementInitFlags step)
+	{
+		if (Elements != null)
+		{
+			GenesyMapElement[] elements = Elements;
+			foreach (GenesyMapElement genesyMapElement in elements)
+			{
+				if (genesyMapElement.Destination != null)
+				{
+					genesyMapElement.Destination.Initialize(step);
+				}
+				if (genesyMapElement.Source != null)
+				{
+					genesyMapElement.Source.Initialize(step);
+				}
+			}
+		}
+		if (Expression != null)
+		{
+			Expression.Initialize(step);
+		}
+		base.Initialize(step);
+	}
+
+	public override void ToString(IndentTextWriter result, string format)
+	{
+		result.Write("map(");
+		Expression.ToString(result, format);
+		result.Write(")");
+		result.WriteLine().Write('{');
+		result.IndentChar++;
+		// Elements is dereferenced without a null check, so a map printed with no entries needs a
+		// non-null array.
+		for (int i = 0; i < Elements.Length; i++)
+		{
+			if (i > 0)
+			{
+				result.Write(", ");
+			}
+			result.WriteLine();
+			Elements[i].ToString(result, format);
+		}
+		if (Default != null)
+		{
+			if (Elements.Length != 0)
+			{
+				result.Write(", ");
+			}
+			result.WriteLine().Write("default => ");
+			Default.ToString(result, format);
+		}
+		result.IndentChar--;
+		result.WriteLine().Write('}');
+	}
+
+	public override bool IsCostant()
+	{
+		if (Default != null && !Default.IsCostant())
+		{
+			return false;
+		}
+		if (!Expression.IsCostant())
+		{
+			return false;
+		}
+		if (Elements != null)
+		{
+			return Elements.All((GenesyMapElement a) => a.Destination.IsCostant() && a.Source.IsCostant());
+		}
+		return true;
+	}
+}
