@@ -1,5 +1,4 @@
-using Eusoft.ServiceModel;
-using Eusoft.ServiceModel.Io;
+using Talnovia.ServiceModel;
 using Genesy.Nodes;
 
 namespace Genesy.Core;

@@ -118,7 +118,7 @@ namespace Genesy.Core
 
                     switch (a.CommandType)
                     {
-                        case TextOutCommandType.LineBreak:
+                        case TextOutCommandType.Newline:
                             WriteLine();
                             break;
                         case TextOutCommandType.PathBreak:

@@ -137,7 +137,7 @@ public enum GenesyReturnMode
 
 public enum GenesyElementNodeUnloadReason
 {
-    NewComponet, ParentChanged, AvailabilityChanged, CacheInvalid
+    NewComponet, ParentChanged, AvailabilityChanged, CacheInvalid, None
 }
 
 /// <summary>

@@ -34,7 +34,7 @@ namespace Genesy.Core
          // The element's extent stops before a trailing DefineBlock so that only the header is
          // covered. The Count > 1 test runs after the index, so a node with no children throws
          // before the guard can apply.
-         if (_parseNode.Children[_parseNode.Children.Count - 1].SymbolId == (Int32) GenesySymbol.DefineBlock && _parseNode.Children.Count > 1)
+         if (_parseNode.Children[_parseNode.Children.Count - 1].SymbolId == (Int32) GenesySymbol.BlockOrInstruction && _parseNode.Children.Count > 1)
             return _parseNode.Children[_parseNode.Children.Count - 2].TextEnd;
          return _parseNode.TextEnd;
       }
@@ -800,29 +800,5 @@ namespace Genesy.Core
 
       public GenesyElementConditionType ConditionType { get; set; }
       public GenesyExpression Condition { get; set; }
-   }
-
-   /// <summary>
-   /// Although marked as flags, LoadChildren assigns exactly one of Exec, In or Out.
-   /// </summary>
-   [Flags]
-   public enum GenesyDefineContentMode
-   {
-      InherimentOnly = 0x01,
-      Exec = 0x02,
-      In = 0x04,
-      Out = 0X08,
-   }
-   [Flags]
-   public enum GenesyDefineContentTarget
-   {
-      Value = 0x01,
-      Children = 0x02
-   }
-   [Flags]
-   public enum GenesyDefineFlags
-   {
-      None = 0,
-      GlobalChildren = 0x01
    }
 }

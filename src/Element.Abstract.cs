@@ -163,7 +163,8 @@ namespace Genesy.Core
     {
         None = 0,
         Debug = 0x1,
-        NoParallelBox = 0x2
+        NoParallelBox = 0x2,
+        QueryOnly = 0x4
     }
 
     public enum CheckNodeFlags
@@ -190,7 +191,7 @@ namespace Genesy.Core
         /// <summary>
         /// The value is written together with how it relates to its parent node.
         /// </summary>
-        void Out(object value, NodeParentDisposition parentDispositon);
+        void Out(object value, NodeParentDisposition parentDispositon = NodeParentDisposition.None);
         GenesyReference OutputType { get; set; }
 
         GenesyEnvironment OutputTypeEnvironment { get; set; }
@@ -228,5 +229,12 @@ namespace Genesy.Core
     {
         public ParserNet.TextPositionInfo Position;
         public string FileName;
+
+        public GenesyLanguageException()
+        { }
+
+        public GenesyLanguageException(string message)
+            : base(message)
+        { }
     }
 }

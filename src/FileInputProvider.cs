@@ -1,5 +1,4 @@
-using Eusoft.ServiceModel;
-using Eusoft.ServiceModel.Io;
+using Talnovia.ServiceModel;
 
 namespace Genesy.Core;
 
@@ -18,12 +17,12 @@ public class FileInputProvider : BaseTextLanguageInputProvider
             var document = GenesyCore.GetDocument(GenesyContext.Current.ActiveElement!);
             if (document != null)
             {
-                // A backslash separator is appended, which fits Windows path syntax.
-                directory = Path.GetDirectoryName(document.FileName) + @"\";
+                // The platform's separator is appended.
+                directory = Path.GetDirectoryName(document.FileName) + Path.DirectorySeparatorChar;
             }
         }
 
-        var relativePath = directory + settings;
+        var relativePath = directory + settings.Replace('\\', '/');
 
         var fileName = Path.GetFileName(relativePath);
         var filePath = Path.GetDirectoryName(relativePath);

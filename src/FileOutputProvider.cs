@@ -14,13 +14,13 @@ namespace Genesy.Core
         protected String _fileName;
 
         /// <summary>
-        /// Relative paths are resolved against the start document's folder, and forward slashes
-        /// become backslashes.
+        /// Relative paths are resolved against the start document's folder, and backslashes
+        /// become forward slashes, which every platform accepts.
         /// </summary>
         protected override void SetParameters(String parameter, String language)
         {
             if (!Path.IsPathRooted(parameter))
-                _fileName = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(GenesyContext.Current.StartDocument.FileName), parameter.Replace('/', '\\')));
+                _fileName = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(GenesyContext.Current.StartDocument.FileName), parameter.Replace('\\', '/')));
             else
                 _fileName = Path.GetFullPath(parameter);
         }

@@ -1,5 +1,5 @@
 using System.Reflection.Emit;
-using Eusoft.ServiceModel;
+using Talnovia.ServiceModel;
 using Genesy.Nodes;
 
 namespace Genesy.Core

@@ -1,6 +1,6 @@
 using Genesy.Core;
 using Genesy.Core.Expression;
-using Genesy.Core.Services;
+using static Genesy.Core.Services;
 using Genesy.Nodes;
 using System;
 using System.Collections.Generic;

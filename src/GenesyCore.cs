@@ -76,7 +76,8 @@ public static class GenesyCore
 		Talnovia.ServiceModel.Context.ForService<IGenesyOutputProvider>()
 			.Register(new FileOutputProvider())
 			.Register(new DebugOutputProvider())
-			.Register(new ConsoleOutputProvider());
+			.Register(new ConsoleOutputProvider())
+			.Register(new MemoryOutputProvider());
 
 		IGenesyGlobalCatalogExtender.RegisterType(Services.GlobalCatalog, typeof(GenesyFileSystemFunctions));
 		IGenesyGlobalCatalogExtender.RegisterType(Services.GlobalCatalog, typeof(GenesyCollectionFunctions));
@@ -233,7 +234,7 @@ public static class GenesyCore
 		{
 			var cmd = (TextOutCommand)obj;
 
-			if ((cmd.CommandType & TextCommandType.Line) != 0)
+			if ((cmd.CommandType & TextOutCommandType.Newline) != 0)
 			{
 				if ((flags & ExtractTextFlags.KeepNewLine) != 0)
 					result.WriteLine();
@@ -379,7 +380,7 @@ public static class GenesyCore
 	/// <param name="arguments">Invoke expression for the function.</param>
 	/// <param name="flags">Resolution flags.</param>
 	/// <returns>Node.</returns>
-	public static INode ResolveSingleNode(string name, GenesyExpression[] arguments, GenesyResolveFlags flags)
+	public static INode ResolveSingleNode(string name, GenesyExpression[] arguments, GenesyResolveFlags flags = GenesyResolveFlags.None)
 	{
 		// Resolve node.
 		var node = GenesyContext.Current.ActiveResolutionContext.ResolveSingleNode(name, GenesyContext.Current.ContextNode);
@@ -402,7 +403,7 @@ public static class GenesyCore
 	/// <param name="arguments">Invoke expression for the functions.</param>
 	/// <param name="flags">Resolution flags.</param>
 	/// <returns>Nodes.</returns>
-	public static IEnumerable<INode> ResolveNodes(string name, GenesyExpression[] arguments, GenesyResolveFlags flags)
+	public static IEnumerable<INode> ResolveNodes(string name, GenesyExpression[] arguments, GenesyResolveFlags flags = GenesyResolveFlags.None)
 	{
 		// Resolve node.
 		var nodes = GenesyContext.Current.ActiveResolutionContext.ResolveNodes(name, GenesyContext.Current.ContextNode);
@@ -424,7 +425,7 @@ public static class GenesyCore
 	/// <param name="identifier">Identifier of the function.</param>
 	/// <param name="flags">Resolution flags.</param>
 	/// <returns>Function.</returns>
-	public static IGenesyFunction ResolveFunction(string identifier, GenesyResolveFlags flags)
+	public static IGenesyFunction ResolveFunction(string identifier, GenesyResolveFlags flags = GenesyResolveFlags.None)
 	{
 		// Built-in function.
 		var builtIn = Services.GlobalCatalog.GetFunction(identifier);
@@ -1221,7 +1222,7 @@ public static class GenesyCore
 	/// <param name="requiredSystemType">Required system type.</param>
 	/// <param name="contextNode">Context node.</param>
 	/// <returns>Attribute.</returns>
-	public static object LoadValue(object value, GenesyReference requiredType, INode requiredTypeNode, Type requiredSystemType, INode contextNode)
+	public static object LoadValue(object value, GenesyReference requiredType, INode requiredTypeNode, Type requiredSystemType = null, INode contextNode = null)
 	{
 		// Check null.
 		if ((requiredType == null && requiredSystemType == null) || value == null)
@@ -1324,7 +1325,7 @@ public static class GenesyCore
 	/// <param name="node">Node to check.</param>
 	/// <param name="newParent">New parent for node.</param>
 	/// <returns>Resulting node.</returns>
-	public static T EnsureInstance<T>(this T node, INode newParent, NodeParentDisposition parentDisposition)
+	public static T EnsureInstance<T>(this T node, INode newParent, NodeParentDisposition parentDisposition = default)
 		where T : class, INode
 	{
 		// Check same parent.

@@ -58,10 +58,10 @@ namespace Genesy.Core
       }
       #endregion
       #region Methods
-      public GenesyExecutionResult Execute(GenesyExecuteRequest request)
+      public GenesyExecutionResult Execute(GenesyExecuteRequest request = GenesyExecuteRequest.None)
       {
          // Once execution is halted or stopped, every later element returns Error without running.
-         if (GenesyContext.Current.ExecutionControl.ExecutionStatus != GenesyExecutionStatus.Continue)
+         if (GenesyContext.Current.ExecutionControl.ExecutionStatus != GenesyExecutionStatus.Executing)
             return GenesyExecutionResult.Error;
          // Query-only mode skips hooks, statistics, active-instruction tracking and exception
          // capture.

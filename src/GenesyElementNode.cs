@@ -543,7 +543,7 @@ public sealed class GenesyElementNode : ServiceObject, IInstanciableNode, IGenes
             }
         }
 
-        if (componentInstance.Component is IGenesyConditionalElement ce && ce.ConditionType != GenesyConditionType.None) {
+        if (componentInstance.Component is IGenesyConditionalElement ce && ce.ConditionType != GenesyElementConditionType.None) {
             Flags.HasConditionalComponents = true;
         }
 

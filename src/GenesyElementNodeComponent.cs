@@ -1,4 +1,4 @@
-using Eusoft.ServiceModel;
+using Talnovia.ServiceModel;
 using Genesy.Core.Expression;
 using Genesy.Nodes;
 

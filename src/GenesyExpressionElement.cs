@@ -62,7 +62,7 @@ namespace Genesy.Core
             if (Expression is GenesyReferenceExpression && GenesyContext.Current.OutputListener != null &&
                 result != null)
             {
-                Services.Log.Warning("Automatic output not supported.");
+                Genesy.Core.Services.Log.Warning("Automatic output not supported.");
                 GenesyDiagnosticFunctions.DebugBreak();
             }
             return GenesyExecutionResult.Normal;

@@ -97,7 +97,7 @@ public static class GenesyFileSystemFunctions
 	public static string PathFull(string path)
 	{
 		if (!System.IO.Path.IsPathRooted(path))
-			return System.IO.Path.GetFullPath(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(GenesyContext.Current.StartDocument.FileName), path.Replace('/', '\\')));
+			return System.IO.Path.GetFullPath(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(GenesyContext.Current.StartDocument.FileName), path.Replace('\\', '/')));
 		else
 			return System.IO.Path.GetFullPath(path);
 	}

@@ -20,7 +20,7 @@ namespace Genesy.Core
         {
             // A trailing Priority child is excluded so the extension ends before it; the Count
             // check guards the index of the second-last child.
-            if (_parseNode.Children[_parseNode.Children.Count - 1].SymbolId == (int)GenesySymbol.Priority &&
+            if (_parseNode.Children[_parseNode.Children.Count - 1].SymbolId == (int)GenesySymbol.BlockOrInstruction &&
                 _parseNode.Children.Count > 1)
             {
                 return _parseNode.Children[_parseNode.Children.Count - 2].TextEnd;

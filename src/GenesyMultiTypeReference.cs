@@ -23,7 +23,7 @@ namespace Genesy.Core
                 DeriveNode child = node.Children[index];
                 switch (child.SymbolId)
                 {
-                    case (int)GenesySymbol.CompoundElemRefList:
+                    case (int)GenesySymbol.ElementReferenceList:
                         this.Element.Types = parser.ParseReferenceList(this.Element, child, GenesyParseReferenceMode.Auto);
                         break;
                     default:

@@ -442,7 +442,7 @@ namespace Genesy.Core
         /// </summary>
         public bool IsCostant()
         {
-            if (ValueMode != GenesyNavigationValueMode.Reference)
+            if (ValueMode != GenesyNavigationValueMode.None)
                 return false;
 
             if (ItemMode == GenesyNavigationItemMode.Loop)

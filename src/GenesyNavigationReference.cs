@@ -85,8 +85,8 @@ namespace Genesy.Core {
                     result |= GenesyReferenceType.Variable;
                 else if (
                     Path[0].ItemType == GenesyNavigationItemType.Specific &&
-                    Path[0].ItemMode == GenesyNavigationItemMode.Simple &&
-                    Path[0].ValueMode == GenesySpecificElementValue.Simple &&
+                    Path[0].ItemMode == GenesyNavigationItemMode.Normal &&
+                    Path[0].ValueMode == GenesyNavigationValueMode.None &&
                     Path[0].Filter == null &&
                     Path[0].Groups.Length == 1 &&
                     Path[0].Groups[0].Elements.Length == 1 &&

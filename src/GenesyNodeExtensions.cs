@@ -22,6 +22,32 @@ namespace Genesy.Core
             
             return null;
         }
+
+        /// <summary>
+        /// Resolves the named transform of the node; the last one appended wins, as in FindBestTransform.
+        /// </summary>
+        public static GenesyElementNodeTransform GetTransform(this INode node, string name)
+        {
+            if (node is IGenesyTransformProvider)
+                return (node as IGenesyTransformProvider).Transforms().LastOrDefault(a => a.Element.Identifier != null && a.Element.Identifier.Evaluate() == name);
+
+            return null;
+        }
+
+        /// <summary>
+        /// Resolves the named filter of the node; the last one appended wins.
+        /// </summary>
+        public static GenesyElementNodeFilter GetFilter(this INode node, string name)
+        {
+            if (node is GenesyElementNode)
+            {
+                var element = node as GenesyElementNode;
+                element.EnsureComponentsExecuted();
+                return element.Filters()?.LastOrDefault(a => a.Element.Identifier != null && a.Element.Identifier.Evaluate() == name);
+            }
+
+            return null;
+        }
         
         /// <summary>
         /// Does nothing on nodes that are not GenesyElementNode, and the same holds for SetAdopted.

@@ -1,5 +1,5 @@
 using System.Runtime.CompilerServices;
-using Eusoft.ServiceModel;
+using Talnovia.ServiceModel;
 using Genesy.Core.Expression;
 using Genesy.Nodes;
 
@@ -376,7 +376,7 @@ public static class GenesyNodeQuery
         return result;
     }
     
-    public static INodeResult Navigate(this INode source, GenesyNavigationItem[] path, GenesyContainer? block, GenesyNavigationFlags flags, NodeParentDisposition parentDisposition)
+    public static INodeResult Navigate(this INode source, GenesyNavigationItem[] path, GenesyContainer? block = null, GenesyNavigationFlags flags = GenesyNavigationFlags.None, NodeParentDisposition parentDisposition = default)
     {
         var result = source.ToResult();
         return result.Navigate(path, block, flags, parentDisposition);
@@ -386,7 +386,7 @@ public static class GenesyNodeQuery
     /// NavigateStackSize counts nested Navigate calls and is always decremented in finally,
     /// including when a step throws.
     /// </summary>
-    public static INodeResult Navigate(this INodeResult source, GenesyNavigationItem[] path, GenesyContainer? block, GenesyNavigationFlags flags, NodeParentDisposition parentDisposition)
+    public static INodeResult Navigate(this INodeResult source, GenesyNavigationItem[] path, GenesyContainer? block = null, GenesyNavigationFlags flags = GenesyNavigationFlags.None, NodeParentDisposition parentDisposition = default)
     {
         if (GenesyContext.Current.Stats.NavigateStackSize++ > GenesyCore.Options.MaxNavigateStackSize)
         {
@@ -516,7 +516,7 @@ public static class GenesyNodeQuery
                                 groupResult = GenesyNodeQuery.ReferenceOrFunction(name, arguments);
                                 checkForInstance = false;
                             }
-                            else if (item.ValueMode == GenesyNavigationItemMode.Normal)
+                            else if (item.ValueMode == GenesyNavigationValueMode.None)
                             {
                                 groupResult = source.ChildNodeOrFunction(name, arguments);
                                 checkForInstance = false;
@@ -599,7 +599,7 @@ public static class GenesyNodeQuery
                 }
 
                 result = multipleResult;
-                if (item.ValueMode != GenesyNavigationItemMode.Normal)
+                if (item.ValueMode != GenesyNavigationValueMode.None)
                 {
                     // Value mode replaces the nodes with their values.
                     result = result!.Nodes().Value();

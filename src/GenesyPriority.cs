@@ -20,7 +20,7 @@ namespace Genesy.Core
         {
             switch ((GenesySymbol)node.SymbolId)
             {
-                case GenesySymbol.PriorityLiteral:
+                case GenesySymbol.ElementPriority:
                     
                     // Drops the first character of the literal token before interpreting the rest.
                     var p = node.Text.Substring(1);

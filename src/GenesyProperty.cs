@@ -5,7 +5,7 @@ using System;
 
 namespace Genesy.Core
 {
-    public sealed class GenesyProperty : GenesyContainer, IGenesyPropertyElement
+    public sealed class GenesyProperty : GenesyContainer, IGenesyPropertyElement, IGenesyNamedElement
     {
         public GenesyPropertyModifier Modifiers;
 

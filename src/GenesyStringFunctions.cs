@@ -2,8 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using Genesy.Nodes;
-using Eusoft.ServiceModel;
-using Services = Eusoft.ServiceModel.Services;
+using Talnovia.ServiceModel;
 
 namespace Genesy.Core
 {

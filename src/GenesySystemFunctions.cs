@@ -1,5 +1,4 @@
-using Eusoft.ServiceModel;
-using Services = Eusoft.ServiceModel.Services;
+using Talnovia.ServiceModel;
 
 namespace Genesy.Core
 {

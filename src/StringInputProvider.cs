@@ -1,5 +1,5 @@
 using System.Extension;
-using Eusoft.ServiceModel;
+using Talnovia.ServiceModel;
 
 namespace Genesy.Core;
 

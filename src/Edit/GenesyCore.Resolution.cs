@@ -5,7 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Security.Cryptography; 
 using System.Threading;
-using Eusoft.ServiceModel;
+using Talnovia.ServiceModel;
 using ParserNet;
 using Genesy.Core.Expression;
 
@@ -155,9 +155,9 @@ namespace Genesy.Core.Edit
                 var dirname = Path.GetDirectoryName(
                     GetDocument(inElement).FileName);
                 // GetDirectoryName drops the trailing separator, so one is added before joining.
-                if (!dirname.EndsWith("\\"))
+                if (!dirname.EndsWith(Path.DirectorySeparatorChar))
                 {
-                    dirname = dirname + "\\";
+                    dirname = dirname + Path.DirectorySeparatorChar;
                 }
                 value = dirname + inputFileName;
             }

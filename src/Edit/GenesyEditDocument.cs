@@ -190,10 +190,4 @@ namespace Genesy.Core.Edit
         public string FileName => _fileName;
         public GenesyEditSession Session => _session;
     }
-    public enum GenesyEditDocumentStatus
-    {
-        Update,
-        Dirty,
-        Error
-    }
 }

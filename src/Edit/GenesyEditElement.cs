@@ -1,4 +1,4 @@
-using Eusoft.ServiceModel;
+using Talnovia.ServiceModel;
 using System;
 using System.Collections.Generic;
 using System.Linq;

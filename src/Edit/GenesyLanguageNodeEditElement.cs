@@ -1,4 +1,4 @@
-using Eusoft.ServiceModel;
+using Talnovia.ServiceModel;
 using Genesy.Nodes;
 using System.Collections.Generic;
 using System.Linq;

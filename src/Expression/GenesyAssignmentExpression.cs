@@ -120,7 +120,7 @@ namespace Genesy.Core.Expression
 			{
 				switch (child.SymbolId)
 				{
-				case (int)GenesySymbol.StaticDynamic:
+				case (int)GenesySymbol.ExpressionModifier:
 					switch (child.Text)
 					{
 					case "dynamic":

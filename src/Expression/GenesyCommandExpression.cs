@@ -28,7 +28,7 @@ namespace Genesy.Core.Expression
 			if (Expression != null)
 			{
 				string sectionName = this.Expression.Evaluate<string>();
-				return (new TextOutCommand { SectionName = sectionName, CommandType = TextOutCommandType.BeginSection });
+				return (new TextOutCommand { SectionName = sectionName, CommandType = TextOutCommandType.Section });
 			}
 			else
 				return Command;

@@ -128,7 +128,7 @@ namespace Genesy.Core.Expression
 
             foreach (DeriveNode child in node.Children)
             {
-                if (child.SymbolId == (int)GenesySymbol.RuntimeTypeCheckOperator)
+                if (child.SymbolId == (int)GenesySymbol.CompareOperator)
                 {
                     switch (child.Text)
                     {

@@ -1,0 +1,55 @@
+using Genesy.CommandLine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Genesy.Tests;
+
+/// <summary>
+/// Runs a script through the command-line start and captures what it writes to the console.
+/// </summary>
+public static class ScriptRunner
+{
+	/// <summary>
+	/// Writes <paramref name="script"/> to a file in a new folder and runs it with the arguments.
+	/// </summary>
+	public static (int ExitCode, string Output) Run(string script, params string[] args)
+	{
+		var folder = Directory.CreateTempSubdirectory("genesy-").FullName;
+		var file = Path.Combine(folder, "script.gen");
+		File.WriteAllText(file, script);
+		return RunFile(file, args);
+	}
+
+	/// <summary>
+	/// Runs the script file with the arguments.
+	/// </summary>
+	public static (int ExitCode, string Output) RunFile(string file, params string[] args)
+	{
+		var output = new ConsoleWriter();
+		var (stdout, stderr) = (Console.Out, Console.Error);
+		Console.SetOut(output);
+		Console.SetError(output);
+		try
+		{
+			var exitCode = GenesyConsole.Main([file, .. args]);
+			return (exitCode, output.ToString().Replace("\r\n", "\n"));
+		}
+		finally
+		{
+			Console.SetOut(stdout);
+			Console.SetError(stderr);
+		}
+	}
+
+	/// <summary>
+	/// Captures the console; the console output provider closes the writer it writes to, as it would
+	/// the real console, so closing is ignored.
+	/// </summary>
+	private sealed class ConsoleWriter : StringWriter
+	{
+		protected override void Dispose(bool disposing)
+		{
+		}
+	}
+}
