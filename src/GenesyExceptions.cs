@@ -59,8 +59,8 @@ public class GenesySemanticException : GenesyLanguageException
 }
 
 /// <summary>
-/// Builds exception messages in the form "file(line,column): message", leaving out what is not
-/// known.
+/// Builds exception messages in the form "file(line,column): message", as the parser writes its
+/// syntax errors, leaving out what is not known.
 /// </summary>
 internal static class GenesyExceptionText
 {
@@ -76,6 +76,6 @@ internal static class GenesyExceptionText
 		if (string.IsNullOrEmpty(fileName) && position.Length == 0)
 			return message;
 
-		return $"{fileName}{position}: {message}";
+		return $"{(string.IsNullOrEmpty(fileName) ? "" : System.IO.Path.GetFileName(fileName))}{position}: {message}";
 	}
 }
