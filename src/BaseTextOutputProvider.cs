@@ -148,6 +148,10 @@ namespace Genesy.Core
                             }
                             break;
                         case TextOutCommandType.EndSection:
+                            // A kept section's text already ends with what stood before the end
+                            // marker, so a line end from the suppressed text adds no indentation.
+                            if (_openSectionActive)
+                                _isNewLine = false;
                             _openSection = null;
                             _openSectionActive = false;
                             WriteText("#endsection ");

@@ -480,6 +480,8 @@ namespace Genesy.Core
             result.Write("ext ");
          if (IsContent)
             result.Write("content ");
+         if (ContentMode != GenesyDefineContentMode.None)
+            result.Write(ContentMode.ToString().ToLower()).Write(' ');
          if (ContextIdentifiers != null)
             foreach (GenesyIdentifier id in ContextIdentifiers)
                result.Write("context(").Write(id).Write(") ");

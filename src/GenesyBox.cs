@@ -130,7 +130,7 @@ public class GenesyBox : GenesyContainer
 
 	public override void ToString(IndentTextWriter result, string format)
 	{
-		result.Write("box");
+		result.Write("box ");
 
 		if (IsParallel)
 			result.Write("parallel ");

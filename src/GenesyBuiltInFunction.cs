@@ -24,12 +24,12 @@ namespace Genesy.Core
                 // their count.
                 if (parameters.Length == 1 && parameters[0].ParameterType == typeof(object[]))
                 {
-                    callArguments[0] = argumentsValue;
+                    callArguments[0] = argumentsValue ?? GenesyCore.LoadArguments(arguments);
                 }
                 else
                 {
                     // Arguments beyond the parameter count are ignored. Parameters without an
-                    // argument stay null.
+                    // argument take their default value, or stay null.
                     for (int i = 0; i < parameters.Length; i++)
                     {
                         if (i < arguments.Length)
@@ -45,11 +45,13 @@ namespace Genesy.Core
                                 callArguments[i] = GenesyCore.LoadValue(argumentsValue[i], null, null, parameters[i].ParameterType);
                             }
                         }
+                        else if (parameters[i].HasDefaultValue)
+                            callArguments[i] = parameters[i].DefaultValue;
                     }
                 }
             }
 
-            return Method.Invoke(Instance, callArguments);
+            return Method.Invoke(Instance, BindingFlags.DoNotWrapExceptions, null, callArguments, null);
         }
 
         public override string ToString()

@@ -100,8 +100,7 @@ public class GenesyCollector : GenesyContainer, IGenesyConditionalElement, Nodes
 
 		if (ElementType != null)
 		{
-			// No space follows "of", so the type text comes right after it.
-			result.Write("of ");
+			result.Write(" of ");
 			ElementType.ToString(result, format);
 		}
 

@@ -24,8 +24,9 @@ namespace Genesy.Core
 
         private void Initialize()
         {
-            GenesyContext.Current.Stats.ConstantNodeCount++;
-            
+            // The editor loads inputs outside of any run, where there is no context to count in.
+            if (GenesyContext.Current != null)
+                GenesyContext.Current.Stats.ConstantNodeCount++;
         }
 
         public override object? Value

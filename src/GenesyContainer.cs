@@ -98,6 +98,7 @@ public abstract class GenesyContainer : GenesyElement, INodeComponent, IGenesyNo
 				result.Write("low");
 			else
 				result.Write('(').Write(Priority).Write(')');
+			result.Write(' ');
 		}
 	}
 

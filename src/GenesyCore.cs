@@ -340,7 +340,8 @@ public static class GenesyCore
 		// Check collection.
 		var collection = obj as System.Collections.IEnumerable;
 
-		if (collection != null && !(obj is string) && collection.CountMaxTwo() == 1)
+		// A stack (stack.create) of one item stays a stack.
+		if (collection != null && !(obj is string) && !(obj is System.Collections.ArrayList) && collection.CountMaxTwo() == 1)
 			return collection.FirstObject().ExtractValue(requiredType, contextNode);
 
 		// Check dynamic value.
@@ -648,8 +649,8 @@ public static class GenesyCore
 		// Check for child elements.
 		if ((mode & Expression.GenesyCastMode.ChildElement) != 0)
 		{
-			// Check for static name.
-			if (targetType.IsSimpleName)
+			// Check for static name (a cast's target is a type name, a SimpleType reference).
+			if (targetType is GenesySimpleReference)
 			{
 				// Extract identifier value.
 				string identifier = ((GenesySimpleReference)targetType).Identifier.Evaluate();
@@ -890,7 +891,9 @@ public static class GenesyCore
 	public static GenesyOutputContainer Transform(this INode node, INode sourceNode, GenesyReference targetType, GenesyEnvironment targetTypeEnvironment, GenesyContainer targetTypeBlock, IEnumerable<GenesyTransform> exceptList, string transformName, GenesyTransformFlags flags = GenesyTransformFlags.None)
 	{
 		// Check cache.
-		var cacheOwner = node as IGenesyTransformCache;
+		// A base transform (run with an except list) shares the key of the transform that called
+		// it, so it neither reads nor writes the cache.
+		var cacheOwner = exceptList == null ? node as IGenesyTransformCache : null;
 
 		if (targetTypeBlock == null && cacheOwner != null)
 		{

@@ -124,7 +124,7 @@ public static class GenesyCoreFunctions
 			return -1;
 		// When no type matches, nameType is null.
 		var nameType = node.Types().FirstOrDefault(a => a.Name == typeNode.Name);
-		return typeNode != null ? nameType.Level : -1;
+		return nameType != null ? nameType.Level : -1;
 	}
 
 	//-----------------------------------------------------------------------------------
@@ -229,7 +229,7 @@ public static class GenesyCoreFunctions
 			return nodes.Distinct(GenesyNodeEqualityComparer.Instance);
 		var navExpression = compareExpression as GenesyReferenceExpression;
 		if (navExpression == null)
-			throw new ArgumentException("expression", "Expected navigation expression");
+			throw new ArgumentException("Expected navigation expression", "expression");
 		// Distinct keeps the first node seen for each member value.
 		return nodes.Distinct(new GenesyNodeMemberEqualityComparer(navExpression));
 	}
@@ -243,7 +243,7 @@ public static class GenesyCoreFunctions
 			return null;
 		var navExpression = expression as GenesyReferenceExpression;
 		if (navExpression == null)
-			throw new ArgumentException("expression", "Expected navigation expression");
+			throw new ArgumentException("Expected navigation expression", "expression");
 		// The direction is case-insensitive; a null or empty value means ascending, and any other
 		// word throws.
 		if (String.IsNullOrEmpty(direction) || direction.ToLower() == "asc")

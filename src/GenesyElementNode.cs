@@ -8,7 +8,7 @@ using System.Extension;
 namespace Genesy.Core;
 
 [DebuggerDisplay("{DebugName}")]
-public sealed class GenesyElementNode : ServiceObject, IInstanciableNode, IGenesyNode, IGenesyFunctionResolver, IGenesyTransformCache, ICompositeNode, IGenesyTaggable, INodeResolver, IGenesyResolutionContextProvider, IGenesyTransformProvider {
+public sealed class GenesyElementNode : ServiceObject, IInstanciableNode, IGenesyNode, IGenesyFunctionResolver, IGenesyTransformCache, ICompositeNode, IGenesyTaggable, INodeResolver, IGenesyResolutionContextProvider, IGenesyTransformProvider, IExecutable {
 
     #region --- Declarations ---
 

@@ -17,7 +17,7 @@ namespace Genesy.Core
         {
             if (!IsLoaded)
             {
-                using (GenesyContext.Current.BeginBlock(SourceComponent.Container, null, Environment, GenesyContextBlockFlags.None))
+                using (GenesyContext.Current.BeginBlock(SourceNode, null, Environment, GenesyContextBlockFlags.None))
                 {
                     Value = Expression.Evaluate();
                 }

@@ -89,7 +89,8 @@ namespace Genesy.Core
 
                     if (Element.FormalArguments != null && Element.FormalArguments.Length > 0)
                     {
-                        GenesyCore.LoadArguments(Element.FormalArguments, arguments);
+                        // A collect without "with" passes no arguments: the parameters take their defaults.
+                        GenesyCore.LoadArguments(Element.FormalArguments, arguments ?? []);
                     }
 
                     if (!IsAvailable())

@@ -136,7 +136,7 @@ namespace Genesy.Core
             result.Write("foreach (");
             if (Identifier != null)
             {
-                result.Write(Identifier).Write(" in ");
+                result.Write('$').Write(Identifier).Write(" in ");
             }
             Expression.ToString(result, format);
             result.Write(')');

@@ -211,7 +211,7 @@ namespace Genesy.Core
                 }
                 if (!String.IsNullOrEmpty(Identifier))
                 {
-                    result.Write(" as ").Write(Identifier);
+                    result.Write(" as $").Write(Identifier);
                 }
             }
             else if (Expressions != null)

@@ -163,8 +163,9 @@ namespace Genesy.Core {
 
         public override void ToString(IndentTextWriter builder, string format) {
             for (var i = 0; i < Path.Length; i++) {
-                // Backslash separators match what Load accepts, so the text can be parsed back.
-                if (i > 0) builder.Write('\\');
+                // Backslash separators match what Load accepts, so the text can be parsed back; a
+                // looping step is written with a double backslash.
+                if (i > 0) builder.Write(Path[i].ItemMode == GenesyNavigationItemMode.Loop ? "\\\\" : "\\");
                 Path[i].ToString(builder, format);
             }
         }

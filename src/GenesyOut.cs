@@ -171,9 +171,8 @@ namespace Genesy.Core
             if (IsNoAdopt)
                 result.Write("noadopt ");
 
-            // Written without a space before the expressions, as the code stands.
             if (!string.IsNullOrEmpty(Language))
-                result.Write("lang ").Write(Language);
+                result.Write("lang ").Write(Language).Write(" ");
 
             if (Expressions != null)
             {

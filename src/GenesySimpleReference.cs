@@ -138,6 +138,7 @@ namespace Genesy.Core {
                 builder.Write("(");
                 for (var i = 0; i < Arguments.Length; i++) {
                     if (i > 0) builder.Write(", ");
+                    if (Arguments[i].IsReference) builder.Write("ref ");
                     Arguments[i].Expression.ToString(builder, format);
                 }
                 builder.Write(")");

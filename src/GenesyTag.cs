@@ -28,6 +28,7 @@ namespace Genesy.Core
             {
                 result.Write("on ");
                 Target.ToString(result, format);
+                result.Write(' ');
             }
 
             if(Tags != null && Tags.Length > 0)

@@ -24,11 +24,11 @@ namespace Genesy.Core
 		public GenesyTextWriter WriteInclude(string fileName, string module = "file", string language = "Genesy")
 		{
 			// Each statement starts on a fresh line. For example, WriteInclude("a.gen") gives `in
-			// file("a.gen") lang Genesy;`.
+			// lang Genesy file("a.gen");`, the order the parser reads.
 			WriteLine();
-			Write("in ").Write(module).Write("(");
+			Write("in lang ").Write(language).Write(" ").Write(module).Write("(");
 			WriteValue(fileName);
-			Write(") lang ").Write(language).Write(";");
+			Write(");");
 
 			return this;
 		}
@@ -40,8 +40,7 @@ namespace Genesy.Core
 		{
 			WriteLine();
 			Write("def ").Write(name);
-			if(!string.IsNullOrEmpty(contentType))
-				Write(" > ").Write(contentType);
+			// The types come before the content type, the order the parser reads.
 			if (types != null && types.Length > 0)
 			{
 				Write(" : ");
@@ -52,6 +51,8 @@ namespace Genesy.Core
 					Write(types[i]);
 				}
 			}
+			if(!string.IsNullOrEmpty(contentType))
+				Write(" > ").Write(contentType);
 
 			if (value != null)
 			{

@@ -173,6 +173,7 @@ namespace Genesy.Core
                 result.Write("unchecked ");
             if (IsExplicit)
                 result.Write("explicit ");
+            FormatPriority(result);
 
             if (Target != null)
             {

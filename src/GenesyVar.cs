@@ -111,12 +111,14 @@ namespace Genesy.Core
 
         public override void ToString(IndentTextWriter result, string format)
         {
-            // The name is written directly before the modifiers with no space between them.
-            result.Write("var ").Write(this.Identifier);
+            result.Write("var ");
             if (IsReference)
                 result.Write("ref ");
             if (IsGlobal)
                 result.Write("global ");
+            if (IsOut)
+                result.Write("out ");
+            result.Write('$').Write(this.Identifier);
             if (Type != null)
             {
                 result.Write(" : ");

@@ -25,9 +25,8 @@ namespace Genesy.Core
                 while (Condition.Evaluate<bool>())
                 {
                     result = Block.Execute(request);
-                    // Both break and continue end the whole loop normally; continue does not go on
-                    // to the next iteration.
-                    if (result == GenesyExecutionResult.Break || result == GenesyExecutionResult.Continue)
+                    // Break ends the whole loop normally; continue goes on to the next iteration.
+                    if (result == GenesyExecutionResult.Break)
                     {
                         return GenesyExecutionResult.Normal;
                     }

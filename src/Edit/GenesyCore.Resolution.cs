@@ -1393,7 +1393,8 @@ namespace Genesy.Core.Edit
                                             LoadInput(staticSettings, lin.Language);
                                             if (inputDoc != null)
                                             {
-                                                variable.Type = inputDoc.Require<Genesy.Nodes.INodeEditElement>();
+                                                // The provider gives a list with one parsed container per file; the first types the variable.
+                                                variable.Type = inputDoc.Cast<object>().FirstOrDefault().Require<Genesy.Nodes.INodeEditElement>();
                                             }
                                         }
 

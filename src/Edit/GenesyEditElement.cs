@@ -402,8 +402,8 @@ namespace Genesy.Core.Edit
             }
             if (_parent == null)
             { 
-                // At the root the built-in names are added as global defines for later lookups,
-                // but this call still returns null; a repeat lookup finds them.
+                // At the root the built-in names are added as global defines, and found from then
+                // on.
                 if (name == "String" || name == "Boolean" || name == "Integer" || name == "Real")
                 {
                     GenesyDefine define = new GenesyDefine();
@@ -414,6 +414,7 @@ namespace Genesy.Core.Edit
                     if (_elements == null)
                         _elements = new SortedDictionary<string, GenesyEditElement>();
                     _elements[name] = instrinsic;
+                    return instrinsic;
                 }
 
                 return null;
@@ -466,7 +467,15 @@ namespace Genesy.Core.Edit
         }
         public string? Name => _name;
         public GenesyEditElement? Parent => _parent;
-        public IEnumerable<string> Types => _types.Select(a => a.Name);
+        // Inherited types come with the components, so they are loaded first, as Components does.
+        public IEnumerable<string> Types
+        {
+            get
+            {
+                EnsureComponents();
+                return _types.Select(a => a.Name);
+            }
+        }
         public GenesyDefine?    MainDefine => _mainDefine;
 
 

@@ -98,8 +98,7 @@ namespace Genesy.Core.Edit
                 var oldDocuments = _documentsFile.Values.Where(a => a.UpdateVersion < _currentUpdateVersion).Select(a => a.FileName).ToArray();
                 foreach (var oldDoc in oldDocuments)
                 {
-                    // Lower-cased to match the key, since documents are created with the
-                    // lower-cased path as file name.
+                    // Lower-cased to match the key; documents keep the full path as spelled.
                     _documentsFile.Remove(oldDoc.ToLower());
                 }
             }
@@ -135,7 +134,8 @@ namespace Genesy.Core.Edit
                 string lowerFileName = Path.GetFullPath(fileName).ToLower();
                 if (!_documentsFile.TryGetValue(lowerFileName, out editDocument))
                 {
-                    editDocument = CreateEditDocument(lowerFileName);
+                    // The document keeps the path as spelled, which a case-sensitive file system needs.
+                    editDocument = CreateEditDocument(Path.GetFullPath(fileName));
                     _documentsFile[lowerFileName] = editDocument;
                 }
                 return editDocument;
@@ -165,7 +165,7 @@ namespace Genesy.Core.Edit
             if (document == null)
                 throw new ArgumentException();
             var parsable = GenesyEditCore.GetNodeAt(document.ParseNode!, line, col);
-            return GenesyEditCore.GetVariables(new NodeEditContext(_global, GenesyEditCore.GetElement<IGenesyParsable>(parsable), false));
+            return GenesyEditCore.GetVariables(new NodeEditContext(_global, GenesyEditCore.GetElement<IGenesyParsable>(parsable), false), null, true);
         }
 
         public IEnumerable<GenesyDefine> GetAllDefinitions(string name)
@@ -182,14 +182,16 @@ namespace Genesy.Core.Edit
             try
             {
                 var editDocument = GetEditDocument(fileName);
+                // A document already reached in this pass is not followed again, so import cycles end.
+                if (editDocument != null && editDocument.UpdateVersion == _currentUpdateVersion)
+                    return true;
                 if (editDocument != null)
                 {
                     await editDocument.UpdateAsync();
                     editDocument.UpdateVersion = _currentUpdateVersion;
                     if (editDocument.Imports != null)
                     {
-                        // Recursion follows imports; the recursion has no guard against import
-                        // cycles.
+                        // Recursion follows imports.
                         foreach (var import in editDocument.Imports)
                         {
                             if (!await UpdateDocumentAsync(import))

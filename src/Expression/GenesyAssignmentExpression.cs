@@ -150,7 +150,8 @@ namespace Genesy.Core.Expression
 		{
 			Left.ToString(builder, format);
 			builder.Write(" = ");
-			if (IsDynamic)
+			// Initialize moves the Dynamic flag from the assignment to Right.
+			if (IsDynamic || Right.IsDynamic)
 				builder.Write("dynamic ");
 			Right.ToString(builder, format);
 		}

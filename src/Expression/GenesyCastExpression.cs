@@ -291,8 +291,9 @@ namespace Genesy.Core.Expression
 		public override void ToString(IndentTextWriter builder, string format)
 		{
 			Target.ToString(builder, format);
-			// The match is on exact Mode values, so combinations not listed write no operator.
-			switch (Mode)
+			// The match is on exact Mode values without the Base flag (written below as "base"), so
+			// combinations not listed write no operator.
+			switch (Mode & ~GenesyCastMode.Base)
 			{
 			case GenesyCastMode.Transform:
 				builder.Write(":");
@@ -319,6 +320,8 @@ namespace Genesy.Core.Expression
 				builder.Write("base");
 			else
 				builder.Write(TargetType);
+			if (TargetTypeBlock != null)
+				TargetTypeBlock.FormatBlock(builder, format, true);
 
 			if (ByElement != null)
 			{

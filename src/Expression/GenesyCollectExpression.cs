@@ -120,6 +120,8 @@ namespace Genesy.Core.Expression
 				{
 					if (i > 0)
 						builder.Write(", ");
+					if (Arguments[i].IsReference)
+						builder.Write("ref ");
 					Arguments[i].Expression.ToString(builder, format);
 				}
 				builder.Write(")");

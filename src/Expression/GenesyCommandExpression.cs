@@ -99,7 +99,14 @@ namespace Genesy.Core.Expression
 		public override void ToString(IndentTextWriter builder, string format)
 		{
 			// The command type name is written in lower case. Levels of ±1 print as a bare sign
-			// and other levels carry the number, so 3 gives " +3" and -2 gives " -2".
+			// and other levels carry the number, so 3 gives " +3" and -2 gives " -2". A section
+			// start has no Command, only its name expression.
+			if (Expression != null)
+			{
+				builder.Write("section ");
+				Expression.ToString(builder, format);
+				return;
+			}
 			builder.Write(this.Command.CommandType.ToString().ToLower());
 			if (this.Command.IndentLevel > 0)
 			{
@@ -114,6 +121,8 @@ namespace Genesy.Core.Expression
 				else
 					builder.Write(" -");
 			}
+			if (!string.IsNullOrEmpty(Command.IndentChars))
+				new GenesyLiteralExpression { Value = Command.IndentChars }.ToString(builder.Write(' '), format);
 		}
 
 		public override bool IsCostant()

@@ -82,9 +82,10 @@ public abstract class GenesyExpression : IGenesyParsable, IGenesyOwned, ILanguag
 		{
 			return null;
 		}
-		// Asking for GenesyExpression yields the node itself, so callers can take an expression
+		// Asking for GenesyExpression (or the expression's own subclass, as var.declare's
+		// GenesyReferenceExpression) yields the node itself, so callers can take an expression
 		// unevaluated.
-		if (requiredSystemType != null && requiredSystemType == typeof(GenesyExpression))
+		if (requiredSystemType != null && typeof(GenesyExpression).IsAssignableFrom(requiredSystemType) && requiredSystemType.IsInstanceOfType(this))
 		{
 			return this;
 		}

@@ -27,7 +27,8 @@ public sealed class GenesyGroupExpression : GenesyExpressionList
 
 	protected override object EvaluateWork(Type requiredType, GenesyExpressionEvalFlags flags)
 	{
-		object target = base.EvaluateWork(requiredType, flags);
+		// With a navigation the items stay nodes; the required type applies to the navigated result.
+		object target = base.EvaluateWork(Navigation != null ? null : requiredType, flags);
 		if (Navigation != null)
 		{
 			// Navigation starts from the list's nodes and excludes global lookup.

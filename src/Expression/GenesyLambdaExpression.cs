@@ -72,6 +72,8 @@ public class GenesyLambdaExpression : GenesyExpression
 
 	public override void ToString(IndentTextWriter builder, string format)
 	{
+		// Parameters are always written in parentheses, which also hold a typed or default one.
+		builder.Write('(');
 		if (FormalArguments != null && FormalArguments.Length != 0)
 		{
 			for (int i = 0; i < FormalArguments.Length; i++)
@@ -83,6 +85,7 @@ public class GenesyLambdaExpression : GenesyExpression
 				FormalArguments[i].ToString(builder, format);
 			}
 		}
+		builder.Write(')');
 		builder.Write(" => ");
 		Expression.ToString(builder, format);
 	}

@@ -110,7 +110,8 @@ public sealed class GenesyLiteralExpression : GenesyExpression
 	{
 		if (Value is string)
 		{
-			builder.Write('"').Write(GenesyStringFunctions.StringEscape(Value.ToString(), "\\\"\n\t", "\\")).Write('"');
+			// Newline and tab are written as \n and \t, which UnEscape reads back.
+			builder.Write('"').Write(GenesyStringFunctions.StringEscape(Value.ToString(), "\\\"", "\\").Replace("\n", "\\n").Replace("\t", "\\t")).Write('"');
 		}
 		else if (Value == null)
 		{

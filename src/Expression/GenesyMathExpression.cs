@@ -152,10 +152,8 @@ namespace Genesy.Core.Expression
 
         public override void ToString(IndentTextWriter builder, string format)
         {
-            // The output is always fully parenthesised, so the printed form keeps the grouping
-            // built by Load.
-            builder.Write('(');
-
+            // No parentheses of its own: the source's parentheses are GenesyGroupExpression nodes,
+            // which print them back.
             Left.ToString(builder, format);
             builder.Write(' ');
             switch (Operator)
@@ -184,8 +182,6 @@ namespace Genesy.Core.Expression
             builder.Write(' ');
             
             Right.ToString(builder, format);
-
-            builder.Write(')');
         }
     }
 }

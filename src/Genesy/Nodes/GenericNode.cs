@@ -54,7 +54,8 @@ public class GenericNode : ServiceObject, INode
     /// <summary>
     /// Adds the child at the end. The child is adopted, that is its parent becomes this node, when
     /// the disposition (the given one, or else the node's child disposition) is
-    /// <see cref="NodeParentDisposition.Always"/>, or when the child has no parent yet. A node
+    /// <see cref="NodeParentDisposition.Always"/>, or when the child has no parent yet and the
+    /// disposition is not <see cref="NodeParentDisposition.HardParent"/>. A node
     /// that already has a parent elsewhere is listed here without being taken away from it.
     /// </summary>
     public void AppendChild(INode node, NodeParentDisposition parentDisposition)
@@ -66,7 +67,9 @@ public class GenericNode : ServiceObject, INode
         _childNodes.Add(node);
 
         var disposition = parentDisposition != NodeParentDisposition.None ? parentDisposition : _childDisposition;
-        if (disposition == NodeParentDisposition.Always || node.Parent == null)
+        // A query container (the loop step's) only lists: adopting a parentless root would make a
+        // loop over ".." never end.
+        if (disposition == NodeParentDisposition.Always || (node.Parent == null && disposition != NodeParentDisposition.HardParent))
             node.Parent = this;
     }
 

@@ -1,0 +1,270 @@
+using Xunit;
+
+namespace Genesy.Tests;
+
+public class FunctionTests
+{
+	[Fact]
+	public void FunctionsAndVariablesRunFromTheStart()
+	{
+		var (exitCode, output) = ScriptRunner.Run("""
+			def global Shape;
+			def global Items { def Sun : Shape; }
+			proc Fact($n)
+			{
+				if ($n <= 1)
+					return 1;
+				return $n * Fact($n - 1);
+			}
+			func Stars($n)
+			{
+				if ($n > 0) { out "*"; out Stars($n - 1); }
+			}
+			func Greet($who = "world") { out "Hello " + $who; }
+			proc inline ShowCaller() { out "caller sees " + $v to console; }
+			proc Main($first, params $rest)
+			{
+				out "first=" + $first + " rest=" + $rest to console;
+				out "5!=" + Fact(5) + " stars=" + Stars(3) to console;
+				out Greet() + ", " + Greet("you") to console;
+				var $v : Integer = 1;
+				$v = $v + 1;
+				ShowCaller();
+				var ref $count = 0;
+				var $copy = 0;
+				proc Tick() { $count = $count + 1; $copy = $copy + 1; }
+				Tick();
+				Tick();
+				out "count=" + $count + " copy=" + $copy to console;
+				var global $g = "global";
+				out "read " + ReadGlobal() to console;
+				for Shape use Items\Sun;
+				var $m = require Shape;
+				out "mapped=" + $m\name to console;
+			}
+			proc ReadGlobal() { return $g; }
+			""", "a", "b");
+
+		Assert.Equal(0, exitCode);
+		Assert.Contains("first=a rest=b", output);
+		Assert.Contains("5!=120 stars=***", output);
+		Assert.Contains("Hello world, Hello you", output);
+		Assert.Contains("caller sees 2", output);
+		Assert.Contains("count=2 copy=0", output);
+		Assert.Contains("read global", output);
+		Assert.Contains("mapped=Sun", output);
+	}
+
+	[Fact]
+	public void ControlFlowRunsFromTheStart()
+	{
+		var (exitCode, output) = ScriptRunner.Run("""
+			def global Items { def A = 1; def B = 2; def C = 3; }
+			proc Main($mode)
+			{
+				foreach ($i in Items\*)
+				{
+					if ($i\value == 2)
+						out "even " + $i\name + " at " + index() to console;
+					else
+						out "odd " + $i\name + " at " + index() to console;
+				}
+				foreach (Items\*)
+					out "this " + $this\value to console;
+				var $n = 0;
+				while ($n < 3)
+				{
+					$n = $n + 1;
+					out "while " + $n to console;
+				}
+				switch ($mode)
+				{
+					when ("x") out "mode x" to console;
+					when ("y") out "mode y" to console;
+				}
+				box { out "discarded"; }
+				box isolate
+				{
+					var global $leak = "leaked";
+					out "isolated sees " + $mode to console;
+				}
+				out "after box [" + $leak + "]" to console;
+			}
+			""", "y");
+
+		Assert.Equal(0, exitCode);
+		Assert.Contains("odd A at 0", output);
+		Assert.Contains("even B at 1", output);
+		Assert.Contains("odd C at 2", output);
+		Assert.Contains("this 3", output);
+		Assert.Contains("while 3", output);
+		Assert.DoesNotContain("while 4", output);
+		Assert.Contains("mode y", output);
+		Assert.DoesNotContain("mode x", output);
+		Assert.Contains("isolated sees y", output);
+		Assert.Contains("after box []", output);
+	}
+
+	[Fact]
+	public void ArgumentsBindDefaultsParamsAndRequiredOnes()
+	{
+		var (exitCode, output) = ScriptRunner.Run("""
+			proc Pair(required $a, $b = "dflt") { return $a + "/" + $b; }
+			proc Count($head, params $items)
+			{
+				var $c = 0;
+				foreach ($i in $items) $c = $c + 1;
+				return $c;
+			}
+			proc Main()
+			{
+				out Pair("x") + " " + Pair("x", "y") to console;
+				out "counts " + Count(1) + " " + Count(1, 2, 3, 4) to console;
+			}
+			""");
+
+		Assert.Equal(0, exitCode);
+		Assert.Contains("x/dflt x/y", output);
+		Assert.Contains("counts 0 3", output);
+	}
+
+	[Fact]
+	public void OverloadsAreChosenByPriorityConditionAndTypeMatch()
+	{
+		var (exitCode, output) = ScriptRunner.Run("""
+			def global Shape;
+			def global Circle : Shape;
+			def global Shapes { def Sun : Circle; def Blob : Shape; }
+			proc dynamic Kind($s) { return "thing"; }
+			proc dynamic Kind($s : Shape) { return "shape"; }
+			proc dynamic Kind($s : Circle) { return "circle"; }
+			proc dynamic Rank($v) { return "plain"; }
+			proc dynamic priority 5 Rank($v) { return "ranked+" + base($v); }
+			proc dynamic Pick($v) { return "plain"; }
+			when ($v == 2) proc Pick($v) { return "two"; }
+			when ($v == 1) proc Last($v) { return "one"; }
+			when undefined proc Last($v) { return "fallback"; }
+			proc dynamic Arity($a) { return "one"; }
+			proc dynamic Arity($a, required $b) { return "two"; }
+			proc Main()
+			{
+				foreach ($s in Shapes\*)
+					out $s\name + " " + Kind($s) to console;
+				out "rank " + Rank(1) to console;
+				out "pick " + Pick(1) + " " + Pick(2) to console;
+				out "last " + Last(1) + " " + Last(2) to console;
+				out "arity " + Arity(1) + " " + Arity(1, 2) to console;
+			}
+			""");
+
+		Assert.Equal(0, exitCode);
+		Assert.Contains("Sun circle", output);
+		Assert.Contains("Blob shape", output);
+		Assert.Contains("rank ranked+plain", output);
+		Assert.Contains("pick plain two", output);
+		Assert.Contains("last one fallback", output);
+		Assert.Contains("arity one two", output);
+	}
+
+	[Fact]
+	public void BreakContinueAndReturnLeaveTheRightLoop()
+	{
+		var (exitCode, output) = ScriptRunner.Run("""
+			def global Items { def A = 1; def B = 2; def C = 3; def D = 4; }
+			proc FirstEven()
+			{
+				foreach ($i in Items\*)
+					if ($i\value mod 2 == 0)
+						return $i\name;
+				return "none";
+			}
+			proc Main()
+			{
+				foreach ($i in Items\*)
+				{
+					if ($i\value == 2) continue;
+					if ($i\value == 4) break;
+					out "foreach " + $i\name to console;
+				}
+				var $n = 0;
+				while ($n < 5)
+				{
+					$n = $n + 1;
+					if ($n == 2) continue;
+					if ($n == 4) break;
+					out "while " + $n to console;
+				}
+				foreach ($i in Items\*)
+				{
+					switch ($i\value) { when (2) break; }
+					out "switch " + $i\name to console;
+				}
+				out "first even " + FirstEven() to console;
+			}
+			""");
+
+		Assert.Equal(0, exitCode);
+		Assert.Contains("foreach A", output);
+		Assert.Contains("foreach C", output);
+		Assert.DoesNotContain("foreach B", output);
+		Assert.DoesNotContain("foreach D", output);
+		Assert.Contains("while 1", output);
+		Assert.Contains("while 3", output);
+		Assert.DoesNotContain("while 2", output);
+		Assert.DoesNotContain("while 5", output);
+		// A break inside a switch case ends the switch only.
+		Assert.Contains("switch B", output);
+		Assert.Contains("switch D", output);
+		Assert.Contains("first even B", output);
+	}
+
+	[Fact]
+	public void SwitchRunsEveryMatchingCase()
+	{
+		var (exitCode, output) = ScriptRunner.Run("""
+			def global Shape;
+			def global Circle : Shape;
+			def global Shapes { def Sun : Circle; def Blob : Shape; }
+			proc Main()
+			{
+				switch ("b")
+				{
+					when ("a") out "literal a" to console;
+					when ("b") out "literal b" to console;
+					when ($value != "z") out "condition" to console;
+				}
+				foreach ($s in Shapes\*)
+					switch ($s)
+					{
+						when (#Circle) out $s\name + " circle" to console;
+						when (#Shape) out $s\name + " shape" to console;
+					}
+			}
+			""");
+
+		Assert.Equal(0, exitCode);
+		Assert.DoesNotContain("literal a", output);
+		Assert.Contains("literal b", output);
+		Assert.Contains("condition", output);
+		Assert.Contains("Sun circle", output);
+		Assert.Contains("Sun shape", output);
+		Assert.Contains("Blob shape", output);
+		Assert.DoesNotContain("Blob circle", output);
+	}
+
+	[Fact]
+	public void CheckedMistakesGiveTheirMessageAndExitCodeOne()
+	{
+		var (missing, missingOutput) = ScriptRunner.Run("proc Main(required $name) { out $name to console; }\n");
+		Assert.Equal(1, missing);
+		Assert.Contains("Required missing argument '$name'", missingOutput);
+
+		var (undeclared, undeclaredOutput) = ScriptRunner.Run("proc Main()\n{\n\t$nope = 3;\n}\n");
+		Assert.Equal(1, undeclared);
+		Assert.Contains("(3,2): Variable or argument '$nope' not declared.", undeclaredOutput);
+
+		var (returnValue, returnValueOutput) = ScriptRunner.Run("func F()\n{\n\treturn 3;\n}\nproc Main() { }\n");
+		Assert.Equal(1, returnValue);
+		Assert.Contains("(3,2): Return value is supported only inside a procedure.", returnValueOutput);
+	}
+}
