@@ -29,8 +29,8 @@ namespace Genesy.Core
 
         /// <summary>
         /// The result is computed once and then cached; a null result is cached as well. There is
-        /// no direct access data when any element is negated or more than one name element is
-        /// present.
+        /// no direct access data when any element is negated or a tag, or more than one name element
+        /// is present.
         /// </summary>
         public GroupAccessData AccessData
         {
@@ -43,7 +43,7 @@ namespace Genesy.Core
                     // cached value without re-checking.
                     _groupAccessDataLoaded = true;
 
-                    if (Elements.Any(a => a.NotMode))
+                    if (Elements.Any(a => a.NotMode || a.ElementType == GenesySpecificElementType.Tag))
                         return null;
                     if (Elements.Count(a => a.ElementType == GenesySpecificElementType.Name) > 1)
                         return null;

@@ -37,6 +37,14 @@ public static class GenesyNodeQuery
     {
         return source.SelectMany(a => a.Tags()).Distinct();
     }
+
+    /// <summary>
+    /// True when the node holds a tag of that name; a node that takes no tags holds none.
+    /// </summary>
+    private static bool HasTag(this INode node, string tagName)
+    {
+        return node is IGenesyTaggable taggable && taggable.Tags().Any(a => a.Name == tagName);
+    }
     
     /// <summary>
     /// An inline function from the global catalog takes precedence over per-node functions and
@@ -322,6 +330,14 @@ public static class GenesyNodeQuery
                                     }
 
                                     break;
+                                case GenesySpecificElementType.Tag:
+
+                                    if (node.HasTag(elementIdentifier) == element.NotMode)
+                                    {
+                                        check = false;
+                                    }
+
+                                    break;
                             }
 
                             if (!check)
@@ -575,6 +591,11 @@ public static class GenesyNodeQuery
                                         {
                                             source1 = source1.OfType(elementIdentifier);
                                         }
+
+                                        break;
+                                    case GenesySpecificElementType.Tag:
+
+                                        source1 = source1.Where(a => a.HasTag(elementIdentifier) != element.NotMode);
 
                                         break;
                                 }

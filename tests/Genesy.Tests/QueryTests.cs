@@ -86,6 +86,12 @@ public class QueryTests
 			var $m = [Item, Label];
 			var $k = node Temp($x) { def twice = $x * 2; };
 			out "refs " + (Shop\Plum is #Item) + (Shop\Plum is Item) + (Shop\Plum has price) + (Shop\Note has price) + ($m is #Label) + " " + $k(4)\twice\value to console;
+			def global Hot;
+			tag on Shop\Plum Hot;
+			var $t = "";
+			foreach ($n in Shop\&Hot) $t = $t + $n\name + ",";
+			foreach ($n in Shop\!&Hot) $t = $t + $n\name + ",";
+			out "tags " + $t + (Shop\Plum is &Hot) + (Shop\Note is &Hot) to console;
 			""");
 
 		// "\\" gathers every step, from the source up to the root or down to the last level.
@@ -94,6 +100,7 @@ public class QueryTests
 		Assert.Contains("group redgreen\n", output);
 		// A plain name matches the name only; "#" also matches the types.
 		Assert.Contains("refs TrueFalseTrueFalseTrue 8\n", output);
+		Assert.Contains("tags Plum,Fruits,Note,TrueFalse\n", output);
 	}
 
 	[Fact]
