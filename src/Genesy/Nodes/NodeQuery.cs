@@ -283,31 +283,16 @@ public static class NodeQuery
         if (source == null)
             return null;
 
-        if (source is IList list && !(source is INodeResult))
-        {
-            switch (list.Count)
-            {
-                case 0:
-                    return null;
-                case 1:
-                    return list[0];
-                default:
-                    return list;
-            }
-        }
-
-        var items = new List<object>();
-        foreach (var item in source)
-            items.Add(item);
-
-        switch (items.Count)
+        // A list is used as it is; any other sequence (a result included) is copied once.
+        IList list = source is IList items && !(source is INodeResult) ? items : source.Cast<object>().ToList();
+        switch (list.Count)
         {
             case 0:
                 return null;
             case 1:
-                return items[0];
+                return list[0];
             default:
-                return items;
+                return list;
         }
     }
 
