@@ -28,13 +28,18 @@ namespace Genesy.Core
                 }
                 else
                 {
-                    // Arguments beyond the parameter count are ignored. Parameters without an
-                    // argument take their default value, or stay null.
+                    // Arguments beyond the parameter count are ignored, unless a params array
+                    // gathers them. Parameters without an argument take their default value, or
+                    // stay null.
                     for (int i = 0; i < parameters.Length; i++)
                     {
                         if (i < arguments.Length)
                         {
-                            if (arguments[i] != null)
+                            // A params array as the last parameter gathers the remaining values
+                            // the same way.
+                            if (i == parameters.Length - 1 && parameters[i].IsDefined(typeof(ParamArrayAttribute)))
+                                callArguments[i] = argumentsValue?[i..] ?? GenesyCore.LoadArguments(arguments[i..]);
+                            else if (arguments[i] != null)
                             {
                                 callArguments[i] = arguments[i].Evaluate(null, parameters[i].ParameterType, Expression.GenesyExpressionEvalFlags.None);
                             }

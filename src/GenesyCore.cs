@@ -721,8 +721,8 @@ public static class GenesyCore
 		// Retrieve transforms.
 		var transforms = (IList<GenesyElementNodeTransform>)transformProvider.Transforms();
 
-		// Check match.
-		if (node.Match(type) != -1)
+		// Check match, unless a named transform is required.
+		if (node.Match(type) != -1 && string.IsNullOrEmpty(transformName))
 			return new BestTransformInfo();
 
 		// Find best transform.

@@ -155,9 +155,9 @@ namespace Genesy.Core
                                 var fullPath = Path.GetFullPath(doc.FileName).ToLower();
                                 if (GenesyContext.Current.LoadedInputs.Contains(fullPath))
                                 {
-                                    // An input already loaded ends the whole statement, including
-                                    // any items still left in the sequence.
-                                    return GenesyExecutionResult.Normal;
+                                    // An input already loaded is skipped; the items left in the
+                                    // sequence still load.
+                                    continue;
                                 }
                                 else
                                 {

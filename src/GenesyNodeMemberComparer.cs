@@ -17,19 +17,17 @@ public sealed class GenesyNodeMemberComparer : IComparer<INode>
 	//	Construct
 	public GenesyNodeMemberComparer(GenesyReferenceExpression expression)
 	{
-		// Only a navigation reference has a path to follow; any other reference kind leaves this
-		// null and is reported through the current execution control.
-		Reference = expression.Reference as GenesyNavigationReference;
-		if (Reference == null)
-			GenesyContext.Current.ExecutionControl.Exception(new GenesyRuntimeException("Expression must contains a navigation reference"));
+		// The equality twin follows the path to the member value and reports an expression
+		// that holds no navigation reference.
+		Member = new GenesyNodeMemberEqualityComparer(expression);
 	}
 
 	//-----------------------------------------------------------------------------------
 	//	Compare
 	public int Compare(INode x, INode y)
 	{
-		var lhsValue = Execute(x);
-		var rhsValue = Execute(y);
+		var lhsValue = Member.Execute(x);
+		var rhsValue = Member.Execute(y);
 		// Nodes that lack the member sort first.
 		if (lhsValue == null || rhsValue == null)
 			return lhsValue == null ? (rhsValue == null ? 0 : -1) : 1;
@@ -40,16 +38,6 @@ public sealed class GenesyNodeMemberComparer : IComparer<INode>
 	}
 
 	//-----------------------------------------------------------------------------------
-	//	Execute
-	private object Execute(INode node)
-	{
-		// Global lookup is switched off so the path resolves only from the given node; the
-		// compared value is the value of the single node reached.
-		var member = GenesyNodeQuery.Navigate(node, Reference.Path, null, GenesyNavigationFlags.NoGlobal, default(NodeParentDisposition)).SingleNode();
-		return member?.Value.ExtractValue();
-	}
-
-	//-----------------------------------------------------------------------------------
 	//	Properties
-	public GenesyNavigationReference Reference;
+	public GenesyNodeMemberEqualityComparer Member;
 }

@@ -43,11 +43,12 @@ public sealed class GenesyNodeMemberEqualityComparer : IEqualityComparer<INode>
    
 	//-----------------------------------------------------------------------------------
 	//	Execute
-	private object Execute(INode node)
+	internal object Execute(INode node)
 	{
-		// Global lookup is switched off so the path resolves only from the given node, and only a
-		// single node is taken as the compared value.
-		return GenesyNodeQuery.Navigate(node, Reference.Path, null, GenesyNavigationFlags.NoGlobal, default(NodeParentDisposition)).SingleNode();
+		// Global lookup is switched off so the path resolves only from the given node; the
+		// compared value is the value of the single node reached.
+		var member = GenesyNodeQuery.Navigate(node, Reference.Path, null, GenesyNavigationFlags.NoGlobal, default(NodeParentDisposition)).SingleNode();
+		return member?.Value.ExtractValue();
 	}
 
 	//-----------------------------------------------------------------------------------

@@ -519,9 +519,9 @@ public static class GenesyNodeQuery
                 {
                     INodeResult? groupResult = null;
 
-                    // Single-element groups first try global names, global types or child
-                    // functions; anything left unresolved falls back to a child search.
-                    if (group.Elements.Length == 1)
+                    // Single-element groups that are not negated first try global names, global
+                    // types or child functions; anything left unresolved falls back to a child search.
+                    if (group.Elements.Length == 1 && !group.Elements[0].NotMode)
                     {
                         var name = group.Elements[0].Identifier.Evaluate();
 

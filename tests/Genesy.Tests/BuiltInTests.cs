@@ -45,7 +45,7 @@ public class BuiltInTests
 				var $t = string.trim("  MyValueName ");
 				out "s:" + $t + "|" + string.toUpperCase($t) + "|" + string.toLowerCase($t) + "|" + string.toCamelCase("abc") + "|" + string.toPascalCase("Abc") + "|" + string.toSplitCase($t, "_") to console;
 				out "e:" + string.escape("a.b", ".", "\\") + "|" + string.length($t) + "|" + string.replace($t, "Value", "X") + "|" + string.contains($t, "Val") + "|" + string.subString("abcdef", 2, 0) + "|" + string.subString("abcdef", 1, 2) to console;
-				out "u:" + string.unique("n", "x") + string.unique("n", "y") + string.unique("n", "x") + string.unique("n", null, true) + "|" + list.count(string.split("a,b,c", ",")) + "|" + string(string.concat(null, ("a", 1))) + "|" + (integer.parse("42") + 1) + "|" + math.pow(2, 10) to console;
+				out "u:" + string.unique("n", "x") + string.unique("n", "y") + string.unique("n", "x") + string.unique("n", null, true) + "|" + list.count(string.split("a,b,c", ",")) + "|" + string(string.concat(null, ("a", 1))) + string(string.concat(null, "p", 1, "q")) + "|" + (integer.parse("42") + 1) + "|" + math.pow(2, 10) to console;
 				out "i:" + $t\toUpperCase + "|" + $t\length + "|" + $t\toSplitCase("-") + "|" + $t\subString(2, 3) to console;
 				var $l = (3, 1, 2);
 				out "l:" + list.count($l) + $l\count + "|" + list.first($l) + list.last($l) + "|" + string(list.slice($l, 1, 5)) + "|" + string(list.reverse($l)) + "|" + list.count(list.concat(1, (2, 3), 4)) + "|" + list.max($l) + list.min($l) + "|" + string(list.sort($l, reference func Desc)) + "|" + list.count(list.extract((1, (2, 3)))) + "|" + any($l) + any(list.slice($l, 5, 1)) to console;
@@ -68,7 +68,7 @@ public class BuiltInTests
 		Assert.Equal(0, exitCode);
 		Assert.Contains("s:MyValueName|MYVALUENAME|myvaluename|Abc|abc|my_value_name", output);
 		Assert.Contains("e:a\\.b|11|MyXName|True|cdef|bc", output);
-		Assert.Contains("u:nn1nn|3|a1|43|1024", output);
+		Assert.Contains("u:nn1nn|3|a1p1q|43|1024", output);
 		Assert.Contains("i:MYVALUENAME|11|my-value-name|Val", output);
 		Assert.Contains("l:33|32|12|213|3|31|321|3|TrueFalse", output);
 		Assert.Contains("x:2", output);
@@ -148,13 +148,14 @@ public class BuiltInTests
 					def A { def K = 1; }
 					def C { def K = 3; }
 				}
+				def global N { def X { def K = 1; } def Y { def K = 1; } def Z { def K = 2; } }
 				tag on M\B Mark;
 				out "sort " + string(nodes.name(nodes.sort(M\*, .\K))) + string(nodes.sort(M\*, .\K, "DESC")\name) + string(M\*\sort(.\K)\name) to console;
 				out "names " + string(M\*\name) + string(nodes.value(M\*\K)) + string(M\*\K\value) to console;
 				out "types " + string(node.types(M\B)\*\Name) + node.typeLevel(M\B, Base) + node.typeLevel(M\B, Other) + node.typeLevel(M\A, Base) to console;
 				out "tags " + string(nodes.tags(M\*)\*\name) + string(M\B\_tags\*\name) to console;
 				out "is " + value.isNode(M\A) + value.isNode("x") + M\A\isNode to console;
-				out "count " + list.count(nodes.uid(M\*)) + list.count(nodes.group(M\*)\*) + list.count(nodes.distinct((M\A, M\A, M\B))) + list.count(nodes.distinct(M\*, .\K)) to console;
+				out "count " + list.count(nodes.uid(M\*)) + list.count(nodes.group(M\*)\*) + list.count(nodes.distinct((M\A, M\A, M\B))) + string(nodes.distinct(N\*, .\K)\name) to console;
 				out "path " + node.path(M\A) to console;
 				out "invoke " + nodes.invoke(Lib\P, (7))\V\value + string(node.params(Lib\P)\*\Name\value) to console;
 				node.removeChild(M, M\C);
@@ -167,7 +168,7 @@ public class BuiltInTests
 		Assert.Contains("types Base1-1-1", output);
 		Assert.Contains("tags MarkMark", output);
 		Assert.Contains("is TrueFalseTrue", output);
-		Assert.Contains("count 3323", output);
+		Assert.Contains("count 332XZ", output);
 		Assert.Contains("path script.gen\\M\\A", output);
 		Assert.Contains("invoke 7x", output);
 		Assert.Contains("removed BA", output);

@@ -127,9 +127,8 @@ public class InputOutputTests
 		File.WriteAllText(file, edited);
 		Run(folder);
 		Run(folder);
-		// Lines kept inside a section end with the host's line end.
-		var kept = "edited" + Environment.NewLine + "    more" + Environment.NewLine;
-		Assert.Equal(edited.Replace("edited\r\n    more\r\n", kept), File.ReadAllText(file));
+		// Lines kept inside a section end with CR LF, as the writer's lines do.
+		Assert.Equal(edited, File.ReadAllText(file));
 
 		var (nested, output) = ScriptRunner.Run("""
 			proc Main()
@@ -151,6 +150,7 @@ public class InputOutputTests
 			("script.gen", """
 				in once file("inc/a.gen");
 				in once file("inc/../inc/a.gen");
+				in once file("inc/*.gen");
 				proc Main()
 				{
 					in lang TextLines file("inc/*.gen") as $files;
@@ -161,7 +161,7 @@ public class InputOutputTests
 		var (exitCode, output) = Run(folder);
 
 		Assert.Equal(0, exitCode);
-		Assert.Contains("2\n\n \n\n1\n\n", output);
+		Assert.Contains("2\n\n \n\n2\n\n", output);
 
 		var (missing, missingOutput) = ScriptRunner.Run("proc Main() { in file(\"nowhere/*.gen\"); }");
 		Assert.Equal(1, missing);

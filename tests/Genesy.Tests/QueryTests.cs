@@ -76,6 +76,7 @@ public class QueryTests
 			def global Tree { def N { def N { def leaf = 1; } } }
 			var $s = "";
 			foreach ($n in Shop\!#Item) $s = $s + $n\name + ",";
+			foreach ($n in Shop\!Plum) $s = $s + $n\name + ",";
 			foreach ($n in Shop\*[#Item]) $s = $s + $n\name + ",";
 			foreach ($n in (Tree\N\N\\..)\*) $s = $s + $n\name + ",";
 			foreach ($n in (Tree\\N)\*) $s = $s + $n\name + ",";
@@ -95,7 +96,7 @@ public class QueryTests
 			""");
 
 		// "\\" gathers every step, from the source up to the root or down to the last level.
-		Assert.Contains("nav Fruits,Note,Plum,N,N,Tree,script.gen,Tree,N,N,\n", output);
+		Assert.Contains("nav Fruits,Note,Fruits,Note,Plum,N,N,Tree,script.gen,Tree,N,N,\n", output);
 		Assert.Contains("items Pear Fruits Pear 5 red\n", output);
 		Assert.Contains("group redgreen\n", output);
 		// A plain name matches the name only; "#" also matches the types.
@@ -135,7 +136,7 @@ public class QueryTests
 			out "1 " + (Shop\Fruits\Apple : Circle) + "/" + (Shop\Fruits\Apple : Shape) to console;
 			out "2 " + (Kiwi : Label) + "/" + (Kiwi : Label) to console;
 			out "3 " + (Shop\Fruits\Pear : Tag) + "/" + (Shop\Fruits\Pear : Tag) to console;
-			out "4 " + (Shop\Fruits\Pear : Label use Fancy) + "/" + (Kiwi : Code) + "/" + (Leek : Label) to console;
+			out "4 " + (Shop\Fruits\Pear : Label use Fancy) + "/" + (Kiwi : Code) + "/" + (Leek : Label) + "/" + (Shop\Fruits\Pear : Fruit use Pet) to console;
 			var $c = Shop\Fruits\Pear : Card;
 			out "5 " + $c\title\value + " " + ($c : Fruit)\name + " " + (Shop\Fruits\Pear : Plate ? Fruit) to console;
 			""",
@@ -145,12 +146,13 @@ public class QueryTests
 			"def global Fruit {",
 			" transform Circle { out \"circle\"; } transform Shape { out \"shape\"; }",
 			" transform Label { info \"label run\"; out $in\\name; } transform nocache Tag { info \"tag run\"; out \"tag\"; }",
-			" transform Label identifier Fancy { out \"fancy\"; } transform Code through Label;",
+			" transform Label identifier Fancy { out \"fancy\"; } transform unchecked Fruit identifier Pet { out \"pet\"; } transform Code through Label;",
 			" transform direct Card { def title = \"card \" + $in\\name; } transform direct oneway Plate; }",
 			"def Ripe : Fruit { transform Label { out \"ripe+\" + ($in : base); } }");
 
 		// The nearest target type wins; a derived source's transform wins and reaches the base one
-		// with "base", which is not cached under the caller's key; "through" runs the Label
+		// with "base", which is not cached under the caller's key; "use" runs the named transform even
+		// to a type the node already has; "through" runs the Label
 		// transform again for Code; a result is cached unless nocache; a direct transform of a
 		// global define casts back unless oneway.
 		Assert.Contains("1 circle/shape\n", output);
@@ -158,7 +160,7 @@ public class QueryTests
 		Assert.Equal(3, output.Split("label run").Length);
 		Assert.Equal(3, output.Split("tag run").Length);
 		Assert.Contains("3 tag/tag\n", output);
-		Assert.Contains("4 fancy/ripe+Kiwi/proxy\n", output);
+		Assert.Contains("4 fancy/ripe+Kiwi/proxy/pet\n", output);
 		Assert.Contains("5 card Pear Pear False\n", output);
 	}
 

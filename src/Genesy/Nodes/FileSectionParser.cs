@@ -67,7 +67,7 @@ public abstract class FileSectionParser
 					// Start and end on one line: only the text between the two markers is kept,
 					// with no newline.
 					if (!es.Success)
-						buffer.AppendLine(line.Substring(ss.Index + ss.Length));
+						buffer.Append(line.Substring(ss.Index + ss.Length)).Append("\r\n");
 					else
 						buffer.Append(line.Substring(ss.Index + ss.Length, es.Index - (ss.Index + ss.Length)));
 				}
@@ -86,10 +86,10 @@ public abstract class FileSectionParser
 				sectionName = null;
 			}
 
-			// Lines inside an open section are kept whole with a newline; a start line was already
-			// handled.
+			// Lines inside an open section are kept whole with the writer's CR LF; a start line was
+			// already handled.
 			if (!IgnoreContent && sectionName != null && !ss.Success)
-				buffer.AppendLine(line);
+				buffer.Append(line).Append("\r\n");
 
 			lineNo++;
 		}
