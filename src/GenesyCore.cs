@@ -1051,6 +1051,26 @@ public static class GenesyCore
 	}
 
 	/// <summary>
+	/// The system type names, known without a declaration in the script.
+	/// </summary>
+	public static readonly string[] SystemTypes = ["String", "Integer", "Real", "Boolean"];
+
+	/// <summary>
+	/// Creates the global define that stands for a system type.
+	/// </summary>
+	/// <param name="name">System type name.</param>
+	/// <returns>Define.</returns>
+	public static GenesyDefine CreateSystemTypeDefine(string name)
+	{
+		GenesyDefine define = new GenesyDefine();
+		define.Modifiers |= GenesyDefineModifier.Global;
+		define.Identifier = new GenesyIdentifier() { Static = name };
+		// Sets the default modifiers that a parsed 'def global' gets, self(implicit) among them.
+		define.Initialize(GenesyElementInitFlags.None);
+		return define;
+	}
+
+	/// <summary>
 	/// Find system type for given extractable value.
 	/// </summary>
 	/// <param name="value">Value.</param>

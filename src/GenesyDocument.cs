@@ -63,6 +63,9 @@ namespace Genesy.Core
       public void Execute(IGenesyExecutionControl executionControl, Action action, GenesyContextFlags flags = GenesyContextFlags.None)
       {
          GenesyContext.Current = new GenesyContext();
+         // The system types resolve globally, as if the script declared them. Their nodes are
+         // built here, because a node loads its components within the current context.
+         GenesyContext.Current.AppendGlobalResolver(new GenesyStaticNodeResolver(GenesyCore.SystemTypes.Select(name => new GenesyElementNode(GenesyCore.CreateSystemTypeDefine(name), new GenesyEnvironment(), null))));
          GenesyContext.Current.Flags = flags;
          GenesyContext.Current.ExecutionControl = executionControl;
 

@@ -404,13 +404,10 @@ namespace Genesy.Core.Edit
             { 
                 // At the root the built-in names are added as global defines, and found from then
                 // on.
-                if (name == "String" || name == "Boolean" || name == "Integer" || name == "Real")
+                if (GenesyCore.SystemTypes.Contains(name))
                 {
-                    GenesyDefine define = new GenesyDefine();
-                    define.Modifiers |= GenesyDefineModifier.Global;
-                    define.Identifier = new GenesyIdentifier() { Static = name };
                     var instrinsic = new GenesyEditElement();
-                    instrinsic.AddComponent(define);
+                    instrinsic.AddComponent(GenesyCore.CreateSystemTypeDefine(name));
                     if (_elements == null)
                         _elements = new SortedDictionary<string, GenesyEditElement>();
                     _elements[name] = instrinsic;

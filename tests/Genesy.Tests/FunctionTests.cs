@@ -253,6 +253,39 @@ public class FunctionTests
 	}
 
 	[Fact]
+	public void SystemTypesResolveWithoutADeclaration()
+	{
+		const string script = """
+			func Label($n) : String
+			{
+				out "n" + $n;
+			}
+			proc Show($s : String)
+			{
+				out "show=[" + $s + "]" to console;
+			}
+			proc Main
+			{
+				out "label=" + Label(1) to console;
+				Show(5);
+				var $r : Real = 2.5;
+				var $b : Boolean = true;
+				var $i : Integer = 7;
+				out "r=" + $r + " b=" + $b + " i=" + $i to console;
+			}
+			""";
+		var (exitCode, output) = ScriptRunner.Run(script);
+		Assert.Equal(0, exitCode);
+		Assert.Contains("label=n1", output);
+		Assert.Contains("show=[5]", output);
+		Assert.Contains("r=2.5 b=True i=7", output);
+
+		var (wrongCode, wrongOutput) = ScriptRunner.Run(script.Replace("var $i : Integer = 7;", "var $i : Integer = 7;\n\tvar $i : Integer = \"seven\";"));
+		Assert.Equal(1, wrongCode);
+		Assert.Contains("Cannot cast node 'String' to type '#Integer'.", wrongOutput);
+	}
+
+	[Fact]
 	public void CheckedMistakesGiveTheirMessageAndExitCodeOne()
 	{
 		var (missing, missingOutput) = ScriptRunner.Run("proc Main(required $name) { out $name to console; }\n");
