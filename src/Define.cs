@@ -31,8 +31,8 @@ namespace Genesy.Core
 
       public TextPositionInfo GetExtension()
       {
-         // The element's extent stops before a trailing DefineBlock so that only the header is
-         // covered. The Count > 1 test runs after the index, so a node with no children throws
+         // The element's extent stops before a trailing block or instruction so that only the
+         // header is covered. The Count > 1 test runs after the index, so a node with no children throws
          // before the guard can apply.
          if (_parseNode.Children[_parseNode.Children.Count - 1].SymbolId == (Int32) GenesySymbol.BlockOrInstruction && _parseNode.Children.Count > 1)
             return _parseNode.Children[_parseNode.Children.Count - 2].TextEnd;

@@ -18,8 +18,8 @@ namespace Genesy.Core
 
         public TextPositionInfo GetExtension()
         {
-            // A trailing Priority child is excluded so the extension ends before it; the Count
-            // check guards the index of the second-last child.
+            // A trailing block or instruction child is excluded so the extension ends before it;
+            // the Count check guards the index of the second-last child.
             if (_parseNode.Children[_parseNode.Children.Count - 1].SymbolId == (int)GenesySymbol.BlockOrInstruction &&
                 _parseNode.Children.Count > 1)
             {

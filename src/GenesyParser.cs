@@ -1895,7 +1895,6 @@ public sealed class GenesyParser : ILanguageParser
 					case "newline":
 						return ParseCommand(GenesySymbol.LineCommand);
 					case "section":
-					case "beginsection":
 					case "endsection":
 						return ParseSection();
 				}
@@ -2127,7 +2126,7 @@ public sealed class GenesyParser : ILanguageParser
 	}
 
 	/// <summary>
-	/// SectionCommand ::= ('section' | 'beginsection') Expression | SectionEnd ('endsection').
+	/// SectionCommand ::= 'section' Expression | SectionEnd ('endsection').
 	/// </summary>
 	private DeriveNode ParseSection()
 	{

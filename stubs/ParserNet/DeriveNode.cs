@@ -18,7 +18,7 @@ namespace ParserNet
         }
 
         /// <summary>Grammar symbol number.</summary>
-        public int SymbolId { get; set; }
+        public int SymbolId { get; }
 
         /// <summary>Source text covered by the node (the token text for a leaf).</summary>
         public string Text { get; set; }
@@ -51,11 +51,6 @@ namespace ParserNet
             child.Parent = this;
             _children.Add(child);
             return child;
-        }
-
-        public override string ToString()
-        {
-            return string.Format("{0} '{1}'", SymbolId, Text);
         }
     }
 }

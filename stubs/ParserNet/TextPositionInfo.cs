@@ -24,10 +24,5 @@ namespace ParserNet
         {
             return new TextPositionInfo(LineIndex, LineColumnIndex + columns);
         }
-
-        public override string ToString()
-        {
-            return string.Format("({0},{1})", LineIndex, LineColumnIndex);
-        }
     }
 }

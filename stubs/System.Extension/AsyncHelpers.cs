@@ -12,22 +12,13 @@ namespace System.Threading.Tasks
     public static class AsyncHelpers
     {
         /// <summary>
-        /// Runs the operation on the thread pool and blocks until it completes; its exception, if
-        /// any, is rethrown as is.
-        /// </summary>
-        public static void RunSync(Func<Task> operation)
-        {
-            // The thread pool has no synchronization context, so awaits inside the operation cannot
-            // wait for the blocked calling thread.
-            Task.Run(operation).GetAwaiter().GetResult();
-        }
-
-        /// <summary>
         /// Runs the operation on the thread pool, blocks until it completes and returns its result;
         /// its exception, if any, is rethrown as is.
         /// </summary>
         public static T RunSync<T>(Func<Task<T>> operation)
         {
+            // The thread pool has no synchronization context, so awaits inside the operation cannot
+            // wait for the blocked calling thread.
             return Task.Run(operation).GetAwaiter().GetResult();
         }
     }

@@ -186,23 +186,14 @@ namespace Talnovia.ServiceModel
 
         /// <summary>
         /// Registers <paramref name="instance"/> under the name given by the <see cref="CatalogableAttribute"/>
-        /// of its class; without one, under its <see cref="INamed.Name"/>, and otherwise under its
-        /// class name.
+        /// of its class.
         /// </summary>
         public ServiceRegistration<T> Register(T instance)
         {
             if (instance == null)
                 throw new ArgumentNullException(nameof(instance));
 
-            var name = instance.GetType().GetCustomAttribute<CatalogableAttribute>()?.Name;
-
-            if (string.IsNullOrEmpty(name))
-                name = (instance as INamed)?.Name;
-
-            if (string.IsNullOrEmpty(name))
-                name = instance.GetType().Name;
-
-            return Register(instance, name);
+            return Register(instance, instance.GetType().GetCustomAttribute<CatalogableAttribute>()?.Name);
         }
     }
 }

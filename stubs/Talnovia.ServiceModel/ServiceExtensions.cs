@@ -84,18 +84,9 @@ namespace Talnovia.ServiceModel
         private static volatile List<Adapter> _adapters;
         // The chosen adapter per object type and requested type (null when there is none).
         private static readonly ConcurrentDictionary<(Type, Type), Adapter> _choices = new ConcurrentDictionary<(Type, Type), Adapter>();
-        // The adapters created for each object, by adapter type; they live as long as their object.
+        // The adapters created for each object, by adapter type; they live as long as their object,
+        // so that asking again gives the same adapter (the editor compares element types by reference).
         private static readonly ConditionalWeakTable<object, ConcurrentDictionary<Type, object>> _instances = new ConditionalWeakTable<object, ConcurrentDictionary<Type, object>>();
-
-        static ExtensionCatalog()
-        {
-            // An assembly loaded later may bring new adapters.
-            AppDomain.CurrentDomain.AssemblyLoad += (sender, e) =>
-            {
-                _adapters = null;
-                _choices.Clear();
-            };
-        }
 
         /// <summary>
         /// The adapter that answers the request for objects of <paramref name="objectType"/>, extending
