@@ -1193,7 +1193,9 @@ namespace Genesy.Core.Edit
                 {
                     var param = (IGenesyParametricElement)item;
                     var formalArguments = param.GetFormalArguments();
-                    if (formalArguments != null)
+                    // Like "this" below, the formal arguments count only inside their own function
+                    // or define, not when it is merely an earlier sibling.
+                    if (formalArguments != null && IsAncestorOrSefOf((GenesyContainer)item, GetElement(context.Element)))
                     {
                         foreach (var f in formalArguments)
                         {

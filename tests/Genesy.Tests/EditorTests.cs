@@ -220,6 +220,7 @@ public class EditorTests
 					var $t = 1;
 				}
 			}
+			proc Count($kind, $start) { out $kind to console; }
 			proc Main($x, $y)
 			{
 				var $x = "text";
@@ -236,11 +237,12 @@ public class EditorTests
 		var session = await Open();
 		string At(int line) => string.Join(" ", session.GetVariables(file, line, 3).Select(a => $"{a.Name}:{a.VariableType}:{a.Type?.Name}").Order());
 
-		// The first type lookup of a built-in name already finds it.
-		Assert.Equal("x:Variable:String y:Parameter:", At(15));
+		// The first type lookup of a built-in name already finds it; the arguments of an earlier proc are not seen.
+		Assert.Equal("x:Variable:String y:Parameter:", At(16));
+		Assert.Equal("x:Parameter: y:Parameter:", At(15));
 		Assert.Equal("in:Reserved:Other out:Reserved:Item t:Variable:Integer this:Reserved:Other", At(10));
 		Assert.Equal("this:Reserved:Part", At(4).Split(' ').Last());
-		Assert.Equal("this:Variable:Part x:Variable:String y:Parameter: z:Variable:", At(18));
-		Assert.Equal("this:Reserved:Box w:Variable:Integer x:Variable:String y:Parameter:", At(22));
+		Assert.Equal("this:Variable:Part x:Variable:String y:Parameter: z:Variable:", At(19));
+		Assert.Equal("this:Reserved:Box w:Variable:Integer x:Variable:String y:Parameter:", At(23));
 	}
 }
