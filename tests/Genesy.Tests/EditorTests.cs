@@ -1,6 +1,7 @@
 using Genesy.Core;
 using Genesy.Core.Edit;
 using Genesy.Nodes;
+using Talnovia.ServiceModel;
 using Xunit;
 
 namespace Genesy.Tests;
@@ -140,6 +141,16 @@ public class EditorTests
 		await session.ExecuteAsync(main);
 
 		Assert.Equal("sides: 13", File.ReadAllText(Path.Combine(_folder, "out.txt")).Trim());
+
+		// The run's model, walked as edit elements while the run is on.
+		session.GetDocument(main).Execute(GenesyNullExecutionControl.Instance, () =>
+		{
+			var shapes = GenesyContext.Current.RootNode().Require<INodeEditElement>().FindChild("Shapes");
+			Assert.Equal("Hexagon,Square,Triangle", string.Join(",", shapes.Elements().Select(a => a.Name).Order()));
+			Assert.Equal(["Shape"], shapes.FindChild("Triangle").Types);
+			Assert.Empty(shapes.FindChild("Triangle").Elements());
+			Assert.Equal("Shapes", shapes.FindChild("Triangle").Parent.Name);
+		});
 	}
 
 	[Fact]

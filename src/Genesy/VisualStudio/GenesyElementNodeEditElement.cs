@@ -15,12 +15,14 @@ public class GenesyElementNodeEditElement: Extension<GenesyElementNode>, INodeEd
 {
 	public IEnumerable<INodeEditElement> Elements()
 	{
-		return _instance.Elements.Values.Select(a => a.Node.Require<INodeEditElement>());
+		_instance.EnsureComponentsExecuted();
+		return _instance.Elements?.Values.Select(a => a.Node.Require<INodeEditElement>()) ?? [];
 	}
 
 	public INodeEditElement FindChild(string name)
 	{
-		return _instance.Elements.TryGetValue(name, out GenesyElementNodeElement result) ? result.Require<INodeEditElement>() : null;
+		_instance.EnsureComponentsExecuted();
+		return _instance.Elements?.TryGetValue(name, out GenesyElementNodeElement result) == true ? result.Node.Require<INodeEditElement>() : null;
 	}
 
 	/// <summary>
