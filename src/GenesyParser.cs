@@ -62,7 +62,7 @@ public sealed class GenesyParser : ILanguageParser
 	/// Reads a whole script and returns its <see cref="GenesyDocument"/>. The file name comes from the
 	/// reader when it reads a file. A syntax error throws a <see cref="GenesyLanguageException"/>;
 	/// with <see cref="LanguageParseFlags.Progress"/> (the editor) the statements read before the
-	/// error are kept instead, and the document is marked partial.
+	/// error are kept instead, the document is marked partial and the error goes to the log.
 	/// </summary>
 	public object Parse(TextReader reader, LanguageParseFlags flags)
 	{
@@ -90,9 +90,10 @@ public sealed class GenesyParser : ILanguageParser
 					list.AddChild(instruction);
 			}
 		}
-		catch (GenesyLanguageException) when (progress)
+		catch (GenesyLanguageException ex) when (progress)
 		{
 			partial = true;
+			Services.Log.WriteException(ex);
 		}
 		// The list and the root cover every token before the end (or before a lexical error).
 		SetSpan(list, 0, _tokens.Count - 2);

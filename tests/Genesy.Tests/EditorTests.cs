@@ -208,6 +208,7 @@ public class EditorTests
 		Assert.Equal(GenesyEditDocumentStatus.Update, session.GetEditDocument(broken).Status);
 		Assert.True(session.GetDocument(broken).IsPartial);
 		Assert.Equal("Good,Shape,Shapes", Names(session.Global));
+		Assert.Contains("Broken.gen(4,6): syntax error", _log.ToString());
 
 		var missing = new Session(_folder, "Missing.gen");
 		await missing.UpdateDocumentsAsync(false);
