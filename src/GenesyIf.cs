@@ -104,7 +104,8 @@ namespace Genesy.Core
             result.Write(')');
             if (TrueBlock != null)
             {
-                TrueBlock.ToString(result, format);
+                // Braces keep a following else from binding to an if that ends the true block.
+                TrueBlock.FormatBlock(result, format, FalseBlock != null);
             }
             if (FalseBlock != null)
             {
