@@ -1,6 +1,7 @@
 using Genesy.Core;
 using Genesy.Core.Edit;
 using Genesy.Nodes;
+using Talnovia.ServiceModel;
 using Xunit;
 
 namespace Genesy.Tests;
@@ -140,6 +141,16 @@ public class EditorTests
 		await session.ExecuteAsync(main);
 
 		Assert.Equal("sides: 13", File.ReadAllText(Path.Combine(_folder, "out.txt")).Trim());
+
+		// The run's model, walked as edit elements while the run is on.
+		session.GetDocument(main).Execute(GenesyNullExecutionControl.Instance, () =>
+		{
+			var shapes = GenesyContext.Current.RootNode().Require<INodeEditElement>().FindChild("Shapes");
+			Assert.Equal("Hexagon,Square,Triangle", string.Join(",", shapes.Elements().Select(a => a.Name).Order()));
+			Assert.Equal(["Shape"], shapes.FindChild("Triangle").Types);
+			Assert.Empty(shapes.FindChild("Triangle").Elements());
+			Assert.Equal("Shapes", shapes.FindChild("Triangle").Parent.Name);
+		});
 	}
 
 	[Fact]
@@ -197,6 +208,7 @@ public class EditorTests
 		Assert.Equal(GenesyEditDocumentStatus.Update, session.GetEditDocument(broken).Status);
 		Assert.True(session.GetDocument(broken).IsPartial);
 		Assert.Equal("Good,Shape,Shapes", Names(session.Global));
+		Assert.Contains("Broken.gen(4,6): syntax error", _log.ToString());
 
 		var missing = new Session(_folder, "Missing.gen");
 		await missing.UpdateDocumentsAsync(false);
@@ -220,6 +232,7 @@ public class EditorTests
 					var $t = 1;
 				}
 			}
+			proc Count($kind, $start) { out $kind to console; }
 			proc Main($x, $y)
 			{
 				var $x = "text";
@@ -236,11 +249,12 @@ public class EditorTests
 		var session = await Open();
 		string At(int line) => string.Join(" ", session.GetVariables(file, line, 3).Select(a => $"{a.Name}:{a.VariableType}:{a.Type?.Name}").Order());
 
-		// The first type lookup of a built-in name already finds it.
-		Assert.Equal("x:Variable:String y:Parameter:", At(15));
+		// The first type lookup of a built-in name already finds it; the arguments of an earlier proc are not seen.
+		Assert.Equal("x:Variable:String y:Parameter:", At(16));
+		Assert.Equal("x:Parameter: y:Parameter:", At(15));
 		Assert.Equal("in:Reserved:Other out:Reserved:Item t:Variable:Integer this:Reserved:Other", At(10));
 		Assert.Equal("this:Reserved:Part", At(4).Split(' ').Last());
-		Assert.Equal("this:Variable:Part x:Variable:String y:Parameter: z:Variable:", At(18));
-		Assert.Equal("this:Reserved:Box w:Variable:Integer x:Variable:String y:Parameter:", At(22));
+		Assert.Equal("this:Variable:Part x:Variable:String y:Parameter: z:Variable:", At(19));
+		Assert.Equal("this:Reserved:Box w:Variable:Integer x:Variable:String y:Parameter:", At(23));
 	}
 }
