@@ -128,6 +128,9 @@ public sealed class GenesyCompareExpression : GenesyBooleanExpression
 
 	public override void ToString(IndentTextWriter builder, string format)
 	{
+		// Output is always wrapped in parentheses so the printed form keeps its grouping when
+		// nested.
+		builder.Write('(');
 		Left.ToString(builder, format);
 		builder.Write(' ');
 		switch (_operator)
@@ -153,5 +156,6 @@ public sealed class GenesyCompareExpression : GenesyBooleanExpression
 		}
 		builder.Write(' ');
 		Right.ToString(builder, format);
+		builder.Write(')');
 	}
 }

@@ -74,9 +74,11 @@ public sealed class GenesyLogicalExpression : GenesyBooleanExpression
 
 	public override void ToString(IndentTextWriter builder, string format)
 	{
+		builder.Write('(');
 		Left.ToString(builder, format);
 		// The enum name is lowercased to reproduce the "and"/"or" keywords.
 		builder.Write(' ').Write(Operator.ToString().ToLower()).Write(' ');
 		Right.ToString(builder, format);
+		builder.Write(')');
 	}
 }

@@ -152,8 +152,10 @@ namespace Genesy.Core.Expression
 
         public override void ToString(IndentTextWriter builder, string format)
         {
-            // No parentheses of its own: the source's parentheses are GenesyGroupExpression nodes,
-            // which print them back.
+            // The output is always fully parenthesised, so the printed form keeps the grouping
+            // built by Load.
+            builder.Write('(');
+
             Left.ToString(builder, format);
             builder.Write(' ');
             switch (Operator)
@@ -182,6 +184,8 @@ namespace Genesy.Core.Expression
             builder.Write(' ');
             
             Right.ToString(builder, format);
+
+            builder.Write(')');
         }
     }
 }

@@ -117,7 +117,7 @@ public class BuiltInTests
 			("file.move(\"m.txt\", \"script.gen\")", "already exists"),
 		})
 		{
-			var (exitCode, output) = ScriptRunner.Run($$"""
+			var output = ScriptRunner.AssertFails($$"""
 				proc Main()
 				{
 					def global M { def A { def K = 1; } }
@@ -125,9 +125,7 @@ public class BuiltInTests
 					{{call}};
 					out "not reached" to console;
 				}
-				""");
-			Assert.Equal(1, exitCode);
-			Assert.Contains(message, output);
+				""", message);
 			Assert.DoesNotContain("not reached", output);
 		}
 	}

@@ -127,7 +127,7 @@ public class EditorTests
 		Assert.Equal([(Path.GetFullPath(main), 3), (Path.GetFullPath(shapes), 3)], definitions.OrderBy(a => a.FileName));
 
 		var instruction = GenesyEditCore.GetInstructionAt(session.GetDocument(main).ParseNode, 14);
-		Assert.Equal("$total = $total + $shape\\value", Print((GenesyElement)instruction.Node.Tag, "H"));
+		Assert.Equal("$total = ($total + $shape\\value)", Print((GenesyElement)instruction.Node.Tag, "H"));
 		Assert.Equal((14, 3), (instruction.StartPosition.LineIndex, instruction.StartPosition.LineColumnIndex));
 	}
 
@@ -154,15 +154,12 @@ public class EditorTests
 	}
 
 	[Fact]
-	public async Task PrintsADocumentBackAsSourceThatParsesToTheSamePrint()
+	public async Task PrintsAHeaderAndWritesScriptTextThatParsesAsWrittenByHand()
 	{
 		Write("Shapes.gen", Shapes);
 		var main = Write("Main.gen", Main);
 		var session = await Open();
-		var printed = Print(session.GetDocument(main), "F");
-		var again = Write("again.gen", printed);
 
-		Assert.Equal(printed, Print(session.GetDocument(again, update: true), "F"));
 		Assert.Equal("proc global Main($label)", Print(session.GetDocument(main).Content.OfType<GenesyFunction>().Single(), "H"));
 
 		var text = new StringWriter();

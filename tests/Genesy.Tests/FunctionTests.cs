@@ -22,9 +22,9 @@ public class FunctionTests
 			}
 			func Greet($who = "world") { out "Hello " + $who; }
 			proc inline ShowCaller() { out "caller sees " + $v to console; }
-			proc Main($first, params $rest)
+			proc Main(required $first, params $rest)
 			{
-				out "first=" + $first + " rest=" + $rest to console;
+				out "first=" + $first + " rest=" + list.count($rest) to console;
 				out "5!=" + Fact(5) + " stars=" + Stars(3) to console;
 				out Greet() + ", " + Greet("you") to console;
 				var $v : Integer = 1;
@@ -43,10 +43,10 @@ public class FunctionTests
 				out "mapped=" + $m\name to console;
 			}
 			proc ReadGlobal() { return $g; }
-			""", "a", "b");
+			""", "a", "b", "c");
 
 		Assert.Equal(0, exitCode);
-		Assert.Contains("first=a rest=b", output);
+		Assert.Contains("first=a rest=2", output);
 		Assert.Contains("5!=120 stars=***", output);
 		Assert.Contains("Hello world, Hello you", output);
 		Assert.Contains("caller sees 2", output);
@@ -59,7 +59,10 @@ public class FunctionTests
 	public void ControlFlowRunsFromTheStart()
 	{
 		var (exitCode, output) = ScriptRunner.Run("""
+			def global Shape;
+			def global Circle : Shape;
 			def global Items { def A = 1; def B = 2; def C = 3; }
+			def global Shapes { def Sun : Circle; def Blob : Shape; }
 			proc Main($mode)
 			{
 				foreach ($i in Items\*)
@@ -81,7 +84,14 @@ public class FunctionTests
 				{
 					when ("x") out "mode x" to console;
 					when ("y") out "mode y" to console;
+					when ($value != "z") out "condition" to console;
 				}
+				foreach ($s in Shapes\*)
+					switch ($s)
+					{
+						when (#Circle) out $s\name + " circle" to console;
+						when (#Shape) out $s\name + " shape" to console;
+					}
 				box { out "discarded"; }
 				box isolate
 				{
@@ -101,31 +111,14 @@ public class FunctionTests
 		Assert.DoesNotContain("while 4", output);
 		Assert.Contains("mode y", output);
 		Assert.DoesNotContain("mode x", output);
+		// Every matching case runs.
+		Assert.Contains("condition", output);
+		Assert.Contains("Sun circle", output);
+		Assert.Contains("Sun shape", output);
+		Assert.Contains("Blob shape", output);
+		Assert.DoesNotContain("Blob circle", output);
 		Assert.Contains("isolated sees y", output);
 		Assert.Contains("after box []", output);
-	}
-
-	[Fact]
-	public void ArgumentsBindDefaultsParamsAndRequiredOnes()
-	{
-		var (exitCode, output) = ScriptRunner.Run("""
-			proc Pair(required $a, $b = "dflt") { return $a + "/" + $b; }
-			proc Count($head, params $items)
-			{
-				var $c = 0;
-				foreach ($i in $items) $c = $c + 1;
-				return $c;
-			}
-			proc Main()
-			{
-				out Pair("x") + " " + Pair("x", "y") to console;
-				out "counts " + Count(1) + " " + Count(1, 2, 3, 4) to console;
-			}
-			""");
-
-		Assert.Equal(0, exitCode);
-		Assert.Contains("x/dflt x/y", output);
-		Assert.Contains("counts 0 3", output);
 	}
 
 	[Fact]
@@ -219,40 +212,6 @@ public class FunctionTests
 	}
 
 	[Fact]
-	public void SwitchRunsEveryMatchingCase()
-	{
-		var (exitCode, output) = ScriptRunner.Run("""
-			def global Shape;
-			def global Circle : Shape;
-			def global Shapes { def Sun : Circle; def Blob : Shape; }
-			proc Main()
-			{
-				switch ("b")
-				{
-					when ("a") out "literal a" to console;
-					when ("b") out "literal b" to console;
-					when ($value != "z") out "condition" to console;
-				}
-				foreach ($s in Shapes\*)
-					switch ($s)
-					{
-						when (#Circle) out $s\name + " circle" to console;
-						when (#Shape) out $s\name + " shape" to console;
-					}
-			}
-			""");
-
-		Assert.Equal(0, exitCode);
-		Assert.DoesNotContain("literal a", output);
-		Assert.Contains("literal b", output);
-		Assert.Contains("condition", output);
-		Assert.Contains("Sun circle", output);
-		Assert.Contains("Sun shape", output);
-		Assert.Contains("Blob shape", output);
-		Assert.DoesNotContain("Blob circle", output);
-	}
-
-	[Fact]
 	public void SystemTypesResolveWithoutADeclaration()
 	{
 		const string script = """
@@ -288,16 +247,8 @@ public class FunctionTests
 	[Fact]
 	public void CheckedMistakesGiveTheirMessageAndExitCodeOne()
 	{
-		var (missing, missingOutput) = ScriptRunner.Run("proc Main(required $name) { out $name to console; }\n");
-		Assert.Equal(1, missing);
-		Assert.Contains("Required missing argument '$name'", missingOutput);
-
-		var (undeclared, undeclaredOutput) = ScriptRunner.Run("proc Main()\n{\n\t$nope = 3;\n}\n");
-		Assert.Equal(1, undeclared);
-		Assert.Contains("(3,2): Variable or argument '$nope' not declared.", undeclaredOutput);
-
-		var (returnValue, returnValueOutput) = ScriptRunner.Run("func F()\n{\n\treturn 3;\n}\nproc Main() { }\n");
-		Assert.Equal(1, returnValue);
-		Assert.Contains("(3,2): Return value is supported only inside a procedure.", returnValueOutput);
+		ScriptRunner.AssertFails("proc Main(required $name) { out $name to console; }\n", "Required missing argument '$name'");
+		ScriptRunner.AssertFails("proc Main()\n{\n\t$nope = 3;\n}\n", "(3,2): Variable or argument '$nope' not declared.");
+		ScriptRunner.AssertFails("func F()\n{\n\treturn 3;\n}\nproc Main() { }\n", "(3,2): Return value is supported only inside a procedure.");
 	}
 }

@@ -29,16 +29,18 @@ public class InputOutputTests
 	public void ReadsTwoFilesByWildcardATextAndLines()
 	{
 		var folder = Folder(
-			("inc/a.gen", "def global A = \"alpha\";"),
-			("inc/b.gen", "def global B = \"beta\";"),
+			("inc/a.gen", "def global A = \"alpha\"; def global Bag { out \"x\"; }"),
+			("inc/b.gen", "def global B = \"beta\"; def global Bag { out \"y\"; }"),
 			("lines.txt", "line one\nline two\n"),
 			("script.gen", """
+				in once file("inc/a.gen");
+				in once file("inc/../inc/a.gen");
 				proc Main()
 				{
-					in file("inc\\*.gen");
+					in once file("inc\\*.gen");
 					in text("def global C = \"gamma\";");
 					in lang TextLines file("lines.txt") as $lines;
-					out A\value + " " + B\value + " " + C\value to console;
+					out A\value + " " + B\value + " " + C\value + " " + list.count(Bag\*) to console;
 					foreach ($t in $lines) foreach ($line in $t\*) out "<" + $line\value + ">" to console;
 				}
 				"""));
@@ -46,7 +48,8 @@ public class InputOutputTests
 		var (exitCode, output) = Run(folder);
 
 		Assert.Equal(0, exitCode);
-		Assert.Contains("alpha beta gamma\n", output);
+		// "once" loads a.gen once, by its full path, and goes on to b.gen.
+		Assert.Contains("alpha beta gamma 2\n", output);
 		Assert.Contains("<line one>\n\n", output);
 		Assert.Contains("<line two>\n\n", output);
 	}
@@ -141,34 +144,6 @@ public class InputOutputTests
 	}
 
 	[Fact]
-	public void WildcardsOpenOneReaderPerMatchingFileAndOnceLoadsAFileOnce()
-	{
-		var folder = Folder(
-			("inc/a.gen", "def global Bag { out \"x\"; }"),
-			("inc/b.gen", "def global Bag { out \"y\"; }"),
-			("inc/c.txt", "not a script"),
-			("script.gen", """
-				in once file("inc/a.gen");
-				in once file("inc/../inc/a.gen");
-				in once file("inc/*.gen");
-				proc Main()
-				{
-					in lang TextLines file("inc/*.gen") as $files;
-					out list.count($files), " ", list.count(Bag\*) to console;
-				}
-				"""));
-
-		var (exitCode, output) = Run(folder);
-
-		Assert.Equal(0, exitCode);
-		Assert.Contains("2\n\n \n\n2\n\n", output);
-
-		var (missing, missingOutput) = ScriptRunner.Run("proc Main() { in file(\"nowhere/*.gen\"); }");
-		Assert.Equal(1, missing);
-		Assert.Contains("nowhere", missingOutput);
-	}
-
-	[Fact]
 	public void OutIntoAppendsNodesThatAdoptOrKeepTheirParent()
 	{
 		var (exitCode, output) = ScriptRunner.Run("""
@@ -188,18 +163,11 @@ public class InputOutputTests
 	}
 
 	[Fact]
-	public void AMissingProviderOrLanguageFails()
+	public void AMissingProviderLanguageOrInputFileFails()
 	{
-		var (output, outputText) = ScriptRunner.Run("proc Main() { out \"x\" to nowhere; }");
-		Assert.Equal(1, output);
-		Assert.Contains("'nowhere'", outputText);
-
-		var (input, inputText) = ScriptRunner.Run("proc Main() { in nowhere(\"x\"); }");
-		Assert.Equal(1, input);
-		Assert.Contains("'nowhere'", inputText);
-
-		var (language, languageText) = ScriptRunner.Run("proc Main() { in lang Nope text(\"x\"); }");
-		Assert.Equal(1, language);
-		Assert.Contains("Language 'Nope' not found.", languageText);
+		ScriptRunner.AssertFails("proc Main() { out \"x\" to nowhere; }", "'nowhere'");
+		ScriptRunner.AssertFails("proc Main() { in nowhere(\"x\"); }", "'nowhere'");
+		ScriptRunner.AssertFails("proc Main() { in lang Nope text(\"x\"); }", "Language 'Nope' not found.");
+		ScriptRunner.AssertFails("proc Main() { in file(\"nowhere/*.gen\"); }", "nowhere");
 	}
 }

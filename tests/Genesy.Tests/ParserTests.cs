@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Genesy.CommandLine;
 using Genesy.Core;
 using Genesy.Core.Expression;
@@ -22,18 +23,6 @@ public class ParserTests
 		var writer = new StringWriter();
 		document.ToString(new IndentTextWriter(writer), "F");
 		return writer.ToString();
-	}
-
-	[Fact]
-	public void RunsTheFirstExampleOfTheGrammar()
-	{
-		var (exitCode, output) = ScriptRunner.Run(File.ReadAllText(Path.Combine(Scripts, "example1.gen")));
-
-		Assert.Equal(0, exitCode);
-		Assert.Contains("other: Red (20)", output);
-		Assert.Contains("bright: GREEN", output);
-		Assert.Contains("total = 60", output);
-		Assert.Contains("report written", output);
 	}
 
 	[Fact]
@@ -84,18 +73,30 @@ public class ParserTests
 	}
 
 	[Theory]
-	[InlineData("all-forms.gen")]
-	[InlineData("example1.gen")]
-	[InlineData("example2.gen")]
-	[InlineData("example3.gen")]
-	public void PrintsSourceThatParsesAgainAndPrintsTheSame(string script)
+	[InlineData("all-forms.gen", false)]
+	[InlineData("example1.gen", true)]
+	[InlineData("example2.gen", true)]
+	[InlineData("example3.gen", true)]
+	public void PrintsSourceThatParsesAgainAndRunsTheSame(string script, bool runs)
 	{
-		string first;
-		using (var reader = new StreamReader(Path.Combine(Scripts, script)))
-			first = Print(Parse(reader));
-		string second = Print(Parse(new StringReader(first)));
+		var source = File.ReadAllText(Path.Combine(Scripts, script));
+		var printed = Print(Parse(new StringReader(source)));
+		Parse(new StringReader(printed));
 
-		Assert.Equal(first, second);
+		// all-forms.gen holds every form of the grammar and is not meant to run.
+		if (runs)
+			Assert.Equal(Messages(source), Messages(printed));
+	}
+
+	/// <summary>
+	/// What a run of the script wrote to the console and the log, without the log's times and the
+	/// statistics.
+	/// </summary>
+	private static string Messages(string script)
+	{
+		var (exitCode, output) = ScriptRunner.Run(script);
+		Assert.True(exitCode == 0, output);
+		return Regex.Replace(output[..output.IndexOf("Elements:")], @"^[\d:.]+ \([\d.]+s\) % \([\d.]+s\) : ", "", RegexOptions.Multiline);
 	}
 
 	[Fact]

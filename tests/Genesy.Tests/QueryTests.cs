@@ -36,9 +36,7 @@ public class QueryTests
 
 	private static void AssertFails(string body, string message)
 	{
-		var (exitCode, output) = ScriptRunner.Run(Model + "proc Main()\n{\n" + Shop + body + "\n}\n");
-		Assert.Equal(1, exitCode);
-		Assert.Contains(message, output);
+		ScriptRunner.AssertFails(Model + "proc Main()\n{\n" + Shop + body + "\n}\n", message);
 	}
 
 	[Fact]

@@ -22,6 +22,18 @@ public static class ScriptRunner
 	}
 
 	/// <summary>
+	/// Runs <paramref name="script"/> and checks that it stops with exit code 1 and a message holding
+	/// <paramref name="message"/>; returns what it wrote.
+	/// </summary>
+	public static string AssertFails(string script, string message)
+	{
+		var (exitCode, output) = Run(script);
+		Assert.Equal(1, exitCode);
+		Assert.Contains(message, output);
+		return output;
+	}
+
+	/// <summary>
 	/// Runs the script file with the arguments.
 	/// </summary>
 	public static (int ExitCode, string Output) RunFile(string file, params string[] args)

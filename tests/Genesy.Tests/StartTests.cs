@@ -23,12 +23,7 @@ public class StartTests
 		Assert.Equal(1, missing);
 		Assert.Contains("no-such-script.gen", missingOutput);
 
-		var (syntax, syntaxOutput) = ScriptRunner.Run("proc Main\n{\n\tvar $x = ;\n}\n");
-		Assert.Equal(1, syntax);
-		Assert.Contains("(3,", syntaxOutput);
-
-		var (noMain, noMainOutput) = ScriptRunner.Run("proc Other { }\n");
-		Assert.Equal(1, noMain);
-		Assert.Contains("'Main' function not defined", noMainOutput);
+		ScriptRunner.AssertFails("proc Main\n{\n\tvar $x = ;\n}\n", "(3,");
+		ScriptRunner.AssertFails("proc Other { }\n", "'Main' function not defined");
 	}
 }
