@@ -348,7 +348,7 @@ namespace Genesy.Core.Expression
 				return false;
 			if (!Target.IsCostant())
 				return false;
-			if (!TargetType.IsCostant())
+			if (TargetType != null && !TargetType.IsCostant())
 				return false;
 			if (TargetTypeBlock != null && !TargetTypeBlock.IsCostant())
 				return false;

@@ -43,7 +43,8 @@ namespace Genesy.Core.Expression
 
 		public override void Load(ParserNet.DeriveNode node, GenesyParser parser)
 		{
-			_parseNode = node;
+			// The recursive calls below keep the node this expression was loaded from.
+			_parseNode ??= node;
 
 			foreach (DeriveNode child in node.Children)
 			{

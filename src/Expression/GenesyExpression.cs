@@ -164,7 +164,7 @@ public abstract class GenesyExpression : IGenesyParsable, IGenesyOwned, ILanguag
 	/// </summary>
 	public override bool Equals(object obj)
 	{
-		return ToString().Equals(obj.ToString());
+		return obj != null && ToString().Equals(obj.ToString());
 	}
 
 	public override int GetHashCode()

@@ -21,7 +21,7 @@ public class GenesyExpressionList : GenesyExpression
 	/// </summary>
 	protected override object EvaluateWork(Type requiredType, GenesyExpressionEvalFlags flags)
 	{
-		object[] array = new object[Expressions.Length];
+		object[] array = new object[(Expressions != null) ? Expressions.Length : 0];
 		for (int i = 0; i < array.Length; i++)
 		{
 			array[i] = Expressions[i].Evaluate(null, requiredType, flags);
@@ -69,7 +69,7 @@ public class GenesyExpressionList : GenesyExpression
 	public override void ToString(IndentTextWriter builder, string format)
 	{
 		builder.Write("(");
-		for (int i = 0; i < Expressions.Length; i++)
+		for (int i = 0; Expressions != null && i < Expressions.Length; i++)
 		{
 			if (i > 0)
 			{

@@ -49,7 +49,8 @@ public class GenesyLambdaExpression : GenesyExpression
 
 	public override void Load(DeriveNode node, GenesyParser parser)
 	{
-		_parseNode = node;
+		// The recursive calls below keep the node this expression was loaded from.
+		_parseNode ??= node;
 		foreach (DeriveNode child in node.Children)
 		{
 			switch ((GenesySymbol)child.SymbolId)

@@ -25,9 +25,10 @@ public sealed class GenesyLogicalExpression : GenesyBooleanExpression
 	{
 		_parseNode = node;
 		int num = 0;
-		// Chains of three or more operands nest to the right: a and b or c becomes a and (b or c),
-		// each inner node using the operator read next.
+		// Chains of three or more operands nest to the left: a and b or c becomes (a and b) or c,
+		// each inner node keeping the operator read before the last one.
 		GenesyLogicalExpression genesyLogicalExpression = this;
+		GenesyLogicalOperator previousOperator = GenesyLogicalOperator.Unknown;
 		foreach (DeriveNode child in node.Children)
 		{
 			// Even positions are operands and odd positions operator keywords.
@@ -45,17 +46,18 @@ public sealed class GenesyLogicalExpression : GenesyBooleanExpression
 				{
 					GenesyLogicalExpression genesyLogicalExpression2 = new GenesyLogicalExpression();
 					genesyLogicalExpression2.Owner = genesyLogicalExpression.Owner;
-					genesyLogicalExpression2.Left = genesyLogicalExpression.Right;
-					// The new node starts with the current operator, which the next keyword then
-					// overwrites.
-					genesyLogicalExpression2.Operator = genesyLogicalExpression.Operator;
-					genesyLogicalExpression.Right = genesyLogicalExpression2;
-					genesyLogicalExpression = genesyLogicalExpression2;
+					genesyLogicalExpression2.Left = genesyLogicalExpression.Left;
+					genesyLogicalExpression2.Right = genesyLogicalExpression.Right;
+					// Both operands so far move into the new left node, with the operator read
+					// before the last one.
+					genesyLogicalExpression2.Operator = previousOperator;
+					genesyLogicalExpression.Left = genesyLogicalExpression2;
 					genesyLogicalExpression.Right = parser.ParseExpression(_owner, child);
 				}
 			}
 			else
 			{
+				previousOperator = genesyLogicalExpression.Operator;
 				switch (child.Text)
 				{
 				case "and":

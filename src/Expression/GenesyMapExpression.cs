@@ -24,7 +24,7 @@ public sealed class GenesyMapExpression : GenesyExpression
 		using (GenesyContext.Current.BeginBlock(Owner, GenesyContextBlockFlags.None))
 		{
 			GenesyContext.Current.SetParameterValue("value", null, value, GenesyParameterFlags.ReadOnly, GenesyParameterCreation.CreateAlways);
-			GenesyMapElement[] elements = Elements;
+			GenesyMapElement[] elements = Elements ?? new GenesyMapElement[0];
 			foreach (GenesyMapElement genesyMapElement in elements)
 			{
 				// Entries are tried in declaration order, so an earlier match hides later ones.
@@ -43,7 +43,8 @@ public sealed class GenesyMapExpression : GenesyExpression
 
 	public override void Load(DeriveNode node, GenesyParser parser)
 	{
-		_parseNode = node;
+		// The recursive calls below keep the node this expression was loaded from.
+		_parseNode ??= node;
 		foreach (DeriveNode child in node.Children)
 		{
 			switch ((GenesySymbol)child.SymbolId)
@@ -131,9 +132,8 @@ public sealed class GenesyMapExpression : GenesyExpression
 		result.Write(")");
 		result.WriteLine().Write('{');
 		result.IndentChar++;
-		// Elements is dereferenced without a null check, so a map printed with no entries needs a
-		// non-null array.
-		for (int i = 0; i < Elements.Length; i++)
+		// Elements stays null when the map has no pairs.
+		for (int i = 0; Elements != null && i < Elements.Length; i++)
 		{
 			if (i > 0)
 			{
@@ -144,7 +144,7 @@ public sealed class GenesyMapExpression : GenesyExpression
 		}
 		if (Default != null)
 		{
-			if (Elements.Length != 0)
+			if (Elements != null && Elements.Length != 0)
 			{
 				result.Write(", ");
 			}

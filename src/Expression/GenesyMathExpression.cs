@@ -86,13 +86,14 @@ namespace Genesy.Core.Expression
 
         /// <summary>
         /// The children alternate operand, operator, operand, with operands at even positions. A
-        /// chain such as "a - b + c" is nested to the right as a - (b + c).
+        /// chain such as "a - b + c" is nested to the left as (a - b) + c.
         /// </summary>
         public override void Load(DeriveNode node, GenesyParser parser)
         {
             _parseNode = node;
             int childNo = 0;
             GenesyMathExpression cur = this;
+            GenesyMathOperator previousOperator = GenesyMathOperator.Unknown;
 
             foreach (DeriveNode child in node.Children)
             {
@@ -104,21 +105,22 @@ namespace Genesy.Core.Expression
                         cur.Right = parser.ParseExpression(_owner, child, GenesyParseExpressionFlags.None);
                     else
                     {
-                        // From the third operand on, the previous right operand moves into a new
-                        // node that inherits the current operator. The next operator child then
-                        // overwrites that node's operator.
+                        // From the third operand on, both operands so far move into a new left
+                        // node with the operator read before the last one, which stays on this
+                        // node.
                         GenesyMathExpression newExp = new GenesyMathExpression();
 
                         newExp.Owner = cur.Owner;
-                        newExp.Left = cur.Right;
-                        newExp.Operator = cur.Operator;
-                        cur.Right = newExp;
-                        cur = newExp;
+                        newExp.Left = cur.Left;
+                        newExp.Right = cur.Right;
+                        newExp.Operator = previousOperator;
+                        cur.Left = newExp;
                         cur.Right = parser.ParseExpression(_owner, child, GenesyParseExpressionFlags.None);
                     }
                 }
                 else
                 {
+                    previousOperator = cur.Operator;
                     switch (child.Text)
                     {
                         case "+":

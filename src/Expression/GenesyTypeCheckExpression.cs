@@ -103,16 +103,24 @@ namespace Genesy.Core.Expression
                         }
                         else
                         {
-                            // For a node value, an equal node on the left makes the result false.
+                            // A node value must equal at least one node on the left.
                             var r = GenesyCore.ExtractSingleNode(val);
                             if (r != null)
                             {
+                                bool match = false;
+
                                 foreach (INode node in GenesyCore.ExtractNodes(valLeft))
                                 {
                                     evaluated = true;
                                     if (GenesyNodeEqualityComparer.Instance.Equals(r, node))
-                                        return false;
+                                    {
+                                        match = true;
+                                        break;
+                                    }
                                 }
+
+                                if (match == false)
+                                    return false;
                             }
                         }
                     }

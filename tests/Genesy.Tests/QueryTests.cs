@@ -84,7 +84,7 @@ public class QueryTests
 			out "group " + (Shop\Fruits\Apple, $a)\color\value to console;
 			var $m = [Item, Label];
 			var $k = node Temp($x) { def twice = $x * 2; };
-			out "refs " + (Shop\Plum is #Item) + (Shop\Plum is Item) + (Shop\Plum has price) + (Shop\Note has price) + ($m is #Label) + " " + $k(4)\twice\value to console;
+			out "refs " + (Shop\Plum is #Item) + (Shop\Plum is Item) + (Shop\Plum has price) + (Shop\Note has price) + ($m is #Label) + (Shop\Fruits\* has (Shop\Fruits\Apple)) + (Shop\Fruits\* has (Shop\Plum)) + " " + $k(4)\twice\value to console;
 			def global Hot;
 			tag on Shop\Plum Hot;
 			var $t = "";
@@ -98,7 +98,7 @@ public class QueryTests
 		Assert.Contains("items Pear Fruits Pear 5 red\n", output);
 		Assert.Contains("group redgreen\n", output);
 		// A plain name matches the name only; "#" also matches the types.
-		Assert.Contains("refs TrueFalseTrueFalseTrue 8\n", output);
+		Assert.Contains("refs TrueFalseTrueFalseTrueTrueFalse 8\n", output);
 		Assert.Contains("tags Plum,Fruits,Note,TrueFalse\n", output);
 	}
 
@@ -205,11 +205,11 @@ public class QueryTests
 			var $f = ($a, $b) => $a * $b;
 			var $i = inline proc ($q) { return $q + 1; };
 			out "p " + (1 + 2 * 3 - 4 / 2) + " " + (10 - 4 - 3) + " " + (7 mod 3) + " " + (2 + 3 == 5 and 1 > 2 or not false) + " " + (1.5 + 1) to console;
-			out "v " + $d + " " + $t + " " + $f(2, 3) + " " + $i(1) + " " + map(2) { 1 => "one", 2 => "two", default => "many" } + map(9) { 1 => "one", default => "many" } + " " + (null == null) + " \"q\"\t\\" to console;
+			out "v " + $d + " " + $t + " " + $f(2, 3) + " " + $i(1) + " " + map(2) { 1 => "one", 2 => "two", default => "many" } + map(9) { 1 => "one", default => "many" } + map(9) { default => "any" } + " " + (null == null) + " \"q\"\t\\" to console;
 			""");
 
 		Assert.Contains("p 5 3 1 True 2.5\n", output);
-		Assert.Contains("v 11 3 6 2 twomany True \"q\"\t\\\n", output);
+		Assert.Contains("v 11 3 6 2 twomanyany True \"q\"\t\\\n", output);
 	}
 
 	[Fact]
