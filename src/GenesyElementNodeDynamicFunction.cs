@@ -35,7 +35,7 @@ namespace Genesy.Core
 
         public object Execute(GenesyExpression[] arguments, object[] argumentsValue, GenesyFunctionExecuteFlags flags)
         {
-            return Execute(arguments, argumentsValue, null, GenesyFunctionExecuteFlags.None);
+            return Execute(arguments, argumentsValue, null, flags);
         }
 
         /// <summary>

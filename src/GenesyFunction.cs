@@ -40,7 +40,7 @@ namespace Genesy.Core
             {
                 throw new GenesySemanticException("Anonymous function are supported only inside inline expression.", this);
             }
-            else if (Priority != 0 && !IsDynamic)
+            else if (Priority != 0 && !IsDynamic && ConditionType == GenesyElementConditionType.None)
             {
                 throw new GenesySemanticException("Priority declaration is valid only for dynamic functions / procedures.", this);
             }

@@ -376,8 +376,8 @@ namespace Genesy.Core
 
         /// <summary>
         /// The copy has every identifier evaluated to a static string. Filter and Arguments are
-        /// shared with the original rather than copied. Flags are not copied, so IsCreateInstance
-        /// is false on the result.
+        /// shared with this item rather than copied; Flags are copied, so IsCreateInstance carries
+        /// over to the result.
         /// </summary>
         internal GenesyNavigationItem ResolveIdentifiers()
         {
@@ -389,6 +389,7 @@ namespace Genesy.Core
             result.ValueMode = ValueMode;
             result.Filter = Filter;
             result.Arguments = Arguments;
+            result.Flags = Flags;
 
             if (Groups != null)
             {

@@ -263,7 +263,7 @@ namespace Genesy.Core
 
             // Two nodes without identifiers are never equal, and neither are two different nodes
             // whose identifiers are both null.
-            return ge != null && oe != null && ge.Identifier() == oe.Identifier();
+            return ge != null && oe != null && ge.Identifier() != null && ge.Identifier() == oe.Identifier();
         }
 
         /// <summary>

@@ -195,7 +195,7 @@ public static class GenesyNodeQuery
 
         if (item is INode node)
         {
-            node.CreateInstance(argumentsValue);
+            return node.CreateInstance(argumentsValue);
         }
 
         if (item is IExecutable executable)

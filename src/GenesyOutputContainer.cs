@@ -38,8 +38,8 @@ namespace Genesy.Core
 
         public INode SingleNode()
         {
-            // Throws if the content holds no nodes.
-            return Nodes().First();
+            // Null when the content holds no nodes.
+            return Nodes().FirstOrDefault();
         }
 
         public IEnumerable<T> ToEnumerable<T>()
@@ -87,7 +87,7 @@ namespace Genesy.Core
                 if (_content == null)
                     return true;
 
-                return !_content.ExtractList<object>().Any();
+                return _content.ExtractList<object>().Count == 1;
             }
         }
 

@@ -165,7 +165,7 @@ namespace Genesy.Core {
         }
 
         protected override GenesyReference ResolveIdentifiersWork() {
-            return new GenesySimpleReference() {
+            return new GenesySimpleReference(_type, null, Arguments) {
                 Flags = Flags ^ GenesyReferenceFlags.DynamicIdentifiers,
                 Identifier = new GenesyIdentifier() { Static = Identifier.Evaluate() }
             };

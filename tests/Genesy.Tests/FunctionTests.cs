@@ -126,15 +126,18 @@ public class FunctionTests
 	{
 		var (exitCode, output) = ScriptRunner.Run("""
 			def global Shape;
-			def global Circle : Shape;
+			def global Label;
+			def global Circle : Shape { transform Label { } }
 			def global Shapes { def Sun : Circle; def Blob : Shape; }
 			proc dynamic Kind($s) { return "thing"; }
 			proc dynamic Kind($s : Shape) { return "shape"; }
 			proc dynamic Kind($s : Circle) { return "circle"; }
+			proc dynamic Kind($s : Label) { return "label"; }
 			proc dynamic Rank($v) { return "plain"; }
 			proc dynamic priority 5 Rank($v) { return "ranked+" + base($v); }
 			proc dynamic Pick($v) { return "plain"; }
 			when ($v == 2) proc Pick($v) { return "two"; }
+			when ($v == 3) proc priority 5 Pick($v) { return "three"; }
 			when ($v == 1) proc Last($v) { return "one"; }
 			when undefined proc Last($v) { return "fallback"; }
 			proc dynamic Arity($a) { return "one"; }
@@ -144,7 +147,7 @@ public class FunctionTests
 				foreach ($s in Shapes\*)
 					out $s\name + " " + Kind($s) to console;
 				out "rank " + Rank(1) to console;
-				out "pick " + Pick(1) + " " + Pick(2) to console;
+				out "pick " + Pick(1) + " " + Pick(2) + " " + Pick(3) to console;
 				out "last " + Last(1) + " " + Last(2) to console;
 				out "arity " + Arity(1) + " " + Arity(1, 2) to console;
 			}
@@ -154,7 +157,7 @@ public class FunctionTests
 		Assert.Contains("Sun circle", output);
 		Assert.Contains("Blob shape", output);
 		Assert.Contains("rank ranked+plain", output);
-		Assert.Contains("pick plain two", output);
+		Assert.Contains("pick plain two three", output);
 		Assert.Contains("last one fallback", output);
 		Assert.Contains("arity one two", output);
 	}

@@ -84,7 +84,8 @@ public class QueryTests
 			out "group " + (Shop\Fruits\Apple, $a)\color\value to console;
 			var $m = [Item, Label];
 			var $k = node Temp($x) { def twice = $x * 2; };
-			out "refs " + (Shop\Plum is #Item) + (Shop\Plum is Item) + (Shop\Plum has price) + (Shop\Note has price) + ($m is #Label) + " " + $k(4)\twice\value to console;
+			var $p = ($k, "x");
+			out "refs " + (Shop\Plum is #Item) + (Shop\Plum is Item) + (Shop\Plum has price) + (Shop\Note has price) + ($m is #Label) + " " + $k(4)\twice\value + " " + $p(5)\twice\value to console;
 			def global Hot;
 			tag on Shop\Plum Hot;
 			var $t = "";
@@ -98,7 +99,8 @@ public class QueryTests
 		Assert.Contains("items Pear Fruits Pear 5 red\n", output);
 		Assert.Contains("group redgreen\n", output);
 		// A plain name matches the name only; "#" also matches the types.
-		Assert.Contains("refs TrueFalseTrueFalseTrue 8\n", output);
+		// A call on a mixed value instantiates its nodes too.
+		Assert.Contains("refs TrueFalseTrueFalseTrue 8 10\n", output);
 		Assert.Contains("tags Plum,Fruits,Note,TrueFalse\n", output);
 	}
 
