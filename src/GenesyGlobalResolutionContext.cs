@@ -55,8 +55,9 @@ namespace Genesy.Core
         }
 
         /// <summary>
-        /// Version-change handlers are hooked on add and unhooked on remove. Other actions such as
-        /// Reset or Replace change no subscriptions or versions.
+        /// Version-change handlers are hooked on add and unhooked on remove; a replace is taken as
+        /// the removal of the old resolvers and the addition of the new ones. A Reset, which
+        /// carries no items, changes no subscriptions or versions.
         /// </summary>
         void OnResolversChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
@@ -71,6 +72,11 @@ namespace Genesy.Core
                     foreach (var resolver in e.OldItems.OfType<INodeResolver>())
                         resolver.ResolverVersionChanged -= new EventHandler(OnInnerResolverVersionChanged);
                     break;
+
+                case NotifyCollectionChangedAction.Replace:
+                    OnResolversChanged(sender, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, e.OldItems));
+                    OnResolversChanged(sender, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, e.NewItems));
+                    return;
             }
 
             IList list = null;

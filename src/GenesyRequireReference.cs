@@ -72,12 +72,14 @@ namespace Genesy.Core {
         }
 
         protected override GenesyReference ResolveIdentifiersWork() {
-            // A static identifier needs no rebuild; otherwise the copy holds only the evaluated
-            // name, without the flags or arguments.
+            // A static identifier needs no rebuild; otherwise the copy holds the evaluated name,
+            // with the same flags and arguments.
             if (Identifier.Static != null)
                 return this;
             return new GenesyRequireReference() {
-                Identifier = new GenesyIdentifier() { Static = Identifier.Evaluate() }
+                Flags = Flags,
+                Identifier = new GenesyIdentifier() { Static = Identifier.Evaluate() },
+                Arguments = Arguments
             };
         }
 
@@ -100,9 +102,9 @@ namespace Genesy.Core {
                 // An unknown mapping returns null even in create-instance mode, and an empty
                 // extracted value falls back to the raw mapping.
                 if (result != null) {
-                    result = GenesyCore.ExtractValue(result);
-                    if (result != null)
-                        return NodeQuery.CreateInstance(GenesyCore.ExtractNodes(result), arguments);
+                    var value = GenesyCore.ExtractValue(result);
+                    if (value != null)
+                        return NodeQuery.CreateInstance(GenesyCore.ExtractNodes(value), arguments);
                 }
             }
             return result;

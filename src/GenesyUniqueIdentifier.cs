@@ -10,11 +10,11 @@ namespace Genesy.Core
     /// </summary>
     public sealed class GenesyUniqueIdentifier : ServiceObject, IGenesyUniqueIdentifier
     {
-        Dictionary<string, int> _names;
+        Dictionary<object, int> _names;
 
         public GenesyUniqueIdentifier()
         {
-            _names = new Dictionary<string, int>();
+            _names = new Dictionary<object, int>();
         }
 
         public void Reset(string baseName)
@@ -29,13 +29,12 @@ namespace Genesy.Core
         public string Next(string baseName, object seed)
         {
             int index = -1;
-            string fullName = null;
+            object fullName = null;
 
             if (seed != null)
             {
-                // Keyed on the seed's hash code, so different seeds with equal hashes share one
-                // name.
-                fullName = String.Format("{0}${1}", baseName, seed.GetHashCode());
+                // Keyed on the base name and the seed itself, so only equal seeds share one name.
+                fullName = (baseName, seed);
                 if (!_names.TryGetValue(fullName, out index))
                     index = -1;
             }
