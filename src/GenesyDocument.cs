@@ -41,10 +41,13 @@ namespace Genesy.Core
          Execute(executionControl, () =>
          {
             IGenesyFunction main = ((IGenesyFunctionResolver)GenesyContext.Current.ContextNode).ResolveFunction(functionName, GenesyContext.Current.ContextNode);
-            // The exception is reported to the execution control but execution is not stopped
-            // here, so Execute is still called with a null function.
+            // The exception is reported to the execution control, and the run stops here even when
+            // the control does not throw it.
             if (main == null)
+            {
                GenesyContext.Current.ExecutionControl.Exception(new GenesyRuntimeException($"Invalid entry point, execution aborted: '{functionName}' function not defined."));
+               return;
+            }
 
             // The string arguments are passed as an Object array; the array is not copied.
             Object[] args = arguments;

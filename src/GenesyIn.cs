@@ -113,8 +113,8 @@ namespace Genesy.Core
                 GenesyContext.Current.ExecutionControl.Exception(new GenesyRuntimeException(string.Format("'{0}' is an unknown input provider.", SourceModule)));
             }
             // The parameter expression is evaluated as a string and passed with the language to
-            // the provider.
-            var param = SourceModuleParameter.Evaluate<string>();
+            // the provider; without one the provider gets null.
+            var param = SourceModuleParameter?.Evaluate<string>();
             return m.LoadInput(param, Language);
         }
 
@@ -149,8 +149,9 @@ namespace Genesy.Core
                         if (doc != null)
                         {
                             // "once" compares the full path in lowercase, so paths differing only
-                            // by letter case count as the same input.
-                            if (IsOnce)
+                            // by letter case count as the same input; a text input has no path
+                            // and always loads.
+                            if (IsOnce && doc.FileName != null)
                             {
                                 var fullPath = Path.GetFullPath(doc.FileName).ToLower();
                                 if (GenesyContext.Current.LoadedInputs.Contains(fullPath))

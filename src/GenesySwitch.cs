@@ -101,7 +101,7 @@ namespace Genesy.Core
                 GenesyContext.Current.SetParameterValue("value", null, val, GenesyParameterFlags.ReadOnly, GenesyParameterCreation.CreateAlways);
  
                 // Every matching case runs in order; there is no stop after the first match.
-                foreach (var c in Cases)
+                foreach (var c in Cases ?? [])
                 {
                     if (c.Expression.Evaluate<bool>())
                     {
@@ -138,7 +138,7 @@ namespace Genesy.Core
 
                 result.IndentLevel++;
 
-                foreach (var c in Cases)
+                foreach (var c in Cases ?? [])
                 {
                     result.WriteLine().Write("when (");
                     c.Expression.ToString(result, format);

@@ -130,13 +130,13 @@ namespace Genesy.Core
                         foreach (var node in targets)
                         {                         
                             // A static tag is recorded against the main component of the element
-                            // node rather than the node itself, and is skipped when there is no
-                            // main component.
+                            // node rather than the node itself, and is skipped when the node is not
+                            // an element node or has no main component.
                             if (IsStatic)
                             {
                                 var instance = node as GenesyElementNode;
 
-                                if (instance.MainComponent != null)
+                                if (instance?.MainComponent != null)
                                     GenesyContext.Current.AddStaticTag(instance.MainComponent.Component, t);
                             }
                             else

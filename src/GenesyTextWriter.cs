@@ -112,7 +112,8 @@ namespace Genesy.Core
 		
 		/// <summary>
 		/// Nodes are written by their Name, unquoted. Strings are quoted, with backslashes escaped
-		/// before quotes, so a"b\c becomes "a\"b\\c".
+		/// before quotes, so a"b\c becomes "a\"b\\c". Numbers are written with the invariant
+		/// culture, so 2.5 keeps its '.'.
 		/// </summary>
 		public GenesyTextWriter WriteValue(object value)
 		{
@@ -125,7 +126,7 @@ namespace Genesy.Core
 			else if (value == null)
 				Write("null");
 			else
-				Write(value.ToString());
+				Write(value);
 			return this;
 		}
 

@@ -100,11 +100,9 @@ namespace Genesy.Core
             // A two-way transform gets two generated steps: a variable named after the define plus
             // "Input" that captures "in", then a nested one-way transform targeting the define
             // that outputs that variable. The nested one is one-way so this check does not add a
-            // further pair.
-            if (IsTwoWay)
+            // further pair. Outside a define there is no define to target, and no pair is added.
+            if (IsTwoWay && define != null)
             {
-                // This path relies on define being non-null; a transform written as "twoway"
-                // outside a define reaches define.Identifier with a null define.
                 GenesyTransform twoWayTransform = new GenesyTransform();
                 twoWayTransform.Modifiers = GenesyTransformModifier.OneWay;
                 twoWayTransform.Target = new GenesySimpleReference(define.Identifier.Static);

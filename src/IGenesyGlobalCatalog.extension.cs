@@ -15,7 +15,7 @@ public static class IGenesyGlobalCatalogExtender
 		// is not matched this way.
 		var methodInfo = instance.GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public);
 		if (methodInfo == null)
-			throw new ArgumentException(System.String.Format("Method '{0}' does not exists in '{1}'.", name, instance.GetType().FullName));
+			throw new ArgumentException(System.String.Format("Method '{0}' does not exists in '{1}'.", methodName, instance.GetType().FullName));
 		// The instance is kept as the call target for every later invocation.
 		catalog.RegisterFunction(name, instance, methodInfo);
 	}
@@ -27,7 +27,7 @@ public static class IGenesyGlobalCatalogExtender
 		// Only public static methods are found, so no instance is passed to the catalog.
 		var methodInfo = objectType.GetMethod(methodName, BindingFlags.Static | BindingFlags.Public);
 		if (methodInfo == null)
-			throw new ArgumentException(System.String.Format("Static method '{0}' does not exists in '{1}'.", name, objectType.FullName));
+			throw new ArgumentException(System.String.Format("Static method '{0}' does not exists in '{1}'.", methodName, objectType.FullName));
 		catalog.RegisterFunction(name, null, methodInfo);
 	}
 
@@ -63,8 +63,9 @@ public static class IGenesyGlobalCatalogExtender
 	//	RegisterObject
 	public static void RegisterObject(this IGenesyGlobalCatalog catalog, object obj)
 	{
-		// These flags omit Instance and Static, so reflection matches no methods at all here.
-		foreach (var methodInfo in obj.GetType().GetMethods(BindingFlags.Public))
+		// Public instance methods marked with GenesyFunctionAttribute are registered, with the object
+		// as their call target.
+		foreach (var methodInfo in obj.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public))
 		{
 			var functionAttribute = methodInfo.FindAttribute<GenesyFunctionAttribute>();
 			if (functionAttribute != null)

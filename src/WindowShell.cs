@@ -19,15 +19,16 @@ namespace Genesy.Core
         /// </summary>
         public int Execute(string command, string commandArgs)
         {
-            var process = Process.Start(command, commandArgs);
+            using var process = Process.Start(command, commandArgs);
             process.WaitForExit();
             return process.ExitCode;
         }
 
         public void ExecuteAsync(string command, string commandArgs)
         {
-            // Fire-and-forget: the exit code is never observed.
-            Process.Start(command, commandArgs);
+            // Fire-and-forget: the exit code is never observed. The process object is released at
+            // once; the process runs on.
+            Process.Start(command, commandArgs)?.Dispose();
         }
     }
 }

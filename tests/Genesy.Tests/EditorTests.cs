@@ -1,3 +1,4 @@
+using System.Globalization;
 using Genesy.Core;
 using Genesy.Core.Edit;
 using Genesy.Nodes;
@@ -50,6 +51,12 @@ public class EditorTests
 	{
 		protected override IEnumerable<string> EnumSessionFiles() =>
 			files.Length > 0 ? files.Select(a => Path.Combine(folder, a)) : Directory.EnumerateFiles(folder, "*.gen");
+	}
+
+	private sealed class Host
+	{
+		[GenesyFunction("host.twice")]
+		public long Twice(long value) => value * 2;
 	}
 
 	private string Write(string name, string text)
@@ -142,6 +149,11 @@ public class EditorTests
 
 		Assert.Equal("sides: 13", File.ReadAllText(Path.Combine(_folder, "out.txt")).Trim());
 
+		// A host object's marked methods are functions of the script.
+		Services.GlobalCatalog.RegisterObject(new Host());
+		await session.ExecuteAsync(Write("Host.gen", "proc Main() { out host.twice(4) to file(\"host.txt\"); }"));
+		Assert.Equal("8", File.ReadAllText(Path.Combine(_folder, "host.txt")).Trim());
+
 		// The run's model, walked as edit elements while the run is on.
 		session.GetDocument(main).Execute(GenesyNullExecutionControl.Instance, () =>
 		{
@@ -170,6 +182,14 @@ public class EditorTests
 		var byHand = session.GetDocument(Write("hand.gen", "def Pentagon : Shape > String = 5;"), update: true);
 		Assert.Equal(Print(byHand.Content.Single(), "F"), Print(document.Content.OfType<GenesyDefine>().Single(), "F"));
 		Assert.Equal("a \"b\"", ((Genesy.Core.Expression.GenesyLiteralExpression)document.Content.OfType<GenesyProperty>().Single().InitExpression).Value);
+
+		// A number is written with '.' whatever the culture.
+		var culture = CultureInfo.CurrentCulture;
+		CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+		var half = new StringWriter();
+		new GenesyTextWriter(half).WriteDefine("Half", 0.5);
+		CultureInfo.CurrentCulture = culture;
+		Assert.EndsWith("def Half = 0.5;", half.ToString());
 	}
 
 	[Fact]

@@ -39,8 +39,9 @@ public class InputOutputTests
 				{
 					in once file("inc\\*.gen");
 					in text("def global C = \"gamma\";");
+					in once text("def global D = \"delta\";");
 					in lang TextLines file("lines.txt") as $lines;
-					out A\value + " " + B\value + " " + C\value + " " + list.count(Bag\*) to console;
+					out A\value + " " + B\value + " " + C\value + " " + D\value + " " + list.count(Bag\*) to console;
 					foreach ($t in $lines) foreach ($line in $t\*) out "<" + $line\value + ">" to console;
 				}
 				"""));
@@ -48,8 +49,8 @@ public class InputOutputTests
 		var (exitCode, output) = Run(folder);
 
 		Assert.Equal(0, exitCode);
-		// "once" loads a.gen once, by its full path, and goes on to b.gen.
-		Assert.Contains("alpha beta gamma 2\n", output);
+		// "once" loads a.gen once, by its full path, and goes on to b.gen; a text has no path.
+		Assert.Contains("alpha beta gamma delta 2\n", output);
 		Assert.Contains("<line one>\n\n", output);
 		Assert.Contains("<line two>\n\n", output);
 	}

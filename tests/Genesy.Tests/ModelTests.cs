@@ -25,7 +25,7 @@ public class ModelTests
 		// when undefined / when (cond)
 		Assert.Contains("Spare = none types[]\n", output);
 		Assert.Contains("Bigger = yes types[]\n", output);
-		// tag on and untag on, and tag and untag in a body
+		// tag on and untag on, and tag and untag in a body; a static tag skips a plain value
 		Assert.Contains("tags: Blue RedGreen Red\n", output);
 		Assert.Contains("uids: F-Frame R-1\n", output);
 		// aliases in a body and at document level

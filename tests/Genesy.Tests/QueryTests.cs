@@ -146,13 +146,15 @@ public class QueryTests
 			" transform Label { info \"label run\"; out $in\\name; } transform nocache Tag { info \"tag run\"; out \"tag\"; }",
 			" transform Label identifier Fancy { out \"fancy\"; } transform unchecked Fruit identifier Pet { out \"pet\"; } transform Code through Label;",
 			" transform direct Card { def title = \"card \" + $in\\name; } transform direct oneway Plate; }",
-			"def Ripe : Fruit { transform Label { out \"ripe+\" + ($in : base); } }");
+			"def Ripe : Fruit { transform Label { out \"ripe+\" + ($in : base); } }",
+			"transform twoway Label { out \"loose\"; }");
 
 		// The nearest target type wins; a derived source's transform wins and reaches the base one
 		// with "base", which is not cached under the caller's key; "use" runs the named transform even
 		// to a type the node already has; "through" runs the Label
 		// transform again for Code; a result is cached unless nocache; a direct transform of a
-		// global define casts back unless oneway.
+		// global define casts back unless oneway; a two-way transform outside a define has no
+		// define to cast back to.
 		Assert.Contains("1 circle/shape\n", output);
 		Assert.Contains("2 ripe+Kiwi/ripe+Kiwi\n", output);
 		Assert.Equal(3, output.Split("label run").Length);

@@ -55,7 +55,7 @@ public class GenesyConsoleExecutionControl : IGenesyExecutionControl
 	{
 		// Status is set before rethrowing because the throw leaves this method.
 		ExecutionStatus = GenesyExecutionStatus.Error;
-		throw ex;
+		System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(ex);
 	}
 
 	public void Output(IGenesyOutputListener outputListener, object? value)
