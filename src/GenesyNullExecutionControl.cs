@@ -24,7 +24,7 @@ public class GenesyNullExecutionControl : IGenesyExecutionControl
 		// throw.
 		ExecutionStatus = GenesyExecutionStatus.Error;
 		// This controller never swallows errors; every reported exception is thrown at once.
-		throw ex;
+		System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(ex);
 	}
 	
 	//-----------------------------------------------------------------------------------
