@@ -8,7 +8,8 @@ using Genesy.Nodes;
 namespace Genesy.Core
 {
     /// <summary>
-    /// Writes to Console.Out. Close disposes the writer it returned.
+    /// Writes to Console.Out. Close flushes the writer and leaves it open, because the console
+    /// writer belongs to the whole process.
     /// </summary>
     [Catalogable("console")]
     public sealed class ConsoleOutputProvider : BaseTextOutputProvider
@@ -20,6 +21,17 @@ namespace Genesy.Core
         protected override TextWriter CreateTextWriter()
         {
             return Console.Out;
+        }
+
+        public override void Close()
+        {
+            if (_out != null)
+            {
+                _out.Flush();
+                // The base closes this stand-in instead of the console writer.
+                _out = TextWriter.Null;
+            }
+            base.Close();
         }
 
         public override string OutputName

@@ -423,11 +423,11 @@ namespace Genesy.Core
          }
 
          GenesyElementNode factory = GenesyContext.Current.ActiveBlock.OutputNode as GenesyElementNode;
-         if (factory != null && GenesyContext.Current.OutputListener != null)
+         if (factory != null)
          {
             INode element = factory.AppendElement(this, GenesyContext.Current.CreateSnapshot());
             // Only child elements are sent to the listener, and only while a transform is running.
-            if (IsChild && element != null && GenesyContext.Current.OutputListener.OutputReason == GenesyOutputReason.Transform)
+            if (IsChild && element != null && GenesyContext.Current.OutputListener?.OutputReason == GenesyOutputReason.Transform)
                GenesyContext.Current.OutputListener.Out(element);
          }
          return GenesyExecutionResult.Normal;

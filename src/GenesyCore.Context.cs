@@ -205,9 +205,10 @@ public sealed class GenesyContext : IDisposable
 	public GenesyEnvironment CreateSnapshot(GenesyContextBlock startBlock = null, GenesyContextBlock endBlock = null, GenesyContextSnapeshotFlags flags = GenesyContextSnapeshotFlags.None)
 	{
 		Current.Stats.SnapshotsCount++;
-		// A cached snapshot is reused only when the scope's version and both bounds match. The
-		// flags are not compared, so a snapshot built with other flags can be returned.
-		if (ActiveBlock.ScopeBlock.LastSnapshot != null &&
+		// A cached snapshot is reused only when the scope's version and both bounds match. Only
+		// snapshots without flags are cached, so a copy is never mixed up with shared references.
+		if (flags == GenesyContextSnapeshotFlags.None &&
+			ActiveBlock.ScopeBlock.LastSnapshot != null &&
 			ActiveBlock.ScopeBlock.LastSnapshot.Version == ActiveBlock.ScopeBlock.EnvironmentVersion &&
 			ActiveBlock.ScopeBlock.LastSnapshot.StartBlock == startBlock &&
 			ActiveBlock.ScopeBlock.LastSnapshot.EndBlock == endBlock)
@@ -273,7 +274,8 @@ public sealed class GenesyContext : IDisposable
 		environment.StartBlock = startBlock;
 		environment.EndBlock = endBlock;
 
-		ActiveBlock.ScopeBlock.LastSnapshot = environment;
+		if (flags == GenesyContextSnapeshotFlags.None)
+			ActiveBlock.ScopeBlock.LastSnapshot = environment;
 		return environment;
 	}
 
@@ -421,7 +423,7 @@ public sealed class GenesyContext : IDisposable
 		else if (startBlock == null)
 			return GetParameters(endBlock);
 		else
-			return GetParameters(startBlock.ParametersPointer, (endBlock.Next != null ? endBlock.Next.ParametersPointer : _parametersStackSize - 1));
+			return GetParameters(startBlock.ParametersPointer, (endBlock.Next != null ? endBlock.Next.ParametersPointer - 1 : _parametersStackSize - 1));
 	}
 
 	public IEnumerable<GenesyParameter> GetParameters(GenesyContextBlock referenceBlock)
@@ -592,6 +594,9 @@ public sealed class GenesyContext : IDisposable
 			{
 				_parametersStack.RemoveAt(_parametersStackSize - 1);
 				_parametersStackSize--;
+				// A removed parameter changes the scope version, so a snapshot cached while it was
+				// on the stack is no longer matched.
+				oldBlock.ScopeBlock.EnvironmentVersion = ++_lastEnvironmentVersion;
 			}
 
 			GlobalResolutionContext.Resolvers.Rollback(oldBlock.GlobalResolutionContextVersion);

@@ -812,7 +812,7 @@ public static class GenesyCore
 
 						if (bestTransformInfo == null)
 							candidate = false;
-						else
+						else if (bestTransformInfo.Transform != null)
 							transform = bestTransformInfo.Transform;
 					}
 
@@ -1018,8 +1018,8 @@ public static class GenesyCore
 
 			GenesyContext.Current.Stats.TransformCount++;
 
-			// Store in cache.
-			if (cacheOwner != null && !bestTransformInfo.Transform.Element.IsNoCache)
+			// Store in cache; a result that carries a type block is not the plain cast's result.
+			if (targetTypeBlock == null && cacheOwner != null && !bestTransformInfo.Transform.Element.IsNoCache)
 				cacheOwner.WriteTransformCache(sourceNode, targetType, transformName, menifestedResult);
 
 			return menifestedResult;
@@ -1464,7 +1464,7 @@ public static class GenesyCore
 			{
 				// Check requirement.
 				if (formalArgument.IsRequired)
-					GenesyContext.Current.ExecutionControl.Exception(new StackOverflowException(string.Format("Required missing argument '${0}'", formalArgument.Name)));
+					GenesyContext.Current.ExecutionControl.Exception(new GenesyRuntimeException(string.Format("Required missing argument '${0}'", formalArgument.Name)));
 
 				// Use default.
 				if (formalArgument.DefaultValue != null)

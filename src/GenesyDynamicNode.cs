@@ -22,14 +22,13 @@ public class GenesyDynamicNode : ServiceObject, INode
     public GenesyDynamicNode(GenesyDefine define, GenesyEnvironment environment)
     {
         _define = define;
+        _environment = environment;
 
         _getValue = FindFunction("GetValue");
         _setValue = FindFunction("SetValue");
         _childNodes = FindFunction("ChildNodes");
         _name = FindFunction("Name");
         _types = FindFunction("Types");
-
-        _environment = environment;
     }
 
     /// <summary>

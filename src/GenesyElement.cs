@@ -115,7 +115,7 @@ namespace Genesy.Core
          if (Parent is GenesyDocument && (Class & GenesyElementClass.Instruction) != 0
             && (Class & GenesyElementClass.Global) == 0 && (step & GenesyElementInitFlags.ExpressionEvaluation) == 0)
             throw new GenesySemanticException("Instruction cannot be declared in document scope.", this);
-         DocumentOrder = _elementCount++;
+         DocumentOrder = System.Threading.Interlocked.Increment(ref _elementCount) - 1;
          _isInit = true;
       }
       /// <summary>

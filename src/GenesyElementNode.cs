@@ -1054,9 +1054,9 @@ public sealed class GenesyElementNode : ServiceObject, IInstanciableNode, IGenes
             // With arguments, an argument-bound instance is executed instead of this node.
             return CreateInstance(arguments).Execute();
         }
+        EnsureComponents();
         Flags.IsExecuting = true;
         try {
-            EnsureComponents();
             for (var i = 0; i < _components.Count; i++) {
                 ExecuteComponent(_components[i], this, null, GenesyContextBlockFlags.NewScope);
             }
@@ -1281,7 +1281,7 @@ public sealed class GenesyElementNode : ServiceObject, IInstanciableNode, IGenes
         if (_elements.TryGetValue(name, out var node)) {
             if (node.IsPropertyNode) {
                 property = (GenesyPropertyNode)node.Node;
-                property.SourceComponent = _sourceComponent;
+                property.SourceComponent = _executingComponent;
                 property.SetElement(element, environment);
             } else if (node.Node != null) {
                 RemoveChild(node.Node);

@@ -174,15 +174,24 @@ namespace Genesy.Core
                 // _value is reset so that an assignment made during Execute can be detected
                 // afterwards.
                 _value = null;
-                container.Execute(GenesyExecuteRequest.None);
+                try
+                {
+                    container.Execute(GenesyExecuteRequest.None);
+                }
+                catch
+                {
+                    // A later read tries to load the value again.
+                    Flags.IsValueLoading = false;
+                    throw;
+                }
 
                 //No value so far, but 'output' action has been performed
                 if (_value == null && GenesyContext.Current.OutputListener != null)
                     this.Value = GenesyContext.Current.OutputListener.Container.Content;
             }
             
-            // These flags are only reached when Execute does not throw. After an exception
-            // IsValueLoading stays set and later loads return immediately.
+            // These flags are only reached when Execute does not throw; after an exception the
+            // value stays unloaded.
             Flags.IsValueLoading = false;
             Flags.IsValueLoaded = true;
         }

@@ -80,6 +80,10 @@ public class FunctionTests
 					$n = $n + 1;
 					out "while " + $n to console;
 				}
+				var $v = "outer";
+				while ($n < 4) { $n = $n + 1; var $v = "inner"; def global InLoop = $v; }
+				def global AfterLoop = $v;
+				out "scope " + InLoop\value + " " + AfterLoop\value to console;
 				switch ($mode)
 				{
 					when ("x") out "mode x" to console;
@@ -109,6 +113,8 @@ public class FunctionTests
 		Assert.Contains("this 3", output);
 		Assert.Contains("while 3", output);
 		Assert.DoesNotContain("while 4", output);
+		// A variable of the loop's block is gone once the loop ends.
+		Assert.Contains("scope inner outer", output);
 		Assert.Contains("mode y", output);
 		Assert.DoesNotContain("mode x", output);
 		// Every matching case runs.
@@ -248,6 +254,7 @@ public class FunctionTests
 	public void CheckedMistakesGiveTheirMessageAndExitCodeOne()
 	{
 		ScriptRunner.AssertFails("proc Main(required $name) { out $name to console; }\n", "Required missing argument '$name'");
+		ScriptRunner.AssertFails("proc F(required $x) { }\nproc Main() { F(); }\n", "script.gen(1,1): Required missing argument '$x'");
 		ScriptRunner.AssertFails("proc Main()\n{\n\t$nope = 3;\n}\n", "(3,2): Variable or argument '$nope' not declared.");
 		ScriptRunner.AssertFails("func F()\n{\n\treturn 3;\n}\nproc Main() { }\n", "(3,2): Return value is supported only inside a procedure.");
 	}

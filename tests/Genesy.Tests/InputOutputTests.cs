@@ -65,6 +65,7 @@ public class InputOutputTests
 					indent -2, "}", newline -, "}", newline) to file("out\\A.cs");
 				out lang Text "to console" to console;
 				out "to debug" to debug;
+				out "again to console" to console;
 			}
 			"""));
 
@@ -77,6 +78,8 @@ public class InputOutputTests
 		Assert.Contains("Creating 'A.cs'...", output);
 		Assert.Contains("to console\n\n", output);
 		Assert.Contains("'Debug' created.", output);
+		// Closing the console output leaves the console open for the next write.
+		Assert.Contains("again to console\n\n", output);
 
 		// Nothing reads the memory buffer back; ConsoleMode echoes what a provider writes.
 		BaseTextOutputProvider.ConsoleMode = true;

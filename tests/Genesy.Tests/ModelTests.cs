@@ -36,7 +36,8 @@ public class ModelTests
 		Assert.Contains("path: model.gen\\Inventory\\Rim\\Color\n", output);
 		// enter direct runs at once; enter and on run when the node executes, in that order
 		Assert.Matches(@"direct Rim\n.*direct Bolt\n.*enter Frame\n.*on Frame\n", output);
-		Assert.Matches(@"build ran\n.*check ran\n", output);
+		// exec runs the inherited components too, and the defines they hold are appended
+		Assert.Matches(@"task ran\n.*build ran 1\n.*check ran\n", output);
 	}
 
 	[Fact]

@@ -131,10 +131,11 @@ public class QueryTests
 		var output = Run("""
 			def global Leek : Veg;
 			def global Kiwi : Ripe;
+			def global Lime : Fruit, Label;
 			out "1 " + (Shop\Fruits\Apple : Circle) + "/" + (Shop\Fruits\Apple : Shape) to console;
 			out "2 " + (Kiwi : Label) + "/" + (Kiwi : Label) to console;
 			out "3 " + (Shop\Fruits\Pear : Tag) + "/" + (Shop\Fruits\Pear : Tag) to console;
-			out "4 " + (Shop\Fruits\Pear : Label use Fancy) + "/" + (Kiwi : Code) + "/" + (Leek : Label) + "/" + (Shop\Fruits\Pear : Fruit use Pet) to console;
+			out "4 " + (Shop\Fruits\Pear : Label use Fancy) + "/" + (Kiwi : Code) + "/" + (Leek : Label) + "/" + (Shop\Fruits\Pear : Fruit use Pet) + "/" + (Lime : Code) to console;
 			var $c = Shop\Fruits\Pear : Card;
 			out "5 " + $c\title\value + " " + ($c : Fruit)\name + " " + (Shop\Fruits\Pear : Plate ? Fruit) to console;
 			""",
@@ -158,7 +159,8 @@ public class QueryTests
 		Assert.Equal(3, output.Split("label run").Length);
 		Assert.Equal(3, output.Split("tag run").Length);
 		Assert.Contains("3 tag/tag\n", output);
-		Assert.Contains("4 fancy/ripe+Kiwi/proxy/pet\n", output);
+		// A node that is already a Label needs no Label transform for "through".
+		Assert.Contains("4 fancy/ripe+Kiwi/proxy/pet/\n", output);
 		Assert.Contains("5 card Pear Pear False\n", output);
 	}
 
@@ -169,13 +171,14 @@ public class QueryTests
 			var $l : Label = Shop\Fruits\Apple;
 			var $c = Shop\Fruits\Apple : Card { def extra = "blk"; };
 			out "cast " + $l + " " + (Shop\Fruits\Apple ? Label) + (Shop\Plum ? Label) + " [" + (Shop\Plum :? Label) + "] " + (Shop\Plum :: price) to console;
-			out "by " + (Shop\Plum : Label by Shop\Fruits\Apple) + " " + $c\title\value + $c\extra\value to console;
+			out "by " + (Shop\Plum : Label by Shop\Fruits\Apple) + " " + $c\title\value + $c\extra\value + "[" + (Shop\Fruits\Apple : Card)\extra\value + "]" to console;
 			""",
 			"def Card { def title; }",
 			"def Fruit { transform Label { out $in\\name + \" label\"; } transform explicit Card { out Card { def title = \"card\"; }; } }");
 
 		Assert.Contains("cast Apple label TrueFalse [] 2\n", output);
-		Assert.Contains("by Plum label cardblk\n", output);
+		// The plain cast does not get the cached result of the cast with a type block.
+		Assert.Contains("by Plum label cardblk[]\n", output);
 	}
 
 	[Fact]

@@ -38,7 +38,7 @@ public static class ScriptRunner
 	/// </summary>
 	public static (int ExitCode, string Output) RunFile(string file, params string[] args)
 	{
-		var output = new ConsoleWriter();
+		var output = new StringWriter();
 		var (stdout, stderr) = (Console.Out, Console.Error);
 		Console.SetOut(output);
 		Console.SetError(output);
@@ -51,17 +51,6 @@ public static class ScriptRunner
 		{
 			Console.SetOut(stdout);
 			Console.SetError(stderr);
-		}
-	}
-
-	/// <summary>
-	/// Captures the console; the console output provider closes the writer it writes to, as it would
-	/// the real console, so closing is ignored.
-	/// </summary>
-	private sealed class ConsoleWriter : StringWriter
-	{
-		protected override void Dispose(bool disposing)
-		{
 		}
 	}
 }
