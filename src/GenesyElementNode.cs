@@ -1127,7 +1127,7 @@ public sealed class GenesyElementNode : ServiceObject, IInstanciableNode, IGenes
     }
 
     INode IInstanciableNode.CreateInstance(IEnumerable<object> argumentsValues) {
-        return CreateInstance([.. argumentsValues]);
+        return CreateInstance(argumentsValues?.ToArray());
     }
 
     public void AppendFilter(GenesyFilter element, GenesyEnvironment environment) {

@@ -40,7 +40,7 @@ public class FunctionTests
 				out "read " + ReadGlobal() to console;
 				for Shape use Items\Sun;
 				var $m = require Shape;
-				out "mapped=" + $m\name to console;
+				out "mapped=" + $m\name + " " + (require Shape())\name to console;
 			}
 			proc ReadGlobal() { return $g; }
 			""", "a", "b", "c");
@@ -52,7 +52,7 @@ public class FunctionTests
 		Assert.Contains("caller sees 2", output);
 		Assert.Contains("count=2 copy=0", output);
 		Assert.Contains("read global", output);
-		Assert.Contains("mapped=Sun", output);
+		Assert.Contains("mapped=Sun Sun", output);
 	}
 
 	[Fact]
