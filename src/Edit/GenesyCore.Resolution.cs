@@ -14,6 +14,7 @@ namespace Genesy.Core.Edit
 {
     public static class GenesyEditCore
     {
+        [ThreadStatic]
         private static List<VariableResolveItem> _variableResolveStack; 
 
         private static AsyncLocal<Genesy.Lex.SimpleLexScanner> _lexScanner = new AsyncLocal<Genesy.Lex.SimpleLexScanner>();
@@ -918,11 +919,11 @@ namespace Genesy.Core.Edit
             return elem;
         }
 
-        public static GenesyEditElement GetReferenceType(
+        public static Genesy.Nodes.INodeEditElement GetReferenceType(
             NodeEditContext context,
             GenesyVariableReference reference)
         {
-            return (GenesyEditElement)GetVariableType(context, reference.Identifier);
+            return GetVariableType(context, reference.Identifier);
         }
 
         /// <summary>
@@ -1023,8 +1024,8 @@ namespace Genesy.Core.Edit
             NodeEditContext context,
             string name)
         {
-            // The stack is a static field rather than per-async-flow like the lexer scanner, so
-            // concurrent resolutions share it and each pops only the last entry it pushed.
+            // The stack is per thread, created on first use, so concurrent resolutions on other
+            // threads neither see nor pop each other's entries.
             if (_variableResolveStack == null)
             {
                 _variableResolveStack = new List<VariableResolveItem>();
@@ -1212,6 +1213,7 @@ namespace Genesy.Core.Edit
                                     variables[variable.Name] = variable;
                                 }
                                 variable.VariableType = GenesyEditVariableType.Parameter;
+                                variable.Declaration = item;
                                 if (computeType)
                                 {
                                     if(string.IsNullOrEmpty(name) || variable.Name == name)

@@ -129,6 +129,8 @@ namespace Genesy.Core.Edit
 
         protected virtual void UpdateWork()
         { 
+            // Read before the parse, so a save made while it runs leaves the document dirty.
+            var fileTime = GetLastWriteTime();
             try
             {
                 using (StreamReader inputFile = new StreamReader(_fileName))
@@ -143,7 +145,7 @@ namespace Genesy.Core.Edit
             }
             // Stamped even after a failed parse, so a file with errors is not re-parsed until it
             // is written again.
-            _lastParseFileTime      = GetLastWriteTime();
+            _lastParseFileTime      = fileTime;
             _lastDefinesHash        = GetDefinesHash();
             _lastUpdateTime         = DateTime.Now;
         }

@@ -255,6 +255,7 @@ namespace Genesy.Core.Edit
             _components.Clear();
             _types.Clear();
             _contentType = null;
+            _valueType = null;
             if (!String.IsNullOrEmpty(Name))
             {
                 _types.Add(new TypeInfo() { Name = Name });
@@ -311,10 +312,10 @@ namespace Genesy.Core.Edit
                     if (!_types.Any(a => a.Name == componentName))
                         _types.Add(new TypeInfo() { Name = componentName });
                 }
-                // An override drops every earlier component, including itself, since it was added
-                // just above; its type name stays in _types.
-                if (define.IsOverride)
-                    _components.Clear();
+                // An override of this element's own name drops every earlier component but itself,
+                // as a run does; an inherited one drops nothing. Type names stay in _types.
+                if (define.IsOverride && componentName == _name)
+                    _components.RemoveAll(a => a.Element != component);
             }
             if (component is GenesyFunction function)
             { 

@@ -95,6 +95,13 @@ public class EditorTests
 		Write("Shapes.gen", Shapes.Replace("def Square", "def Pentagon : Shape = 5;\n\tdef Square"));
 		await session.UpdateDefinesAsync(false);
 		Assert.Equal("Hexagon,Pentagon,Square,Triangle", Names(session.Global.FindChild("Shapes")));
+
+		// An override define replaces the earlier ones with its own children; a type inheriting it
+		// keeps its own children too.
+		Write("Shapes.gen", Shapes.Replace("Shape = 3;", "Shape { def Corner = 3; }") + "def override Shape\n{\n\tdef Sides = 0;\n}\n");
+		await session.UpdateDefinesAsync(false);
+		Assert.Equal("Sides", Names(session.Global.FindChild("Shape")));
+		Assert.Equal("Corner,Sides", Names(session.Global.FindChild("Shapes").FindChild("Triangle")));
 	}
 
 	[Fact]
@@ -114,6 +121,28 @@ public class EditorTests
 		Assert.Equal(GenesyEditVariableType.ParseInput, variables["colors"].VariableType);
 		Assert.Equal("TextLines", variables["colors"].Type.Name);
 		Assert.Equal(2, variables["colors"].Type.Elements().Count());
+
+		// A lookup on another thread, made while a lookup of the same variable is under way, types it too.
+		var copy = Write("Copy.gen", "proc Main()\n{\n\tin lang TextLines wait(\"red\") as $lines;\n\tvar $copy = $lines;\n\tout $copy to console;\n}\n");
+		await session.UpdateDefinesAsync(false);
+		string? Type() => session.GetVariables(copy, 5, 2).Single(a => a.Name == "copy").Type?.Name;
+		string? other = null;
+		var thread = new Thread(() => other = Type());
+		Context.ForService<IGenesyInputProvider>().Register(new WaitingInput(() => { if (thread.ThreadState == ThreadState.Unstarted) { thread.Start(); thread.Join(); } }), "wait");
+		Assert.Equal("TextLines", Type());
+		Assert.Equal("TextLines", other);
+	}
+
+	/// <summary>
+	/// The text input, calling back before it reads, as a slow source would let another thread in.
+	/// </summary>
+	private sealed class WaitingInput(Action wait) : StringInputProvider
+	{
+		protected override IEnumerable<TextReader> CreateTextReaders(string settings)
+		{
+			wait();
+			return base.CreateTextReaders(settings);
+		}
 	}
 
 	[Fact]
@@ -211,6 +240,24 @@ public class EditorTests
 		await missing.UpdateDocumentsAsync(false);
 		Assert.Equal(GenesyEditDocumentStatus.Error, missing.GetEditDocument(Path.Combine(_folder, "Missing.gen")).Status);
 		Assert.Contains("Missing.gen", _log.ToString());
+
+		// A save made while the parse runs, here as it logs the error, is parsed at the next update.
+		Context.Implement<IGenesyLog>(new SaveOnError(() => Write("Broken.gen", "def global Fixed;\n")));
+		Write("Broken.gen", "def = ;\n");
+		await session.UpdateDefinesAsync(false);
+		await session.UpdateDefinesAsync(false);
+		Assert.Equal("Fixed,Shape,Shapes", Names(session.Global));
+		Context.Implement<IGenesyLog>(new GenesyTextWriterLog(_log));
+	}
+
+	/// <summary>
+	/// A log that saves a script when an error is logged, as an editor would while a parse runs.
+	/// </summary>
+	private sealed class SaveOnError(Action save) : ServiceObject, IGenesyLog
+	{
+		public void Clear() { }
+		public void Write(string text, GenesyLogCategory category) { }
+		public void WriteException(Exception ex) => save();
 	}
 
 	[Fact]
