@@ -99,8 +99,8 @@ public abstract class FileSectionParser
 
 	protected virtual void OnParseStart() { }
 	protected virtual void OnParseEnd() { }
-	protected virtual void OnSectionStart(TextPosition postion, string name) { }
-	protected virtual void OnSectionEnd(TextPosition postion, string name, string content) { }
+	protected virtual void OnSectionStart(TextPosition position, string name) { }
+	protected virtual void OnSectionEnd(TextPosition position, string name, string content) { }
 
 	public class TextLineReader: IEnumerable<string>
 	{
