@@ -43,8 +43,8 @@ public sealed class GenesyConsoleLog : ServiceObject, IGenesyLog
 		Console.Write(": ");
 		switch (category)
 		{
-			// Only the default category is white; every other category, Error included, is yellow.
-			case default(GenesyLogCategory):
+			// Only the Info category is white; every other category, Error included, is yellow.
+			case GenesyLogCategory.Info:
 				{
 					Console.ForegroundColor = ConsoleColor.White;
 					break;
