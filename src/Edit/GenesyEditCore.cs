@@ -390,14 +390,14 @@ namespace Genesy.Core.Edit
         }
 
         /// <summary>
-        /// Takes the deepest node on the line and walks back to the nearest node with symbol id 2;
+        /// Takes the deepest node on the line and walks back to the nearest Instruction node;
         /// its first child is treated as the instruction.
         /// </summary>
         public static GenesyInstruction GetInstructionAt(
             ParserNet.DeriveNode rootNode, int line)
         {
             var statement = GetPrecedingsOrSelf(GetNodeAt(rootNode, line))
-                .FirstOrDefault(a => a.SymbolId == 2);
+                .FirstOrDefault(a => a.SymbolId == (int)GenesySymbol.Instruction);
             if (statement != null)
             {
                 return new GenesyInstruction
