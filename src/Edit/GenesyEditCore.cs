@@ -51,8 +51,8 @@ namespace Genesy.Core.Edit
         {
             // ASCII encoding turns every non-ASCII character into the same byte, so identifiers
             // differing only in such characters hash alike.
-            var depencyDiagBytes = System.Text.Encoding.ASCII.GetBytes(text);
-            var hashBytes = MD5.Create().ComputeHash(depencyDiagBytes);
+            var textBytes = System.Text.Encoding.ASCII.GetBytes(text);
+            var hashBytes = MD5.Create().ComputeHash(textBytes);
             return ByteArrayToHexString(hashBytes);
         }
 
@@ -828,29 +828,29 @@ namespace Genesy.Core.Edit
                             {
                                 foreach (var grp in item.Groups)
                                 {
-                                    foreach (var element2 in grp.Elements)
+                                    foreach (var specific in grp.Elements)
                                     {
-                                        if (!string.IsNullOrEmpty(element2.Identifier.Static))
+                                        if (!string.IsNullOrEmpty(specific.Identifier.Static))
                                         {
-                                            if (element2.ElementType == GenesySpecificElementType.Name)
+                                            if (specific.ElementType == GenesySpecificElementType.Name)
                                             {
                                                 // NotMode inverts the test: the element matches when
                                                 // its name differs.
-                                                if (element2.NotMode &&
-                                                    element.Name != element2.Identifier.Static
-                                                    || !element2.NotMode
-                                                    && element.Name == element2.Identifier.Static)
+                                                if (specific.NotMode &&
+                                                    element.Name != specific.Identifier.Static
+                                                    || !specific.NotMode
+                                                    && element.Name == specific.Identifier.Static)
                                                 {
                                                     list.Add(element);
                                                 }
                                             }
                                             else
                                             {
-                                                if (element.Types.Any(a => a == element2.Identifier.Static) && element2.NotMode == false)
+                                                if (element.Types.Any(a => a == specific.Identifier.Static) && specific.NotMode == false)
                                                 {
                                                     list.Add(element);
                                                 }
-                                                else if (!element.Types.Any(a => a == element2.Identifier.Static) && element2.NotMode == true)
+                                                else if (!element.Types.Any(a => a == specific.Identifier.Static) && specific.NotMode == true)
                                                 {
                                                     list.Add(element);
                                                 }
@@ -944,21 +944,21 @@ namespace Genesy.Core.Edit
                 var expr = item as GenesyExpression;
                 if (expr != null)
                 {
-                    GenesyEditElement tempc = GetElementType(new NodeEditContext
+                    GenesyEditElement expressionType = GetElementType(new NodeEditContext
                     {
                         Root = root,
                         Element = expr.Owner,
                         EditElement = cur
                     }, expr) as GenesyEditElement;
 
-                    if (tempc != null)
+                    if (expressionType != null)
                     {
                         var refs = expr as GenesyReferenceExpression;
                         if (refs != null && refs.Block != null)
                         {
-                            tempc = tempc.CreateInstance((GenesyEditElement)cur.Parent);
-                            tempc.AddComponent(refs.Block);
-                            cur = tempc;
+                            expressionType = expressionType.CreateInstance((GenesyEditElement)cur.Parent);
+                            expressionType.AddComponent(refs.Block);
+                            cur = expressionType;
                             continue;
                         }
                     }
@@ -981,9 +981,9 @@ namespace Genesy.Core.Edit
                     {
                         continue;
                     }
-                    var obj = (GenesyEditElement)cur.FindChild(
+                    var child = (GenesyEditElement)cur.FindChild(
                          identifier);
-                    if (obj == null)
+                    if (child == null)
                     {
                         var define = item as GenesyDefine;
                         if (define != null)
@@ -993,24 +993,24 @@ namespace Genesy.Core.Edit
                             // define added.
                             if (define.IsGlobal || define.IsLocal)
                             {
-                                obj = (GenesyEditElement)cur.ResolveReference(
+                                child = (GenesyEditElement)cur.ResolveReference(
                                     null, identifier);
-                                if (obj != null)
+                                if (child != null)
                                 {
-                                    obj = obj.CreateInstance((GenesyEditElement)cur);
-                                    obj.AddComponent(define);
+                                    child = child.CreateInstance((GenesyEditElement)cur);
+                                    child.AddComponent(define);
                                 }
                             }
                         }
                         // With allowPartial the deepest element reached is returned instead of
                         // null, so completion can still offer something.
-                        if (obj == null && allowPartial)
+                        if (child == null && allowPartial)
                         {
                             Services.Log.Warning(String.Format("Intellisense partial match, found in '{0}'", cur.Name));
                             return cur;
                         }
                     }
-                    cur = obj;
+                    cur = child;
                 }
                 if(cur == null)
                 {

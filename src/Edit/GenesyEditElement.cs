@@ -407,12 +407,12 @@ namespace Genesy.Core.Edit
                 // on.
                 if (GenesyCore.SystemTypes.Contains(name))
                 {
-                    var instrinsic = new GenesyEditElement();
-                    instrinsic.AddComponent(GenesyCore.CreateSystemTypeDefine(name));
+                    var intrinsic = new GenesyEditElement();
+                    intrinsic.AddComponent(GenesyCore.CreateSystemTypeDefine(name));
                     if (_elements == null)
                         _elements = new SortedDictionary<string, GenesyEditElement>();
-                    _elements[name] = instrinsic;
-                    return instrinsic;
+                    _elements[name] = intrinsic;
+                    return intrinsic;
                 }
 
                 return null;
