@@ -149,10 +149,9 @@ namespace Genesy.Core.Edit
             }
             var value = staticParameter.Value.ToString();
             // Relative paths for the "file" source are resolved against the folder of the document
-            // that contains the input, so a document at C:\a\b.gs with "x.txt" gives C:\a\x.txt.
+            // that contains the input, so a document at C:\a\b.gen with "x.txt" gives C:\a\x.txt.
             if (inElement.SourceModule == "file" && !Path.IsPathRooted(value))
             {                
-                var inputFileName = value;
                 var dirname = Path.GetDirectoryName(
                     GetDocument(inElement).FileName);
                 // GetDirectoryName drops the trailing separator, so one is added before joining.
@@ -160,7 +159,7 @@ namespace Genesy.Core.Edit
                 {
                     dirname = dirname + Path.DirectorySeparatorChar;
                 }
-                value = dirname + inputFileName;
+                value = dirname + value;
             }
             return value;
         }
@@ -1303,7 +1302,7 @@ namespace Genesy.Core.Edit
                         {
                             if (string.IsNullOrEmpty(name) || variable.Name == name)
                             {
-                                variable.Type = GetElementType(context, (transform).Target);
+                                variable.Type = GetElementType(context, transform.Target);
                             }
                         }
                         variables["this"] = variable;
