@@ -84,9 +84,9 @@ public static class GenesyCollectionFunctions
 	}
    
 	//-----------------------------------------------------------------------------------
-	//	ListReverse
+	//	ListConcat
 	[GenesyFunctionAttribute("list.concat")]
-	public static IEnumerable ListReverse(object[] items)
+	public static IEnumerable ListConcat(object[] items)
 	{
 		// The arguments are returned as they are, with no flattening of nested lists.
 		if (items == null)
