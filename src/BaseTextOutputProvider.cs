@@ -114,9 +114,9 @@ namespace Genesy.Core
 
                 if (value is TextOutCommand)
                 {
-                    var a = (TextOutCommand)value;
+                    var command = (TextOutCommand)value;
 
-                    switch (a.CommandType)
+                    switch (command.CommandType)
                     {
                         case TextOutCommandType.Newline:
                             WriteLine();
@@ -129,7 +129,7 @@ namespace Genesy.Core
                             if (_openSection != null)
                                 GenesyContext.Current.ExecutionControl.Exception(new GenesyRuntimeException("Nesteted sections are not supported."));
 
-                            _openSection = a.SectionName.Replace(' ', '_');
+                            _openSection = command.SectionName.Replace(' ', '_');
                             WriteText("#section ");
                             WriteText(_openSection);
                             WriteText(" ");
@@ -159,10 +159,10 @@ namespace Genesy.Core
                     }
 
                     // Indentation changes on a command apply after the command itself is written.
-                    if (a.IndentLevel > 0)
-                        IndentAdd(a.IndentLevel, a.IndentChars);
-                    if (a.IndentLevel < 0)
-                        IndentSub(-a.IndentLevel);
+                    if (command.IndentLevel > 0)
+                        IndentAdd(command.IndentLevel, command.IndentChars);
+                    if (command.IndentLevel < 0)
+                        IndentSub(-command.IndentLevel);
 
                     return;
                 }

@@ -245,7 +245,7 @@ public sealed class GenesyContext : IDisposable
 			{
 				// The stack is walked from the top down, and names are compared. A shadowed outer
 				// parameter with the same name as an inner one is therefore left out.
-				var params2 = new HashSet<GenesyParameter>(GenesyParameterNameEqualityComparer.Instance);
+				var snapshotParameters = new HashSet<GenesyParameter>(GenesyParameterNameEqualityComparer.Instance);
 				for (int i = endIndex; i >= startIndex; i--)
 				{
 					var parameter = _parametersStack[i];
@@ -253,16 +253,16 @@ public sealed class GenesyContext : IDisposable
 					// the snapshot reach the live parameter. CopyReferences forces a copy of it.
 					if ((flags & GenesyContextSnapeshotFlags.CopyReferences) == 0 && parameter.IsReference && !parameter.IsReadOnly)
 					{
-						params2.Add(parameter);
+						snapshotParameters.Add(parameter);
 					}
 					else
 					{
-						if (!params2.Contains(parameter))
-							params2.Add(new GenesyParameter(parameter));
+						if (!snapshotParameters.Contains(parameter))
+							snapshotParameters.Add(new GenesyParameter(parameter));
 					}
 				}
 
-				environment.Parameters = params2.ToArray();
+				environment.Parameters = snapshotParameters.ToArray();
 			}
 		}
 

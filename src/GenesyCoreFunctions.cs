@@ -83,13 +83,13 @@ public static class GenesyCoreFunctions
 			.Distinct()
 			.ToArray())
 		{
-			var node1 = new GenericNode("Parameter");
-			NodeQuery.AppendChild(node1, new ConstantNode(p.Name, "Name"));
+			var parameterNode = new GenericNode("Parameter");
+			NodeQuery.AppendChild(parameterNode, new ConstantNode(p.Name, "Name"));
 			// The value is read from the current context at call time, not from the component.
-			NodeQuery.AppendChild(node1, new ConstantNode(GenesyContext.Current.GetParameterValue(p.Name), "Value"));
+			NodeQuery.AppendChild(parameterNode, new ConstantNode(GenesyContext.Current.GetParameterValue(p.Name), "Value"));
 			if (p.Type != null)
-				NodeQuery.AppendChild(node1, new ConstantNode(p.Type.ResolveSingleNode(), "Type"));
-			NodeQuery.AppendChild(result, node1);
+				NodeQuery.AppendChild(parameterNode, new ConstantNode(p.Type.ResolveSingleNode(), "Type"));
+			NodeQuery.AppendChild(result, parameterNode);
 		}
 		return result;
 	}
