@@ -1440,26 +1440,26 @@ public static class GenesyCore
 
 		GenesyFormalArgument formalArgument = null;
 
-		for (int loop = Math.Max(formalArguments.Length, argumentsValues.Length), argumentsCountLoop = 0; argumentsCountLoop < loop; argumentsCountLoop++)
+		for (int argumentsCount = Math.Max(formalArguments.Length, argumentsValues.Length), argumentIndex = 0; argumentIndex < argumentsCount; argumentIndex++)
 		{
 			// Check for a params parameters.
 			if (paramsCollection == null)
 			{
-				if (argumentsCountLoop < formalArguments.Length)
-					formalArgument = formalArguments[argumentsCountLoop];
+				if (argumentIndex < formalArguments.Length)
+					formalArgument = formalArguments[argumentIndex];
 
 				if (formalArgument != null && formalArgument.IsParams)
 				{
 					paramsCollection = new List<object>();
-					paramsStart = argumentsCountLoop;
+					paramsStart = argumentIndex;
 				}
 			}
 
 			// Read value;
 			object value = null;
 
-			if (argumentsCountLoop < argumentsValues.Length)
-				value = LoadArgument(argumentsValues[argumentsCountLoop], formalArgument);
+			if (argumentIndex < argumentsValues.Length)
+				value = LoadArgument(argumentsValues[argumentIndex], formalArgument);
 			else
 			{
 				// Check requirement.
@@ -1470,7 +1470,7 @@ public static class GenesyCore
 				if (formalArgument.DefaultValue != null)
 				{
 					// Check for params.
-					if (paramsStart == -1 || paramsStart == argumentsCountLoop)
+					if (paramsStart == -1 || paramsStart == argumentIndex)
 						value = LoadArgument(formalArgument.DefaultValue.Evaluate(), formalArgument);
 				}
 			}
@@ -1492,7 +1492,7 @@ public static class GenesyCore
 			// Store?
 			if (outParameters != null)
 			{
-				if (paramsCollection == null || argumentsCountLoop == paramsStart)
+				if (paramsCollection == null || argumentIndex == paramsStart)
 				{
 					// Add parameter
 					if (!outParameters.Any(a => a.Name == formalArgument.Name))
