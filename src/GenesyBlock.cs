@@ -36,9 +36,7 @@ public sealed class GenesyBlock : GenesyComponentElement, IGenesyOwned
 
 	protected override void LoadChildren(DeriveNode node, GenesyParser parser)
 	{
-		GenesySymbol symbol = (GenesySymbol)node.SymbolId;
-
-		switch (symbol)
+		switch ((GenesySymbol)node.SymbolId)
 		{
 			case GenesySymbol.BlockModifier:
 			{

@@ -40,9 +40,7 @@ public abstract class GenesyContainer : GenesyElement, INodeComponent, IGenesyNo
 
 	protected override void LoadChildren(DeriveNode node, GenesyParser parser)
 	{
-		GenesySymbol symbol = (GenesySymbol)node.SymbolId;
-
-		switch (symbol)
+		switch ((GenesySymbol)node.SymbolId)
 		{
 			case GenesySymbol.ElementPriority:
 			{

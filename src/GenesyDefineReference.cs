@@ -39,7 +39,7 @@ namespace Genesy.Core
                 }
                 // A define with no usable type name gets a fixed placeholder name, so the type
                 // check and printing always have an identifier.
-                if (Element.Identifier == null && Element.Identifier == null)
+                if (Element.Identifier == null)
                 {
                     Element.Identifier = new GenesyIdentifier()
                     {
@@ -81,8 +81,7 @@ namespace Genesy.Core
             // The found state is left undetermined; every call builds a new node.
             isFound = null;
 
-            var result = new GenesyElementNode(this.Element, environment, GenesyContext.Current.ContextNode);
-            return result;
+            return new GenesyElementNode(this.Element, environment, GenesyContext.Current.ContextNode);
         }
         protected override IEnumerable<INode> ResolveNodesWork(GenesyEnvironment environment, GenesyResolveFlags flags, out bool? isFound)
         {
