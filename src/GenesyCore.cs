@@ -1313,13 +1313,13 @@ public static class GenesyCore
 		else
 		{
 			// Create instance.
-			result = (T)((IInstanciableNode)node).CreateInstance(null);
-			((ICompositeNode)result).AppendComponent(newComponent, environment);
+			result = (T)node.CreateInstance(null);
+			result.AppendComponent(newComponent, environment);
 		}
 
 		// Adopt parent.
-		if (CalculateParentDisposition(GenesyContext.Current.ContextNode, (INode)node, NodeParentDisposition.None, parentDisposition) == NodeParentDisposition.Always)
-			((INode)result).Parent = GenesyContext.Current.ContextNode;
+		if (CalculateParentDisposition(GenesyContext.Current.ContextNode, node, NodeParentDisposition.None, parentDisposition) == NodeParentDisposition.Always)
+			result.Parent = GenesyContext.Current.ContextNode;
 
 		return result;
 	}

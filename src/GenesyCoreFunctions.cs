@@ -165,7 +165,7 @@ public static class GenesyCoreFunctions
 	{
 		if (nodes == null)
 			return null;
-		return nodes.Select(a => (object)a.Value);
+		return nodes.Select(a => a.Value);
 	}
 
 	//-----------------------------------------------------------------------------------
