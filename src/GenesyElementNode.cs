@@ -311,8 +311,7 @@ public sealed class GenesyElementNode : ServiceObject, IInstanciableNode, IGenes
 
         _childNodes ??= new List<INode>();
 
-        var block = GenesyContext.Current.BeginBlock(this, GenesyContextBlockFlags.NewScope);
-        using (block) {
+        using (GenesyContext.Current.BeginBlock(this, GenesyContextBlockFlags.NewScope)) {
             // With distinct children, a node already present stops the whole append, including any
             // remaining filtered nodes.
             if (Flags.IsChildrenDistinct && _childNodes.Contains(node, GenesyNodeEqualityComparer.Instance)) {
@@ -463,8 +462,7 @@ public sealed class GenesyElementNode : ServiceObject, IInstanciableNode, IGenes
 
         if (docComponent != null) {
 
-            string componentName;
-            componentName = docComponent.Identifier.Evaluate(this, componentEnvironment);
+            string componentName = docComponent.Identifier.Evaluate(this, componentEnvironment);
 
             if (_mainComponent == null && (componentInstance.Flags.Type & GenesyElementNodeComponentType.Main) != 0) {
                 _mainComponent = componentInstance;

@@ -11,10 +11,9 @@ namespace Genesy.Core
     {
         protected override GenesyExecutionResult ExecuteWork(GenesyExecuteRequest request)
         {
-            var me = this;
             // Re-entry as the context element runs the body; otherwise the declaration is only
             // registered.
-            if (GenesyContext.Current.ContextElement == me)
+            if (GenesyContext.Current.ContextElement == this)
             {
                 return base.ExecuteWork(request);
             }
@@ -25,7 +24,7 @@ namespace Genesy.Core
                 // any other case the declaration does nothing.
                 if (GenesyContext.Current.OutputListener != null)
                 {
-                    var n = new GenesyElementNode(me, GenesyContext.Current.CreateSnapshot(), parentNode);
+                    var n = new GenesyElementNode(this, GenesyContext.Current.CreateSnapshot(), parentNode);
                     n.Flags.IsTypeEnvironment = true;
                     // Adding the node to the parent's resolvers makes names defined in this
                     // environment resolvable from the parent.

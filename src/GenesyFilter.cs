@@ -30,10 +30,9 @@ namespace Genesy.Core
 
         protected override GenesyExecutionResult ExecuteWork(GenesyExecuteRequest request)
         {
-            var me = this;
             // Re-entry as the context element executes the body; otherwise the filter is only
             // appended to the parent with a context snapshot.
-            if (GenesyContext.Current.ContextElement == me)
+            if (GenesyContext.Current.ContextElement == this)
             {
                 return base.ExecuteWork(request);
             }

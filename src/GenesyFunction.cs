@@ -18,10 +18,9 @@ namespace Genesy.Core
 
         protected override GenesyExecutionResult ExecuteWork(GenesyExecuteRequest request)
         {
-            var me = this;
             // Re-entry as the context element executes the body, which is how a call runs;
             // otherwise the function is only appended to the parent.
-            if (GenesyContext.Current.ContextElement == me)
+            if (GenesyContext.Current.ContextElement == this)
             {
                 return base.ExecuteWork(request);
             }

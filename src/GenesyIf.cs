@@ -83,8 +83,7 @@ namespace Genesy.Core
         {
             // The condition is converted to bool; the false branch runs, if present, for any
             // result other than true.
-            var cond = Condition.Evaluate<bool>();
-            if (cond == true)
+            if (Condition.Evaluate<bool>())
             {
                 // The branch result, such as Break or Return, is passed up so enclosing loops and
                 // functions see it.

@@ -134,9 +134,7 @@ namespace Genesy.Core
 
         public void ToString(IndentTextWriter result, string format)
         {
-            GenesyNavigationItemType itemType = ItemType;
-
-            switch (itemType)
+            switch (ItemType)
             {
                 case GenesyNavigationItemType.This:
                     result.Write('.');

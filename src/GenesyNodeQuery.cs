@@ -394,8 +394,7 @@ public static class GenesyNodeQuery
     
     public static INodeResult Navigate(this INode source, GenesyNavigationItem[] path, GenesyContainer? block = null, GenesyNavigationFlags flags = GenesyNavigationFlags.None, NodeParentDisposition parentDisposition = default)
     {
-        var result = source.ToResult();
-        return result.Navigate(path, block, flags, parentDisposition);
+        return source.ToResult().Navigate(path, block, flags, parentDisposition);
     }
     
     /// <summary>
@@ -457,8 +456,7 @@ public static class GenesyNodeQuery
     
     public static INodeResult Navigate(this INode source, GenesyNavigationItem item, GenesyNavigationFlags flags)
     {
-        var result = source.ToResult();
-            return result.Navigate(item, flags);
+        return source.ToResult().Navigate(item, flags);
     }
     
     public static INodeResult Navigate(this INodeResult source, GenesyNavigationItem item, GenesyNavigationFlags flags)
