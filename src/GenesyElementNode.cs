@@ -1096,7 +1096,7 @@ public sealed class GenesyElementNode : ServiceObject, IInstanciableNode, IGenes
                             GenesyFormalArgument[] fa = [.. c_fa];
                             if (fa is { Length: > 0 }) {
                                 List<GenesyParameter> parameters = [];
-                                GenesyEnvironment parennntEnvironment = c.Environment as GenesyEnvironment;
+                                GenesyEnvironment parentEnvironment = c.Environment as GenesyEnvironment;
                                 GenesyCore.LoadArguments(fa, arguments, parameters);
                                 // Only global parameters go to the instance so they reach all of
                                 // its components through PrepareEnvironment.
@@ -1104,7 +1104,7 @@ public sealed class GenesyElementNode : ServiceObject, IInstanciableNode, IGenes
                                     newInstance.AppendParameter(p);
                                 }
                                 newInstance.Flags.IsValidInstance = true;
-                                nc = newInstance.AppendComponent(c.Component, new GenesyEnvironment(parennntEnvironment, parameters), c.Deep, c.Level, c.Sequence, c.Order, c.Flags.Type, c.SourceNode);
+                                nc = newInstance.AppendComponent(c.Component, new GenesyEnvironment(parentEnvironment, parameters), c.Deep, c.Level, c.Sequence, c.Order, c.Flags.Type, c.SourceNode);
                                 replaceComponentLevel = c.Level;
                                 appended = true;
                             }
@@ -1435,23 +1435,23 @@ public sealed class GenesyElementNode : ServiceObject, IInstanciableNode, IGenes
             return null;
         }
 
-        var collectorChache = _collectCache.FirstOrDefault(a => a.EqualsCollect(elementType, context, flags));
-        if (collectorChache == null) {
+        var cacheEntry = _collectCache.FirstOrDefault(a => a.EqualsCollect(elementType, context, flags));
+        if (cacheEntry == null) {
             return null;
         }
 
-        return collectorChache.Nodes;
+        return cacheEntry.Nodes;
     }
 
-    internal void WriteCollectCache(GenesyReference elementType, IEnumerable<string> contex, IEnumerable<INode> nodes, GenesyCollectFlags flags) {
+    internal void WriteCollectCache(GenesyReference elementType, IEnumerable<string> context, IEnumerable<INode> nodes, GenesyCollectFlags flags) {
         _collectCache ??= [];
 
-        var collectorChache = _collectCache.FirstOrDefault(a => a.EqualsCollect(elementType, contex, flags));
-        if (collectorChache != null) {
-            collectorChache.Nodes = nodes;
+        var cacheEntry = _collectCache.FirstOrDefault(a => a.EqualsCollect(elementType, context, flags));
+        if (cacheEntry != null) {
+            cacheEntry.Nodes = nodes;
             return;
         }
-        _collectCache.Add(new GenesyCollectCacheEntry() { Context = contex?.ToArray(), ElementType = elementType, Nodes = nodes, Flags = flags });
+        _collectCache.Add(new GenesyCollectCacheEntry() { Context = context?.ToArray(), ElementType = elementType, Nodes = nodes, Flags = flags });
     }
 
     #endregion

@@ -10,9 +10,9 @@ namespace Genesy.Core
         public GenesyEnvironment Environment;
         public GenesyLambdaExpression Expression;
 
-        public GenesyLambdaFunction(GenesyEnvironment enivironment, GenesyLambdaExpression expression)
+        public GenesyLambdaFunction(GenesyEnvironment environment, GenesyLambdaExpression expression)
         {
-            Environment = enivironment;
+            Environment = environment;
             Expression = expression;
         }
 

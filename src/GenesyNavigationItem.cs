@@ -329,7 +329,7 @@ namespace Genesy.Core
                         break;
 
                     case GenesySymbol.ElementFilter:
-                        Filter = TrasformFilter(parser.ParseExpression(Owner.Owner, child.Children[0], GenesyParseExpressionFlags.None));
+                        Filter = TransformFilter(parser.ParseExpression(Owner.Owner, child.Children[0], GenesyParseExpressionFlags.None));
                         break;
 
                     default:
@@ -343,7 +343,7 @@ namespace Genesy.Core
         /// A filter that is just a simple type, as in "[T]", is rewritten to "$this is T" so that
         /// it tests each candidate's type.
         /// </summary>
-        private GenesyExpression TrasformFilter(GenesyExpression filter)
+        private GenesyExpression TransformFilter(GenesyExpression filter)
         {
             GenesyReferenceExpression refExp = filter as GenesyReferenceExpression;
 
