@@ -30,8 +30,8 @@ namespace Genesy.Core
 			// except list keeps it from matching itself.
 			if (Element.ConditionType == GenesyElementConditionType.Undefined)
 			{
-				var historyFunction = dynamicFunction.Bind(arguments, new IGenesyFunction[] { this });
-				return historyFunction == null;
+				var otherFunction = dynamicFunction.Bind(arguments, new IGenesyFunction[] { this });
+				return otherFunction == null;
 			}
 
 			// Arguments are loaded into a new scope so the condition can read them without leaking
@@ -54,24 +54,24 @@ namespace Genesy.Core
 
         public object Execute(GenesyExpression[] arguments, object[] argumentsValue, GenesyFunctionExecuteFlags flags)
         {
-            INode previousContextNode = null;
-            GenesyEnvironment previousEnvironment = null;
-            GenesyContextBlockFlags previousContextBlockFlags = GenesyContextBlockFlags.None;
+            INode blockContextNode = null;
+            GenesyEnvironment blockEnvironment = null;
+            GenesyContextBlockFlags blockFlags = GenesyContextBlockFlags.None;
 
 			// Inline functions run in the caller's context node and scope; the others run in their
 			// source node with a new scope and environment.
 			if (Element.IsInline || Element.Placement == GenesyElementPlacement.Inline)
             {
-                previousContextNode = GenesyContext.Current.ContextNode;
+                blockContextNode = GenesyContext.Current.ContextNode;
             }
             else
             {
-                previousContextBlockFlags = GenesyContextBlockFlags.NewScope;
-                previousContextNode = SourceNode;
-                previousEnvironment = this.SourceNode.PrepareEnvironment(Environment);
+                blockFlags = GenesyContextBlockFlags.NewScope;
+                blockContextNode = SourceNode;
+                blockEnvironment = this.SourceNode.PrepareEnvironment(Environment);
             }
 
-            using (GenesyContext.Current.BeginBlock(previousContextNode, Element, previousEnvironment, previousContextBlockFlags))
+            using (GenesyContext.Current.BeginBlock(blockContextNode, Element, blockEnvironment, blockFlags))
             {
                 // Records the running function and its argument values on the block so code inside
                 // it can find them.
