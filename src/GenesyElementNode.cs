@@ -1092,12 +1092,12 @@ public sealed class GenesyElementNode : ServiceObject, IInstanciableNode, IGenes
                     var pc = c.Component as IGenesyParametricElement;
                     if (replaceComponentLevel == -1 || replaceComponentLevel == c.Level) {
                         if (pc != null) {
-                            var c_fa = pc.GetFormalArguments() ?? Enumerable.Empty<GenesyFormalArgument>();
-                            GenesyFormalArgument[] fa = [.. c_fa];
-                            if (fa is { Length: > 0 }) {
+                            var declaredArguments = pc.GetFormalArguments() ?? Enumerable.Empty<GenesyFormalArgument>();
+                            GenesyFormalArgument[] formalArguments = [.. declaredArguments];
+                            if (formalArguments is { Length: > 0 }) {
                                 List<GenesyParameter> parameters = [];
                                 GenesyEnvironment parentEnvironment = c.Environment as GenesyEnvironment;
-                                GenesyCore.LoadArguments(fa, arguments, parameters);
+                                GenesyCore.LoadArguments(formalArguments, arguments, parameters);
                                 // Only global parameters go to the instance so they reach all of
                                 // its components through PrepareEnvironment.
                                 foreach (GenesyParameter p in parameters.Where(a => a.IsGlobal)) {

@@ -20,14 +20,14 @@ namespace Genesy.Core
             // node as the current value and output target.
             if (IsDirect)
             {
-                foreach (var nnn in Reference.ResolveNodes(GenesyResolveFlags.SimpleNameSingle))
+                foreach (var node in Reference.ResolveNodes(GenesyResolveFlags.SimpleNameSingle))
                 {
                     using (GenesyContext.Current.BeginBlock(this))
                     {
-                        GenesyContext.Current.ThisValue = nnn;
+                        GenesyContext.Current.ThisValue = node;
                         // Output produced by the body goes to the resolved node rather than to the
                         // enclosing output node.
-                        GenesyContext.Current.OutputListener = GenesyCore.CreateOutputListener(nnn);
+                        GenesyContext.Current.OutputListener = GenesyCore.CreateOutputListener(node);
 
                         base.ExecuteWork(request);
                     }
@@ -43,11 +43,11 @@ namespace Genesy.Core
             }
 
             // Only element nodes can hold components; other resolved nodes are skipped silently.
-            foreach (var nnn in Reference.ResolveNodes(GenesyResolveFlags.SimpleNameSingle).OfType<GenesyElementNode>())
+            foreach (var node in Reference.ResolveNodes(GenesyResolveFlags.SimpleNameSingle).OfType<GenesyElementNode>())
             {
                 // The snapshot captures the current context so the body later runs with the
                 // variables visible here.
-                nnn.AppendComponent(this, GenesyContext.Current.CreateSnapshot(), GenesyElementNodeComponentType.Secondary);
+                node.AppendComponent(this, GenesyContext.Current.CreateSnapshot(), GenesyElementNodeComponentType.Secondary);
             }
             return GenesyExecutionResult.Normal;
         }

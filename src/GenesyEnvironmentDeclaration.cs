@@ -24,11 +24,11 @@ namespace Genesy.Core
                 // any other case the declaration does nothing.
                 if (GenesyContext.Current.OutputListener != null)
                 {
-                    var n = new GenesyElementNode(this, GenesyContext.Current.CreateSnapshot(), parentNode);
-                    n.Flags.IsTypeEnvironment = true;
+                    var environmentNode = new GenesyElementNode(this, GenesyContext.Current.CreateSnapshot(), parentNode);
+                    environmentNode.Flags.IsTypeEnvironment = true;
                     // Adding the node to the parent's resolvers makes names defined in this
                     // environment resolvable from the parent.
-                    parentNode.ResolutionContext.Resolvers.Add(n);
+                    parentNode.ResolutionContext.Resolvers.Add(environmentNode);
                 }
             }
             return GenesyExecutionResult.Normal;

@@ -49,10 +49,10 @@ namespace Genesy.Core
 
         protected override GenesyExecutionResult ExecuteWork(GenesyExecuteRequest request)
         {
-            var n = Identifier.Evaluate();
+            var name = Identifier.Evaluate();
             // The evaluation gets a reference to the mapped name, and KeepEnvironment preserves
             // the current environment in the stored value.
-            GenesyContext.Current.SetGlobalMapping(n, Expression.Evaluate(new GenesySimpleReference(n), null, GenesyExpressionEvalFlags.DynamicKeepEnvironment));
+            GenesyContext.Current.SetGlobalMapping(name, Expression.Evaluate(new GenesySimpleReference(name), null, GenesyExpressionEvalFlags.DynamicKeepEnvironment));
             return GenesyExecutionResult.Normal;
         }
 

@@ -83,16 +83,16 @@ namespace Genesy.Core
             // A fresh block scopes the loop variable and the item index to this loop.
             using (GenesyContext.Current.BeginBlock(this))
             {
-                var v = Expression.Evaluate();
-                if (v != null)
+                var value = Expression.Evaluate();
+                if (value != null)
                 {
                     // Strings are enumerable as characters but are treated as one value; any other
                     // non-enumerable value is wrapped as a one-item sequence. A null value runs no
                     // iterations.
-                    IEnumerable enumerable = (v is string) ? null : v as IEnumerable;
+                    IEnumerable enumerable = (value is string) ? null : value as IEnumerable;
                     if (enumerable == null)
                     {
-                        enumerable = SingleEnumerable.Create(v);
+                        enumerable = SingleEnumerable.Create(value);
                     }
                     if (!String.IsNullOrEmpty(Identifier))
                     {
@@ -103,26 +103,26 @@ namespace Genesy.Core
                     // Zero-based index, advanced only after an item completes; for three items the
                     // block sees 0, 1 and 2.
                     GenesyContext.Current.LoopItemIndex = 0;
-                    foreach (object iv in enumerable)
+                    foreach (object item in enumerable)
                     {
                         if (!String.IsNullOrEmpty(Identifier))
                         {
-                            GenesyContext.Current.SetParameterValue(Identifier, null, iv, GenesyParameterFlags.None, GenesyParameterCreation.CreateIfNotExists);
+                            GenesyContext.Current.SetParameterValue(Identifier, null, item, GenesyParameterFlags.None, GenesyParameterCreation.CreateIfNotExists);
                         }
                         else
                         {
-                            GenesyContext.Current.ThisValue = iv;
+                            GenesyContext.Current.ThisValue = item;
                         }
-                        var r = Block.Execute(request);
+                        var result = Block.Execute(request);
                         // Break ends only this loop, so it is turned into Normal; Return and Error
                         // propagate to the caller.
-                        if (r == GenesyExecutionResult.Break)
+                        if (result == GenesyExecutionResult.Break)
                         {
                             return GenesyExecutionResult.Normal;
                         }
-                        if (r == GenesyExecutionResult.Return || r == GenesyExecutionResult.Error)
+                        if (result == GenesyExecutionResult.Return || result == GenesyExecutionResult.Error)
                         {
-                            return r;
+                            return result;
                         }
                         GenesyContext.Current.LoopItemIndex++;
                     }

@@ -37,9 +37,9 @@ namespace Genesy.Core
         /// </summary>
         public int GetVersion(String nodeName)
         {
-            int v;
-            if (_elementVersions != null && _elementVersions.TryGetValue(nodeName, out v))
-                return v;
+            int version;
+            if (_elementVersions != null && _elementVersions.TryGetValue(nodeName, out version))
+                return version;
 
             return -1;
         }
@@ -130,9 +130,9 @@ namespace Genesy.Core
         /// </summary>
         protected override IList<INodeResolver> CreateResolversList()
         {
-            var ret = new HistoryCollection<INodeResolver>();
-            ret.CollectionChanged += new NotifyCollectionChangedEventHandler(OnResolversChanged);
-            return ret;
+            var resolvers = new HistoryCollection<INodeResolver>();
+            resolvers.CollectionChanged += new NotifyCollectionChangedEventHandler(OnResolversChanged);
+            return resolvers;
         }
     }
 }

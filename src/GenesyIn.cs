@@ -107,15 +107,15 @@ namespace Genesy.Core
         {
             // Looks up the provider registered under the module name; an unknown name is reported
             // to execution control.
-            var m = Context.Require<IGenesyInputProvider>(SourceModule);
-            if (m == null)
+            var provider = Context.Require<IGenesyInputProvider>(SourceModule);
+            if (provider == null)
             {
                 GenesyContext.Current.ExecutionControl.Exception(new GenesyRuntimeException(string.Format("'{0}' is an unknown input provider.", SourceModule)));
             }
             // The parameter expression is evaluated as a string and passed with the language to
             // the provider; without one the provider gets null.
             var param = SourceModuleParameter?.Evaluate<string>();
-            return m.LoadInput(param, Language);
+            return provider.LoadInput(param, Language);
         }
 
         protected override GenesyExecutionResult ExecuteWork(GenesyExecuteRequest request)
@@ -143,9 +143,9 @@ namespace Genesy.Core
                 }
                 else
                 {
-                    foreach (var v in LoadInput())
+                    foreach (var item in LoadInput())
                     {
-                        var doc = v.Require<GenesyDocument>();
+                        var doc = item.Require<GenesyDocument>();
                         if (doc != null)
                         {
                             // "once" compares the full path in lowercase, so paths differing only
@@ -175,12 +175,12 @@ namespace Genesy.Core
                         {
                             // Items that are not documents but are nodes have their children sent
                             // straight to output; all other items are ignored.
-                            var n = v.Require<INode>();
-                            if (n != null)
+                            var inputNode = item.Require<INode>();
+                            if (inputNode != null)
                             {
-                                foreach (var ch in n.ChildNodes())
+                                foreach (var child in inputNode.ChildNodes())
                                 {
-                                    GenesyContext.Current.OutputListener.Out(ch, NodeParentDisposition.None);
+                                    GenesyContext.Current.OutputListener.Out(child, NodeParentDisposition.None);
                                 }
                             }
                         }

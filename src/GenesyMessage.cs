@@ -47,8 +47,8 @@ namespace Genesy.Core
         {
             if (Expressions != null)
             {
-                foreach (var p in Expressions)
-                    p.Initialize(step);
+                foreach (var expression in Expressions)
+                    expression.Initialize(step);
             }
 
             base.Initialize(step);
@@ -99,12 +99,12 @@ namespace Genesy.Core
 
             if (Expressions != null)
             {
-                foreach(var s in Expressions)
+                foreach(var expression in Expressions)
                 {
                     // Tabs and newlines are kept so that multi-line messages keep their layout.
-                    var t = GenesyCore.ExtractText(s.Evaluate(), ExtractTextFlags.KeepTab | ExtractTextFlags.KeepNewLine);
-                    if (!string.IsNullOrEmpty(t))
-                        result.Append(t);                        
+                    var text = GenesyCore.ExtractText(expression.Evaluate(), ExtractTextFlags.KeepTab | ExtractTextFlags.KeepNewLine);
+                    if (!string.IsNullOrEmpty(text))
+                        result.Append(text);                        
                 }
             }
 

@@ -203,19 +203,19 @@ public static class GenesyNodeQuery
             return executable.Execute(argumentsValue);
         }
 
-        if (item is GenesyInlineElement gie)
+        if (item is GenesyInlineElement inlineElement)
         {
-            if (gie.Element is GenesyFunction)
+            if (inlineElement.Element is GenesyFunction)
             {
-                var geif = new GenesyElementNodeFunction
+                var elementFunction = new GenesyElementNodeFunction
                 {
-                    Environment = gie.Environment,
-                    Element = (GenesyFunction)gie.Element,
+                    Environment = inlineElement.Environment,
+                    Element = (GenesyFunction)inlineElement.Element,
                     SourceComponent = null,
-                    SourceNode = gie.ContextNode as GenesyElementNode,
+                    SourceNode = inlineElement.ContextNode as GenesyElementNode,
                 };
                 
-                return GenesyCore.Execute(geif, arguments, argumentsValue);
+                return GenesyCore.Execute(elementFunction, arguments, argumentsValue);
             }
         }
 
@@ -558,7 +558,7 @@ public static class GenesyNodeQuery
                         }
                         else
                         {
-                            var source1 = source.Nodes().ChildNodes();
+                            var children = source.Nodes().ChildNodes();
 
                             foreach (var element in group.Elements)
                             {
@@ -571,11 +571,11 @@ public static class GenesyNodeQuery
                                         {
                                             // All element conditions of the group are combined
                                             // with AND.
-                                            source1 = source1.Where(a => a.Name != elementIdentifier);
+                                            children = children.Where(a => a.Name != elementIdentifier);
                                         }
                                         else
                                         {
-                                            source1 = source1.Where(a => a.Name == elementIdentifier);
+                                            children = children.Where(a => a.Name == elementIdentifier);
                                         }
 
                                         break;
@@ -583,23 +583,23 @@ public static class GenesyNodeQuery
 
                                         if (element.NotMode)
                                         {
-                                            source1 = source1.NotOfType(elementIdentifier);
+                                            children = children.NotOfType(elementIdentifier);
                                         }
                                         else
                                         {
-                                            source1 = source1.OfType(elementIdentifier);
+                                            children = children.OfType(elementIdentifier);
                                         }
 
                                         break;
                                     case GenesySpecificElementType.Tag:
 
-                                        source1 = source1.Where(a => a.HasTag(elementIdentifier) != element.NotMode);
+                                        children = children.Where(a => a.HasTag(elementIdentifier) != element.NotMode);
 
                                         break;
                                 }
                             }
 
-                            groupResult = source1.ToResult();
+                            groupResult = children.ToResult();
                         }
                     }
 
