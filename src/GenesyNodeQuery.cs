@@ -300,7 +300,7 @@ public static class GenesyNodeQuery
                                     {
                                         // Scores added by a group that later fails are not
                                         // removed.
-                                        result += (int)Math.Pow(50, pathDeepLevel) * 49;
+                                        result += (int)Math.Pow(GenesyCore.SIMILARITY_LEVELS, pathDeepLevel) * (GenesyCore.SIMILARITY_LEVELS - 1);
                                     }
 
                                     break;
@@ -326,7 +326,7 @@ public static class GenesyNodeQuery
                                     {
                                         // Level is capped at 49, so the per-unit weight never
                                         // drops below zero.
-                                        result += (int)Math.Pow(50, pathDeepLevel) * (50 - Math.Min(49, nodeType.Level) - 1);
+                                        result += (int)Math.Pow(GenesyCore.SIMILARITY_LEVELS, pathDeepLevel) * (GenesyCore.SIMILARITY_LEVELS - Math.Min(GenesyCore.SIMILARITY_LEVELS - 1, nodeType.Level) - 1);
                                     }
 
                                     break;
@@ -383,7 +383,7 @@ public static class GenesyNodeQuery
 
                 // A passing filter is weighted at 50 to the power of the path length, above any
                 // name or type score.
-                result += (int)Math.Pow(50, checkPath.Length) * 49;
+                result += (int)Math.Pow(GenesyCore.SIMILARITY_LEVELS, checkPath.Length) * (GenesyCore.SIMILARITY_LEVELS - 1);
             }
 
             node = node.Parent;
