@@ -311,8 +311,7 @@ public sealed class GenesyElementNode : ServiceObject, IInstanciableNode, IGenes
 
         _childNodes ??= new List<INode>();
 
-        var block = GenesyContext.Current.BeginBlock(this, GenesyContextBlockFlags.NewScope);
-        using (block) {
+        using (GenesyContext.Current.BeginBlock(this, GenesyContextBlockFlags.NewScope)) {
             // With distinct children, a node already present stops the whole append, including any
             // remaining filtered nodes.
             if (Flags.IsChildrenDistinct && _childNodes.Contains(node, GenesyNodeEqualityComparer.Instance)) {
@@ -463,8 +462,7 @@ public sealed class GenesyElementNode : ServiceObject, IInstanciableNode, IGenes
 
         if (docComponent != null) {
 
-            string componentName;
-            componentName = docComponent.Identifier.Evaluate(this, componentEnvironment);
+            string componentName = docComponent.Identifier.Evaluate(this, componentEnvironment);
 
             if (_mainComponent == null && (componentInstance.Flags.Type & GenesyElementNodeComponentType.Main) != 0) {
                 _mainComponent = componentInstance;
@@ -1094,19 +1092,19 @@ public sealed class GenesyElementNode : ServiceObject, IInstanciableNode, IGenes
                     var pc = c.Component as IGenesyParametricElement;
                     if (replaceComponentLevel == -1 || replaceComponentLevel == c.Level) {
                         if (pc != null) {
-                            var c_fa = pc.GetFormalArguments() ?? Enumerable.Empty<GenesyFormalArgument>();
-                            GenesyFormalArgument[] fa = [.. c_fa];
-                            if (fa is { Length: > 0 }) {
+                            var declaredArguments = pc.GetFormalArguments() ?? Enumerable.Empty<GenesyFormalArgument>();
+                            GenesyFormalArgument[] formalArguments = [.. declaredArguments];
+                            if (formalArguments is { Length: > 0 }) {
                                 List<GenesyParameter> parameters = [];
-                                GenesyEnvironment parennntEnvironment = c.Environment as GenesyEnvironment;
-                                GenesyCore.LoadArguments(fa, arguments, parameters);
+                                GenesyEnvironment parentEnvironment = c.Environment as GenesyEnvironment;
+                                GenesyCore.LoadArguments(formalArguments, arguments, parameters);
                                 // Only global parameters go to the instance so they reach all of
                                 // its components through PrepareEnvironment.
                                 foreach (GenesyParameter p in parameters.Where(a => a.IsGlobal)) {
                                     newInstance.AppendParameter(p);
                                 }
                                 newInstance.Flags.IsValidInstance = true;
-                                nc = newInstance.AppendComponent(c.Component, new GenesyEnvironment(parennntEnvironment, parameters), c.Deep, c.Level, c.Sequence, c.Order, c.Flags.Type, c.SourceNode);
+                                nc = newInstance.AppendComponent(c.Component, new GenesyEnvironment(parentEnvironment, parameters), c.Deep, c.Level, c.Sequence, c.Order, c.Flags.Type, c.SourceNode);
                                 replaceComponentLevel = c.Level;
                                 appended = true;
                             }
@@ -1437,23 +1435,23 @@ public sealed class GenesyElementNode : ServiceObject, IInstanciableNode, IGenes
             return null;
         }
 
-        var collectorChache = _collectCache.FirstOrDefault(a => a.EqualsCollect(elementType, context, flags));
-        if (collectorChache == null) {
+        var cacheEntry = _collectCache.FirstOrDefault(a => a.EqualsCollect(elementType, context, flags));
+        if (cacheEntry == null) {
             return null;
         }
 
-        return collectorChache.Nodes;
+        return cacheEntry.Nodes;
     }
 
-    internal void WriteCollectCache(GenesyReference elementType, IEnumerable<string> contex, IEnumerable<INode> nodes, GenesyCollectFlags flags) {
+    internal void WriteCollectCache(GenesyReference elementType, IEnumerable<string> context, IEnumerable<INode> nodes, GenesyCollectFlags flags) {
         _collectCache ??= [];
 
-        var collectorChache = _collectCache.FirstOrDefault(a => a.EqualsCollect(elementType, contex, flags));
-        if (collectorChache != null) {
-            collectorChache.Nodes = nodes;
+        var cacheEntry = _collectCache.FirstOrDefault(a => a.EqualsCollect(elementType, context, flags));
+        if (cacheEntry != null) {
+            cacheEntry.Nodes = nodes;
             return;
         }
-        _collectCache.Add(new GenesyCollectCacheEntry() { Context = contex?.ToArray(), ElementType = elementType, Nodes = nodes, Flags = flags });
+        _collectCache.Add(new GenesyCollectCacheEntry() { Context = context?.ToArray(), ElementType = elementType, Nodes = nodes, Flags = flags });
     }
 
     #endregion

@@ -203,19 +203,19 @@ public static class GenesyNodeQuery
             return executable.Execute(argumentsValue);
         }
 
-        if (item is GenesyInlineElement gie)
+        if (item is GenesyInlineElement inlineElement)
         {
-            if (gie.Element is GenesyFunction)
+            if (inlineElement.Element is GenesyFunction)
             {
-                var geif = new GenesyElementNodeFunction
+                var elementFunction = new GenesyElementNodeFunction
                 {
-                    Environment = gie.Environment,
-                    Element = (GenesyFunction)gie.Element,
+                    Environment = inlineElement.Environment,
+                    Element = (GenesyFunction)inlineElement.Element,
                     SourceComponent = null,
-                    SourceNode = gie.ContextNode as GenesyElementNode,
+                    SourceNode = inlineElement.ContextNode as GenesyElementNode,
                 };
                 
-                return GenesyCore.Execute(geif, arguments, argumentsValue);
+                return GenesyCore.Execute(elementFunction, arguments, argumentsValue);
             }
         }
 
@@ -300,7 +300,7 @@ public static class GenesyNodeQuery
                                     {
                                         // Scores added by a group that later fails are not
                                         // removed.
-                                        result += (int)Math.Pow(50, pathDeepLevel) * 49;
+                                        result += (int)Math.Pow(GenesyCore.SIMILARITY_LEVELS, pathDeepLevel) * (GenesyCore.SIMILARITY_LEVELS - 1);
                                     }
 
                                     break;
@@ -326,7 +326,7 @@ public static class GenesyNodeQuery
                                     {
                                         // Level is capped at 49, so the per-unit weight never
                                         // drops below zero.
-                                        result += (int)Math.Pow(50, pathDeepLevel) * (50 - Math.Min(49, nodeType.Level) - 1);
+                                        result += (int)Math.Pow(GenesyCore.SIMILARITY_LEVELS, pathDeepLevel) * (GenesyCore.SIMILARITY_LEVELS - Math.Min(GenesyCore.SIMILARITY_LEVELS - 1, nodeType.Level) - 1);
                                     }
 
                                     break;
@@ -383,7 +383,7 @@ public static class GenesyNodeQuery
 
                 // A passing filter is weighted at 50 to the power of the path length, above any
                 // name or type score.
-                result += (int)Math.Pow(50, checkPath.Length) * 49;
+                result += (int)Math.Pow(GenesyCore.SIMILARITY_LEVELS, checkPath.Length) * (GenesyCore.SIMILARITY_LEVELS - 1);
             }
 
             node = node.Parent;
@@ -394,8 +394,7 @@ public static class GenesyNodeQuery
     
     public static INodeResult Navigate(this INode source, GenesyNavigationItem[] path, GenesyContainer? block = null, GenesyNavigationFlags flags = GenesyNavigationFlags.None, NodeParentDisposition parentDisposition = default)
     {
-        var result = source.ToResult();
-        return result.Navigate(path, block, flags, parentDisposition);
+        return source.ToResult().Navigate(path, block, flags, parentDisposition);
     }
     
     /// <summary>
@@ -457,8 +456,7 @@ public static class GenesyNodeQuery
     
     public static INodeResult Navigate(this INode source, GenesyNavigationItem item, GenesyNavigationFlags flags)
     {
-        var result = source.ToResult();
-            return result.Navigate(item, flags);
+        return source.ToResult().Navigate(item, flags);
     }
     
     public static INodeResult Navigate(this INodeResult source, GenesyNavigationItem item, GenesyNavigationFlags flags)
@@ -560,7 +558,7 @@ public static class GenesyNodeQuery
                         }
                         else
                         {
-                            var source1 = source.Nodes().ChildNodes();
+                            var children = source.Nodes().ChildNodes();
 
                             foreach (var element in group.Elements)
                             {
@@ -573,11 +571,11 @@ public static class GenesyNodeQuery
                                         {
                                             // All element conditions of the group are combined
                                             // with AND.
-                                            source1 = source1.Where(a => a.Name != elementIdentifier);
+                                            children = children.Where(a => a.Name != elementIdentifier);
                                         }
                                         else
                                         {
-                                            source1 = source1.Where(a => a.Name == elementIdentifier);
+                                            children = children.Where(a => a.Name == elementIdentifier);
                                         }
 
                                         break;
@@ -585,23 +583,23 @@ public static class GenesyNodeQuery
 
                                         if (element.NotMode)
                                         {
-                                            source1 = source1.NotOfType(elementIdentifier);
+                                            children = children.NotOfType(elementIdentifier);
                                         }
                                         else
                                         {
-                                            source1 = source1.OfType(elementIdentifier);
+                                            children = children.OfType(elementIdentifier);
                                         }
 
                                         break;
                                     case GenesySpecificElementType.Tag:
 
-                                        source1 = source1.Where(a => a.HasTag(elementIdentifier) != element.NotMode);
+                                        children = children.Where(a => a.HasTag(elementIdentifier) != element.NotMode);
 
                                         break;
                                 }
                             }
 
-                            groupResult = source1.ToResult();
+                            groupResult = children.ToResult();
                         }
                     }
 
