@@ -130,7 +130,7 @@ namespace Genesy.Core
         }
 
         [GenesyFunction("string.toLowerCase", "toLowerCase")]
-        public static string StringToLowercase(string text)
+        public static string StringToLowerCase(string text)
         {
             if (string.IsNullOrEmpty(text))
                 return text;
@@ -210,7 +210,7 @@ namespace Genesy.Core
         }
 
         [GenesyFunction("integer.parse")]
-        public static int? StringConcat(string value)
+        public static int? IntegerParse(string value)
         {
             // Null gives a null result. Non-numeric text makes Int32.Parse throw.
             if (value == null)
