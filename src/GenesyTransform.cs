@@ -221,10 +221,10 @@ namespace Genesy.Core
             else
             {
                 // Output nodes that are not element nodes ignore the transform.
-                GenesyElementNode introspectionList = GenesyContext.Current.ActiveBlock.OutputNode as GenesyElementNode;
-                if (introspectionList != null)
+                GenesyElementNode outputNode = GenesyContext.Current.ActiveBlock.OutputNode as GenesyElementNode;
+                if (outputNode != null)
                 {
-                    introspectionList.AppendTransform(this, GenesyContext.Current.CreateSnapshot(null, null, GenesyContextSnapeshotFlags.None));
+                    outputNode.AppendTransform(this, GenesyContext.Current.CreateSnapshot(null, null, GenesyContextSnapeshotFlags.None));
                 }
             }
             return GenesyExecutionResult.Normal;

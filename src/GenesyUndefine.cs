@@ -65,10 +65,10 @@ namespace Genesy.Core
             else
             {
                 // Output nodes that are not element nodes make the statement a no-op.
-                GenesyElementNode introspectionList = GenesyContext.Current.ActiveBlock.OutputNode as GenesyElementNode;
-                if (introspectionList != null)
+                GenesyElementNode outputNode = GenesyContext.Current.ActiveBlock.OutputNode as GenesyElementNode;
+                if (outputNode != null)
                 {
-                    introspectionList.RemoveElements(Reference, IsChildren);
+                    outputNode.RemoveElements(Reference, IsChildren);
                 }
                 return GenesyExecutionResult.Normal;
             }

@@ -82,7 +82,7 @@ namespace Genesy.Core
             }
             else
             {
-                GenesyElementNode introspectionList = GenesyContext.Current.ActiveBlock.OutputNode as GenesyElementNode;
+                GenesyElementNode outputNode = GenesyContext.Current.ActiveBlock.OutputNode as GenesyElementNode;
                 // Resolution is optional, so a reference that finds nothing imports nothing and
                 // raises no error.
                 foreach (INode node in Element.ResolveNodes(GenesyResolveFlags.Optional | GenesyResolveFlags.SimpleNameSingle))
@@ -91,7 +91,7 @@ namespace Genesy.Core
                     // are silently dropped.
                     if (IsLocal)
                     {
-                        if (introspectionList != null)
+                        if (outputNode != null)
                         {
                             // Single adds just the node itself; environment adds the
                             // type-environment resolvers found inside the node; the default adds
@@ -99,7 +99,7 @@ namespace Genesy.Core
                             // resolver.
                             if (IsSingle)
                             {
-                                introspectionList.AppendExternalNode(node);
+                                outputNode.AppendExternalNode(node);
                             }
                             else if (IsEnvironment)
                             {
@@ -111,13 +111,13 @@ namespace Genesy.Core
                                     nodeElement.EnsureComponentsExecuted();
                                     foreach (var element in nodeElement.ResolutionContext.Resolvers.OfType<GenesyElementNode>().Where(a=> a.Flags.IsTypeEnvironment))
                                     {
-                                        introspectionList.ResolutionContext.Add(element);
+                                        outputNode.ResolutionContext.Add(element);
                                     }
                                 }
                             }
                             else
                             {
-                                introspectionList.ResolutionContext.Add((INodeResolver)node);
+                                outputNode.ResolutionContext.Add((INodeResolver)node);
                             }
                         }
                     }

@@ -99,10 +99,10 @@ namespace Genesy.Core
             // skip that step.
             if (IsGlobal)
             {
-                GenesyElementNode introspectionList = GenesyContext.Current.ActiveBlock.OutputNode as GenesyElementNode;
-                if (introspectionList != null)
+                GenesyElementNode outputNode = GenesyContext.Current.ActiveBlock.OutputNode as GenesyElementNode;
+                if (outputNode != null)
                 {
-                    introspectionList.AppendParameter(parameter);
+                    outputNode.AppendParameter(parameter);
                 }
             }
             return GenesyExecutionResult.Normal;
