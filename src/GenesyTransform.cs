@@ -34,8 +34,7 @@ namespace Genesy.Core
 #endregion        
         protected override void LoadChildren(DeriveNode node, GenesyParser parser)
         {
-            GenesySymbol symbol = (GenesySymbol)node.SymbolId;
-            switch (symbol)
+            switch ((GenesySymbol)node.SymbolId)
             {
                 case GenesySymbol.ElementId:
                     Identifier = parser.ParseIdentifier(this, node.Children[0]);

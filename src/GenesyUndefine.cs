@@ -14,8 +14,7 @@ namespace Genesy.Core
 
         protected override void LoadChildren(DeriveNode node, GenesyParser parser)
         {
-            GenesySymbol symbol = (GenesySymbol)node.SymbolId;
-            switch (symbol)
+            switch ((GenesySymbol)node.SymbolId)
             {
                 case GenesySymbol.UndefineModifier:
                     // Modifier keywords combine as flags; an unknown keyword fails the parse.

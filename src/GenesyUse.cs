@@ -15,8 +15,7 @@ namespace Genesy.Core
 
         protected override void LoadChildren(DeriveNode node, GenesyParser parser)
         {
-            GenesySymbol symbol = (GenesySymbol)node.SymbolId;
-            switch (symbol)
+            switch ((GenesySymbol)node.SymbolId)
             {
                 case GenesySymbol.ElementReference:
                     Element = parser.ParseReference(this, node, GenesyParseReferenceMode.Auto);

@@ -13,8 +13,7 @@ namespace Genesy.Core
 
         protected override void LoadChildren(DeriveNode node, GenesyParser parser)
         {
-            GenesySymbol symbol = (GenesySymbol)node.SymbolId;
-            switch (symbol)
+            switch ((GenesySymbol)node.SymbolId)
             {
                 case GenesySymbol.BuiltInCondiction:
                     // "undefined" is the only built-in condition; any other keyword throws.

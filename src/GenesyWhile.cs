@@ -61,8 +61,7 @@ namespace Genesy.Core
         }
         protected override void LoadChildren(DeriveNode node, GenesyParser parser)
         {
-            GenesySymbol symbol = (GenesySymbol)node.SymbolId;
-            switch (symbol)
+            switch ((GenesySymbol)node.SymbolId)
             {
                 case GenesySymbol.BlockOrInstruction:
                     this.Block = parser.ParseElement<GenesyBlock>(this, node);
