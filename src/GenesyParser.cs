@@ -1695,7 +1695,7 @@ public sealed class GenesyParser : ILanguageParser
 
 	/// <summary>
 	/// Left-nested binary nodes [left, operator, right] of <paramref name="symbol"/> while the current
-	/// token is one of <paramref name="operators"/>.
+	/// token is an operator, as <paramref name="atOperator"/> tells.
 	/// </summary>
 	private DeriveNode ParseBinary(GenesySymbol symbol, GenesySymbol operatorSymbol, Func<DeriveNode> operand, Func<bool> atOperator)
 	{
