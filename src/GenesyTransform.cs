@@ -34,8 +34,7 @@ namespace Genesy.Core
 #endregion        
         protected override void LoadChildren(DeriveNode node, GenesyParser parser)
         {
-            GenesySymbol symbol = (GenesySymbol)node.SymbolId;
-            switch (symbol)
+            switch ((GenesySymbol)node.SymbolId)
             {
                 case GenesySymbol.ElementId:
                     Identifier = parser.ParseIdentifier(this, node.Children[0]);
@@ -221,10 +220,10 @@ namespace Genesy.Core
             else
             {
                 // Output nodes that are not element nodes ignore the transform.
-                GenesyElementNode introspectionList = GenesyContext.Current.ActiveBlock.OutputNode as GenesyElementNode;
-                if (introspectionList != null)
+                GenesyElementNode outputNode = GenesyContext.Current.ActiveBlock.OutputNode as GenesyElementNode;
+                if (outputNode != null)
                 {
-                    introspectionList.AppendTransform(this, GenesyContext.Current.CreateSnapshot(null, null, GenesyContextSnapeshotFlags.None));
+                    outputNode.AppendTransform(this, GenesyContext.Current.CreateSnapshot(null, null, GenesyContextSnapeshotFlags.None));
                 }
             }
             return GenesyExecutionResult.Normal;

@@ -14,8 +14,7 @@ namespace Genesy.Core
 
         protected override void LoadChildren(DeriveNode node, GenesyParser parser)
         {
-            GenesySymbol symbol = (GenesySymbol)node.SymbolId;
-            switch (symbol)
+            switch ((GenesySymbol)node.SymbolId)
             {
                 case GenesySymbol.UndefineModifier:
                     // Modifier keywords combine as flags; an unknown keyword fails the parse.
@@ -65,10 +64,10 @@ namespace Genesy.Core
             else
             {
                 // Output nodes that are not element nodes make the statement a no-op.
-                GenesyElementNode introspectionList = GenesyContext.Current.ActiveBlock.OutputNode as GenesyElementNode;
-                if (introspectionList != null)
+                GenesyElementNode outputNode = GenesyContext.Current.ActiveBlock.OutputNode as GenesyElementNode;
+                if (outputNode != null)
                 {
-                    introspectionList.RemoveElements(Reference, IsChildren);
+                    outputNode.RemoveElements(Reference, IsChildren);
                 }
                 return GenesyExecutionResult.Normal;
             }

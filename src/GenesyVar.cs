@@ -17,8 +17,7 @@ namespace Genesy.Core
 
         protected override void LoadChildren(DeriveNode node, GenesyParser parser)
         {
-            GenesySymbol symbol = (GenesySymbol)node.SymbolId;
-            switch (symbol)
+            switch ((GenesySymbol)node.SymbolId)
             {
                 case GenesySymbol.OutDirective:
                     Modifiers |= GenesyVarModifier.Out;
@@ -99,10 +98,10 @@ namespace Genesy.Core
             // skip that step.
             if (IsGlobal)
             {
-                GenesyElementNode introspectionList = GenesyContext.Current.ActiveBlock.OutputNode as GenesyElementNode;
-                if (introspectionList != null)
+                GenesyElementNode outputNode = GenesyContext.Current.ActiveBlock.OutputNode as GenesyElementNode;
+                if (outputNode != null)
                 {
-                    introspectionList.AppendParameter(parameter);
+                    outputNode.AppendParameter(parameter);
                 }
             }
             return GenesyExecutionResult.Normal;
