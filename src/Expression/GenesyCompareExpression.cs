@@ -87,9 +87,9 @@ public sealed class GenesyCompareExpression : GenesyBooleanExpression
 		_parseNode = node;
 		foreach (DeriveNode child in node.Children)
 		{
-			// Symbol 149 is the operator token; every other child is an operand, with the first
-			// filling Left and the rest filling Right.
-			if (child.SymbolId == 149)
+			// The CompareOperator child is the operator token; every other child is an operand, with
+			// the first filling Left and the rest filling Right.
+			if (child.SymbolId == (int)GenesySymbol.CompareOperator)
 			{
 				switch (child.Text)
 				{

@@ -40,8 +40,8 @@ public class GenesyExpressionList : GenesyExpression
 
 	protected virtual void LoadChildren(DeriveNode node, GenesyParser parser)
 	{
-		// Only symbol 113 children hold list items; each of its children adds one expression.
-		if (node.SymbolId == 113)
+		// Only ExpressionList children hold list items; each of its children adds one expression.
+		if (node.SymbolId == (int)GenesySymbol.ExpressionList)
 		{
 			foreach (DeriveNode child in node.Children)
 			{

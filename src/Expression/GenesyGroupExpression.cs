@@ -13,9 +13,9 @@ public sealed class GenesyGroupExpression : GenesyExpressionList
 
 	protected override void LoadChildren(DeriveNode node, GenesyParser parser)
 	{
-		// Symbol 112 is the navigation part; it is parsed with KeepNavigationReference so it stays
-		// a reference instead of being evaluated away.
-		if (node.SymbolId == 112)
+		// An ElementReferenceExpression child is the navigation part; it is parsed with
+		// KeepNavigationReference so it stays a reference instead of being evaluated away.
+		if (node.SymbolId == (int)GenesySymbol.ElementReferenceExpression)
 		{
 			Navigation = (GenesyReferenceExpression)parser.ParseExpression(_owner, node, GenesyParseExpressionFlags.KeepNavigationReference);
 		}

@@ -73,9 +73,9 @@ public class GenesyInlineExpression : GenesyExpression
 		_parseNode = node;
 		foreach (DeriveNode child in node.Children)
 		{
-			if (child.SymbolId == 2)
+			if (child.SymbolId == (int)GenesySymbol.Instruction)
 			{
-				// Only the first child of a symbol 2 node is parsed as the element.
+				// Only the first child of an Instruction node is parsed as the element.
 				Element = parser.ParseElement(child.Children[0]);
 			}
 		}

@@ -63,9 +63,9 @@ public sealed class GenesyMapExpression : GenesyExpression
 						Default = parser.ParseExpression(_owner, item);
 						continue;
 					}
-					// Symbol 121 marks the default keyword; whatever follows it is parsed as
+					// MapDefault marks the default keyword; whatever follows it is parsed as
 					// Default.
-					if (item.SymbolId == 121)
+					if (item.SymbolId == (int)GenesySymbol.MapDefault)
 					{
 						flag = true;
 						continue;
