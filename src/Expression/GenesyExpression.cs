@@ -76,9 +76,9 @@ public abstract class GenesyExpression : IGenesyParsable, IGenesyOwned, ILanguag
 
 	public object Evaluate(GenesyReference requireType, Type requiredSystemType, GenesyExpressionEvalFlags flags)
 	{
-		// Any nonzero execution status stops evaluation, and null is returned without running the
-		// node.
-		if (GenesyContext.Current.ExecutionControl.ExecutionStatus != 0)
+		// Any execution status other than Executing stops evaluation, and null is returned without
+		// running the node.
+		if (GenesyContext.Current.ExecutionControl.ExecutionStatus != GenesyExecutionStatus.Executing)
 		{
 			return null;
 		}
@@ -89,9 +89,9 @@ public abstract class GenesyExpression : IGenesyParsable, IGenesyOwned, ILanguag
 		{
 			return this;
 		}
-		// Mode 0 takes the fast path without stats, active-expression tracking or the
+		// Mode None takes the fast path without stats, active-expression tracking or the
 		// Pre/PostEvaluate hooks.
-		if (GenesyContext.Current.ExecutionControl.ExecutionMode == 0)
+		if (GenesyContext.Current.ExecutionControl.ExecutionMode == GenesyExecutionMode.None)
 		{
 			return EvaluateBody(requireType, requiredSystemType, flags);
 		}
