@@ -173,7 +173,7 @@ namespace Genesy.Core.Expression
 		public override void Load(DeriveNode node, GenesyParser parser)
 		{
 			// This counts every child, not only operators.
-			int operatorIndex = 0;
+			int childIndex = 0;
 
 			_parseNode = node;
 
@@ -197,16 +197,16 @@ namespace Genesy.Core.Expression
 					// For `a : B : C` the children are a, ':', B, ':', C. At the second ':' (index
 					// 3), the cast built so far becomes the Target of a new inner cast, so casts
 					// chain left to right. Only Target, Mode and TargetType move inward.
-					if (operatorIndex > 2)
+					if (childIndex > 2)
 					{
 						// If we have more operators, we need to recreate the expression tree.
-						GenesyCastExpression x = new GenesyCastExpression();
-						x.Owner = Owner;
+						GenesyCastExpression inner = new GenesyCastExpression();
+						inner.Owner = Owner;
 
-						x.Target = this.Target;
-						x.Mode = this.Mode;
-						x.TargetType = this.TargetType;
-						this.Target = x;
+						inner.Target = this.Target;
+						inner.Mode = this.Mode;
+						inner.TargetType = this.TargetType;
+						this.Target = inner;
 					}
 						
 					// Assigning Mode replaces any earlier flags, including Base.
@@ -249,7 +249,7 @@ namespace Genesy.Core.Expression
 					break;
 				}
 
-				operatorIndex++;
+				childIndex++;
 			}
 		}
 

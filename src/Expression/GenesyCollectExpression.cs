@@ -205,13 +205,13 @@ namespace Genesy.Core.Expression
 		{
 			// One set is shared across all targets, so distinct and the recursion guard span the
 			// whole expression.
-			HashSet<INode> CollectedItems = new HashSet<INode>(GenesyNodeEqualityComparer.Instance);
+			HashSet<INode> collectedItems = new HashSet<INode>(GenesyNodeEqualityComparer.Instance);
 			List<INode> result = new List<INode>();
 
 			if (Target == null)
 			{
 				// Without `on`, collection starts from the context root.
-				Collect(GenesyContext.Current.RootNode(), CollectedItems, result, 0);
+				Collect(GenesyContext.Current.RootNode(), collectedItems, result, 0);
 			}
 			else
 			{
@@ -219,7 +219,7 @@ namespace Genesy.Core.Expression
 				{
 					foreach (INode target in GenesyCore.ExtractNodes(expr.Evaluate()))
 					{
-						Collect(target, CollectedItems, result, 0);
+						Collect(target, collectedItems, result, 0);
 					}
 				}
 			}

@@ -30,29 +30,29 @@ public sealed class GenesyCompareExpression : GenesyBooleanExpression
 	{
 		// The left runtime type is passed as the required type for the right side, so the right
 		// value is loaded into the same shape before comparing.
-		object value = Left.Evaluate();
-		Type valueType = value?.GetType();
-		object obj = Right.Evaluate(null, valueType, GenesyExpressionEvalFlags.None);
+		object leftValue = Left.Evaluate();
+		Type leftType = leftValue?.GetType();
+		object rightValue = Right.Evaluate(null, leftType, GenesyExpressionEvalFlags.None);
 		bool result;
 		if (_operator == GenesyCompareOperator.Equals || _operator == GenesyCompareOperator.NotEquals)
 		{
-			if (value is INode && obj is INode)
+			if (leftValue is INode && rightValue is INode)
 			{
-				result = ((INode)value).EqualsToNode((INode)obj);
+				result = ((INode)leftValue).EqualsToNode((INode)rightValue);
 			}
-			else if (value == null)
+			else if (leftValue == null)
 			{
 				// A null left side equals a right side that has no items, so null == empty
 				// collection holds true.
-				result = !GenesyCollectionFunctions.Any(obj);
+				result = !GenesyCollectionFunctions.Any(rightValue);
 			}
-			else if (obj == null)
+			else if (rightValue == null)
 			{
-				result = !GenesyCollectionFunctions.Any(value);
+				result = !GenesyCollectionFunctions.Any(leftValue);
 			}
 			else
 			{
-				result = object.Equals(value, obj);
+				result = object.Equals(leftValue, rightValue);
 			}
 			if (_operator == GenesyCompareOperator.NotEquals)
 			{
@@ -62,22 +62,22 @@ public sealed class GenesyCompareExpression : GenesyBooleanExpression
 		}
 		// If reporting through ExecutionControl returns instead of throwing, a null operand
 		// reaches CompareTo below.
-		IComparable comparable = value as IComparable;
-		IComparable comparable2 = obj as IComparable;
-		if (comparable == null)
+		IComparable leftComparable = leftValue as IComparable;
+		IComparable rightComparable = rightValue as IComparable;
+		if (leftComparable == null)
 		{
 			GenesyContext.Current.ExecutionControl.Exception(new GenesyRuntimeException("Left operand is null or is not comparable."));
 		}
-		if (comparable2 == null)
+		if (rightComparable == null)
 		{
 			GenesyContext.Current.ExecutionControl.Exception(new GenesyRuntimeException("Right operand is null or is not comparable."));
 		}
 		return _operator switch
 		{
-			GenesyCompareOperator.Greater => comparable.CompareTo(comparable2) > 0, 
-			GenesyCompareOperator.Less => comparable.CompareTo(comparable2) < 0, 
-			GenesyCompareOperator.GreaterOrEquals => comparable.CompareTo(comparable2) >= 0, 
-			GenesyCompareOperator.LessOrEquals => comparable.CompareTo(comparable2) <= 0, 
+			GenesyCompareOperator.Greater => leftComparable.CompareTo(rightComparable) > 0, 
+			GenesyCompareOperator.Less => leftComparable.CompareTo(rightComparable) < 0, 
+			GenesyCompareOperator.GreaterOrEquals => leftComparable.CompareTo(rightComparable) >= 0, 
+			GenesyCompareOperator.LessOrEquals => leftComparable.CompareTo(rightComparable) <= 0, 
 			_ => throw new NotSupportedException(), 
 		};
 	}

@@ -65,35 +65,35 @@ public class GenesyContentReferenceExpression : GenesyExpression
 
 	protected override object EvaluateWork(Type requiredType, GenesyExpressionEvalFlags flags)
 	{
-		IEnumerable<INode> enumerable;
+		IEnumerable<INode> nodes;
 		if (Target == null)
 		{
-			enumerable = SingleEnumerable.Create<INode>(GenesyContext.Current.ContextNode);
+			nodes = SingleEnumerable.Create<INode>(GenesyContext.Current.ContextNode);
 		}
 		else
 		{
-			enumerable = GenesyCore.ExtractNodes(Target.Evaluate());
+			nodes = GenesyCore.ExtractNodes(Target.Evaluate());
 		}
 		// Nodes that lack the name add nothing, so the result can be an empty list but never holds
 		// nulls.
-		List<object> list = new List<object>();
+		List<object> result = new List<object>();
 		string name = Identifier.Evaluate();
-		foreach (INode item in enumerable)
+		foreach (INode node in nodes)
 		{
 			switch (Type)
 			{
 			case GenesyContentReferenceType.Transform:
-				GenesyCore.AddNotNull(list, item.GetTransform(name));
+				GenesyCore.AddNotNull(result, node.GetTransform(name));
 				break;
 			case GenesyContentReferenceType.Filter:
-				GenesyCore.AddNotNull(list, item.GetFilter(name));
+				GenesyCore.AddNotNull(result, node.GetFilter(name));
 				break;
 			case GenesyContentReferenceType.Function:
-				GenesyCore.AddNotNull(list, item.GetFunction(name));
+				GenesyCore.AddNotNull(result, node.GetFunction(name));
 				break;
 			}
 		}
-		return list;
+		return result;
 	}
 
 	public override void Load(DeriveNode node, GenesyParser parser)

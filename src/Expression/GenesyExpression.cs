@@ -56,12 +56,12 @@ public abstract class GenesyExpression : IGenesyParsable, IGenesyOwned, ILanguag
 
 	public T Evaluate<T>()
 	{
-		object obj = Evaluate(null, typeof(T), GenesyExpressionEvalFlags.None);
-		if (!(obj is T))
+		object value = Evaluate(null, typeof(T), GenesyExpressionEvalFlags.None);
+		if (!(value is T))
 		{
 			GenesyContext.Current.ExecutionControl.Exception(new GenesyRuntimeException($"Expression cannot be evaluated as '{typeof(T).FullName}'."));
 		}
-		return (T)obj;
+		return (T)value;
 	}
 
 	public object Evaluate(GenesyReference requireType)
@@ -101,9 +101,9 @@ public abstract class GenesyExpression : IGenesyParsable, IGenesyOwned, ILanguag
 			GenesyContext.Current.Stats.ExpressionCount++;
 			GenesyContext.Current.ActiveExpression = this;
 			GenesyContext.Current.ExecutionControl.PreEvaluate(this);
-			object obj = EvaluateBody(requireType, requiredSystemType, flags);
-			GenesyContext.Current.ExecutionControl.PostEvaluate(this, obj);
-			return obj;
+			object result = EvaluateBody(requireType, requiredSystemType, flags);
+			GenesyContext.Current.ExecutionControl.PostEvaluate(this, result);
+			return result;
 		}
 		catch (Exception ex)
 		{
@@ -120,38 +120,38 @@ public abstract class GenesyExpression : IGenesyParsable, IGenesyOwned, ILanguag
 
 	private object EvaluateBody(GenesyReference requireType, Type requiredSystemType, GenesyExpressionEvalFlags flags)
 	{
-		object obj;
+		object result;
 		// Dynamic expressions return a deferred value unless NoDynamic is set;
 		// DynamicKeepEnvironment also captures scope and context node for later evaluation.
 		if (IsDynamic && (flags & GenesyExpressionEvalFlags.NoDynamic) == 0)
 		{
-			GenesyDynamicValue genesyDynamicValue = new GenesyDynamicValue
+			GenesyDynamicValue dynamicValue = new GenesyDynamicValue
 			{
 				Expression = this,
 				Type = requireType
 			};
 			if ((flags & GenesyExpressionEvalFlags.DynamicKeepEnvironment) != 0)
 			{
-				genesyDynamicValue.Environment = GenesyContext.Current.CreateSnapshot();
-				genesyDynamicValue.ContextNode = GenesyContext.Current.ContextNode;
+				dynamicValue.Environment = GenesyContext.Current.CreateSnapshot();
+				dynamicValue.ContextNode = GenesyContext.Current.ContextNode;
 			}
-			obj = genesyDynamicValue;
+			result = dynamicValue;
 		}
 		else
 		{
 			// Static expressions are evaluated through the context, unless NoStatic forces direct
 			// evaluation.
-			obj = ((!IsStatic || (flags & GenesyExpressionEvalFlags.NoStatic) != 0) ? EvaluateWork(requiredSystemType, flags) : GenesyContext.Current.EvaluateStaticExpression(this));
+			result = ((!IsStatic || (flags & GenesyExpressionEvalFlags.NoStatic) != 0) ? EvaluateWork(requiredSystemType, flags) : GenesyContext.Current.EvaluateStaticExpression(this));
 			if (requireType != null || requiredSystemType != null)
 			{
-				obj = GenesyCore.LoadValue(obj, requireType, null, requiredSystemType, GenesyContext.Current.ContextNode);
+				result = GenesyCore.LoadValue(result, requireType, null, requiredSystemType, GenesyContext.Current.ContextNode);
 			}
 			else
 			{
-				obj = GenesyCore.ExtractValue(obj);
+				result = GenesyCore.ExtractValue(result);
 			}
 		}
-		return obj;
+		return result;
 	}
 
 	public bool IsDynamic => (Flags & GenesyExpressionFlags.Dynamic) != 0;

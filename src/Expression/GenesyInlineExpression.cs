@@ -33,12 +33,12 @@ public class GenesyInlineExpression : GenesyExpression
 			}
 			// An owner that is not a container hands the element to the owner's parent, so it
 			// always ends up with a container parent.
-			GenesyContainer genesyContainer = _owner as GenesyContainer;
-			if (genesyContainer == null)
+			GenesyContainer parent = _owner as GenesyContainer;
+			if (parent == null)
 			{
-				genesyContainer = _owner.Parent;
+				parent = _owner.Parent;
 			}
-			Element.Parent = genesyContainer;
+			Element.Parent = parent;
 			Element.Placement = GenesyElementPlacement.Inline;
 			Element.Initialize(step);
 		}

@@ -30,17 +30,17 @@ public sealed class GenesyLiteralExpression : GenesyExpression
 	/// </summary>
 	public static string UnEscape(string text)
 	{
-		int num = 0;
+		int state = 0;
 		StringBuilder stringBuilder = new StringBuilder();
 		for (int i = 0; i < text.Length; i++)
 		{
 			char c = text[i];
-			switch (num)
+			switch (state)
 			{
 			case 0:
 				if (c == '\\')
 				{
-					num = 1;
+					state = 1;
 				}
 				else
 				{
@@ -60,7 +60,7 @@ public sealed class GenesyLiteralExpression : GenesyExpression
 					stringBuilder.Append(c);
 					break;
 				}
-				num = 0;
+				state = 0;
 				break;
 			}
 		}
@@ -81,9 +81,9 @@ public sealed class GenesyLiteralExpression : GenesyExpression
 		case 1:
 		{
 			// A failed parse, such as an overflowing long, leaves Value as null.
-			if (long.TryParse(node.Text, out var result2))
+			if (long.TryParse(node.Text, out var longValue))
 			{
-				Value = result2;
+				Value = longValue;
 			}
 			break;
 		}
@@ -91,9 +91,9 @@ public sealed class GenesyLiteralExpression : GenesyExpression
 		{
 			// The invariant culture keeps '.' as the decimal separator whatever the machine
 			// locale.
-			if (decimal.TryParse(node.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out var result))
+			if (decimal.TryParse(node.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out var decimalValue))
 			{
-				Value = result;
+				Value = decimalValue;
 			}
 			break;
 		}

@@ -24,53 +24,53 @@ public sealed class GenesyLogicalExpression : GenesyBooleanExpression
 	public override void Load(DeriveNode node, GenesyParser parser)
 	{
 		_parseNode = node;
-		int num = 0;
+		int childNo = 0;
 		// Chains of three or more operands nest to the left: a and b or c becomes (a and b) or c,
 		// each inner node keeping the operator read before the last one.
-		GenesyLogicalExpression genesyLogicalExpression = this;
+		GenesyLogicalExpression cur = this;
 		GenesyLogicalOperator previousOperator = GenesyLogicalOperator.Unknown;
 		foreach (DeriveNode child in node.Children)
 		{
 			// Even positions are operands and odd positions operator keywords.
-			if (num % 2 == 0)
+			if (childNo % 2 == 0)
 			{
-				if (genesyLogicalExpression.Left == null)
+				if (cur.Left == null)
 				{
-					genesyLogicalExpression.Left = parser.ParseExpression(_owner, child);
+					cur.Left = parser.ParseExpression(_owner, child);
 				}
-				else if (genesyLogicalExpression.Right == null)
+				else if (cur.Right == null)
 				{
-					genesyLogicalExpression.Right = parser.ParseExpression(_owner, child);
+					cur.Right = parser.ParseExpression(_owner, child);
 				}
 				else
 				{
-					GenesyLogicalExpression genesyLogicalExpression2 = new GenesyLogicalExpression();
-					genesyLogicalExpression2.Owner = genesyLogicalExpression.Owner;
-					genesyLogicalExpression2.Left = genesyLogicalExpression.Left;
-					genesyLogicalExpression2.Right = genesyLogicalExpression.Right;
+					GenesyLogicalExpression newExp = new GenesyLogicalExpression();
+					newExp.Owner = cur.Owner;
+					newExp.Left = cur.Left;
+					newExp.Right = cur.Right;
 					// Both operands so far move into the new left node, with the operator read
 					// before the last one.
-					genesyLogicalExpression2.Operator = previousOperator;
-					genesyLogicalExpression.Left = genesyLogicalExpression2;
-					genesyLogicalExpression.Right = parser.ParseExpression(_owner, child);
+					newExp.Operator = previousOperator;
+					cur.Left = newExp;
+					cur.Right = parser.ParseExpression(_owner, child);
 				}
 			}
 			else
 			{
-				previousOperator = genesyLogicalExpression.Operator;
+				previousOperator = cur.Operator;
 				switch (child.Text)
 				{
 				case "and":
-					genesyLogicalExpression.Operator = GenesyLogicalOperator.And;
+					cur.Operator = GenesyLogicalOperator.And;
 					break;
 				case "or":
-					genesyLogicalExpression.Operator = GenesyLogicalOperator.Or;
+					cur.Operator = GenesyLogicalOperator.Or;
 					break;
 				default:
 					throw new NotSupportedException();
 				}
 			}
-			num++;
+			childNo++;
 		}
 	}
 

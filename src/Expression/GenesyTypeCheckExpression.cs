@@ -104,15 +104,15 @@ namespace Genesy.Core.Expression
                         else
                         {
                             // A node value must equal at least one node on the left.
-                            var r = GenesyCore.ExtractSingleNode(val);
-                            if (r != null)
+                            var rightNode = GenesyCore.ExtractSingleNode(val);
+                            if (rightNode != null)
                             {
                                 bool match = false;
 
                                 foreach (INode node in GenesyCore.ExtractNodes(valLeft))
                                 {
                                     evaluated = true;
-                                    if (GenesyNodeEqualityComparer.Instance.Equals(r, node))
+                                    if (GenesyNodeEqualityComparer.Instance.Equals(rightNode, node))
                                     {
                                         match = true;
                                         break;
