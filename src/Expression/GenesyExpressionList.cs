@@ -21,12 +21,12 @@ public class GenesyExpressionList : GenesyExpression
 	/// </summary>
 	protected override object EvaluateWork(Type requiredType, GenesyExpressionEvalFlags flags)
 	{
-		object[] array = new object[(Expressions != null) ? Expressions.Length : 0];
-		for (int i = 0; i < array.Length; i++)
+		object[] values = new object[(Expressions != null) ? Expressions.Length : 0];
+		for (int i = 0; i < values.Length; i++)
 		{
-			array[i] = Expressions[i].Evaluate(null, requiredType, flags);
+			values[i] = Expressions[i].Evaluate(null, requiredType, flags);
 		}
-		return array;
+		return values;
 	}
 
 	public override void Load(DeriveNode node, GenesyParser parser)
@@ -57,10 +57,9 @@ public class GenesyExpressionList : GenesyExpression
 	{
 		if (Expressions != null)
 		{
-			GenesyExpression[] expressions = Expressions;
-			foreach (GenesyExpression genesyExpression in expressions)
+			foreach (GenesyExpression expression in Expressions)
 			{
-				genesyExpression.Initialize(step);
+				expression.Initialize(step);
 			}
 		}
 		base.Initialize(step);

@@ -28,12 +28,11 @@ public class GenesyLambdaExpression : GenesyExpression
 		}
 		if (FormalArguments != null)
 		{
-			GenesyFormalArgument[] formalArguments = FormalArguments;
-			foreach (GenesyFormalArgument genesyFormalArgument in formalArguments)
+			foreach (GenesyFormalArgument formalArgument in FormalArguments)
 			{
-				if (genesyFormalArgument.DefaultValue != null)
+				if (formalArgument.DefaultValue != null)
 				{
-					genesyFormalArgument.DefaultValue.Initialize(step);
+					formalArgument.DefaultValue.Initialize(step);
 				}
 			}
 		}

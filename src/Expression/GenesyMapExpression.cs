@@ -25,12 +25,12 @@ public sealed class GenesyMapExpression : GenesyExpression
 		{
 			GenesyContext.Current.SetParameterValue("value", null, value, GenesyParameterFlags.ReadOnly, GenesyParameterCreation.CreateAlways);
 			GenesyMapElement[] elements = Elements ?? new GenesyMapElement[0];
-			foreach (GenesyMapElement genesyMapElement in elements)
+			foreach (GenesyMapElement element in elements)
 			{
 				// Entries are tried in declaration order, so an earlier match hides later ones.
-				if (genesyMapElement.Source.Evaluate<bool>())
+				if (element.Source.Evaluate<bool>())
 				{
-					return genesyMapElement.Destination.Evaluate();
+					return element.Destination.Evaluate();
 				}
 			}
 			if (Default != null)
@@ -54,11 +54,11 @@ public sealed class GenesyMapExpression : GenesyExpression
 				continue;
 			case GenesySymbol.MapTransform:
 			{
-				GenesyMapElement genesyMapElement = null;
-				bool flag = false;
+				GenesyMapElement element = null;
+				bool isDefault = false;
 				foreach (DeriveNode item in child.Children)
 				{
-					if (flag)
+					if (isDefault)
 					{
 						Default = parser.ParseExpression(_owner, item);
 						continue;
@@ -67,30 +67,30 @@ public sealed class GenesyMapExpression : GenesyExpression
 					// Default.
 					if (item.SymbolId == (int)GenesySymbol.MapDefault)
 					{
-						flag = true;
+						isDefault = true;
 						continue;
 					}
-					if (genesyMapElement == null)
+					if (element == null)
 					{
-						genesyMapElement = new GenesyMapElement();
-						genesyMapElement.Source = parser.ParseExpression(_owner, item);
+						element = new GenesyMapElement();
+						element.Source = parser.ParseExpression(_owner, item);
 						// A literal source becomes value == literal, and a type reference becomes
 						// value is Type; other sources stay as boolean conditions.
-						if (genesyMapElement.Source is GenesyLiteralExpression)
+						if (element.Source is GenesyLiteralExpression)
 						{
-							genesyMapElement.Source = new GenesyCompareExpression(new GenesyReferenceExpression("value", GenesyNavigationItemType.Variable), GenesyCompareOperator.Equals, genesyMapElement.Source);
+							element.Source = new GenesyCompareExpression(new GenesyReferenceExpression("value", GenesyNavigationItemType.Variable), GenesyCompareOperator.Equals, element.Source);
 						}
-						else if (genesyMapElement.Source is GenesyReferenceExpression)
+						else if (element.Source is GenesyReferenceExpression)
 						{
-							genesyMapElement.Source = new GenesyTypeCheckExpression(new GenesyReferenceExpression("value", GenesyNavigationItemType.Variable), GenesyTypeCheckOperator.Is, genesyMapElement.Source);
+							element.Source = new GenesyTypeCheckExpression(new GenesyReferenceExpression("value", GenesyNavigationItemType.Variable), GenesyTypeCheckOperator.Is, element.Source);
 						}
 						continue;
 					}
 					// The second expression completes the entry and then appends it;
-					// genesyMapElement is not reset, so later pairs overwrite this same object.
-					genesyMapElement.Destination = parser.ParseExpression(_owner, item);
+					// element is not reset, so later pairs overwrite this same object.
+					element.Destination = parser.ParseExpression(_owner, item);
 					Array.Resize(ref Elements, (Elements != null) ? (Elements.Length + 1) : 1);
-					Elements[^1] = genesyMapElement;
+					Elements[^1] = element;
 				}
 				continue;
 			}
@@ -105,16 +105,15 @@ public sealed class GenesyMapExpression : GenesyExpression
 	{
 		if (Elements != null)
 		{
-			GenesyMapElement[] elements = Elements;
-			foreach (GenesyMapElement genesyMapElement in elements)
+			foreach (GenesyMapElement element in Elements)
 			{
-				if (genesyMapElement.Destination != null)
+				if (element.Destination != null)
 				{
-					genesyMapElement.Destination.Initialize(step);
+					element.Destination.Initialize(step);
 				}
-				if (genesyMapElement.Source != null)
+				if (element.Source != null)
 				{
-					genesyMapElement.Source.Initialize(step);
+					element.Source.Initialize(step);
 				}
 			}
 		}

@@ -31,9 +31,7 @@ namespace Genesy.Core.Expression
 
             foreach (DeriveNode child in node.Children)
             {
-                var sym = (GenesySymbol)child.SymbolId;
-
-                switch (sym)
+                switch ((GenesySymbol)child.SymbolId)
                 {
                     case GenesySymbol.UnaryOperator:
                         switch (child.Text)
