@@ -1,22 +1,22 @@
 namespace Genesy.Core.Expression;
 
 /// <summary>
-/// 类型指定符
+/// Operator of a type check expression.
 /// </summary>
 public enum GenesyTypeCheckOperator
 {
     /// <summary>
-    /// 未指定
+    /// Not specified.
     /// </summary>
     Unspecified,
 
     /// <summary>
-    /// 是
+    /// is: the value is of the given type.
     /// </summary>
     Is,
 
     /// <summary>
-    /// 包含
+    /// has: the value has the given member or value.
     /// </summary>
     Has
 }
