@@ -32,7 +32,7 @@ public sealed class GenesyGroupExpression : GenesyExpressionList
 		if (Navigation != null)
 		{
 			// Navigation starts from the list's nodes and excludes global lookup.
-			target = GenesyNodeQuery.Navigate(NodeQuery.ToResult(GenesyCore.ExtractNodes(target)), ((GenesyNavigationReference)Navigation.Reference).Path, (GenesyContainer)Navigation.Block, GenesyNavigationFlags.NoGlobal);
+			target = GenesyNodeQuery.Navigate(NodeQuery.ToResult(GenesyCore.ExtractNodes(target)), ((GenesyNavigationReference)Navigation.Reference).Path, Navigation.Block, GenesyNavigationFlags.NoGlobal);
 		}
 		return target;
 	}
