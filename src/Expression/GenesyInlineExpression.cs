@@ -33,12 +33,12 @@ public class GenesyInlineExpression : GenesyExpression
 			}
 			// An owner that is not a container hands the element to the owner's parent, so it
 			// always ends up with a container parent.
-			GenesyContainer genesyContainer = _owner as GenesyContainer;
-			if (genesyContainer == null)
+			GenesyContainer parent = _owner as GenesyContainer;
+			if (parent == null)
 			{
-				genesyContainer = _owner.Parent;
+				parent = _owner.Parent;
 			}
-			Element.Parent = genesyContainer;
+			Element.Parent = parent;
 			Element.Placement = GenesyElementPlacement.Inline;
 			Element.Initialize(step);
 		}
@@ -73,9 +73,9 @@ public class GenesyInlineExpression : GenesyExpression
 		_parseNode = node;
 		foreach (DeriveNode child in node.Children)
 		{
-			if (child.SymbolId == 2)
+			if (child.SymbolId == (int)GenesySymbol.Instruction)
 			{
-				// Only the first child of a symbol 2 node is parsed as the element.
+				// Only the first child of an Instruction node is parsed as the element.
 				Element = parser.ParseElement(child.Children[0]);
 			}
 		}
