@@ -130,7 +130,7 @@ public sealed class GenesyMapExpression : GenesyExpression
 		Expression.ToString(result, format);
 		result.Write(")");
 		result.WriteLine().Write('{');
-		result.IndentChar++;
+		result.IndentLevel++;
 		// Elements stays null when the map has no pairs.
 		for (int i = 0; Elements != null && i < Elements.Length; i++)
 		{
@@ -150,7 +150,7 @@ public sealed class GenesyMapExpression : GenesyExpression
 			result.WriteLine().Write("default => ");
 			Default.ToString(result, format);
 		}
-		result.IndentChar--;
+		result.IndentLevel--;
 		result.WriteLine().Write('}');
 	}
 

@@ -50,15 +50,6 @@ public class IndentTextWriter : IIndentTextWriter
     }
 
     /// <summary>
-    /// The same as <see cref="IndentLevel"/>.
-    /// </summary>
-    public int IndentChar
-    {
-        get { return IndentLevel; }
-        set { IndentLevel = value; }
-    }
-
-    /// <summary>
     /// Writes the text. Each line end inside it ("\n") starts a new, indented, line.
     /// </summary>
     public IndentTextWriter Write(string text)
